@@ -1,0 +1,16 @@
+using HPIAResources;
+using System.Windows.Forms;
+
+namespace ImageInfo
+{
+    /// <summary>
+    /// Where the migration's target configuration is taken from.
+    /// </summary>
+    public enum ConfigurationSource
+    {
+        Browse,
+        ThisComputer,
+        HPDotCom,
+        FilePath
+    };
+}
