@@ -1,5 +1,4 @@
 using HPIAResources;
-using System.Windows.Forms;
 
 namespace ImageInfo
 {
@@ -11,6 +10,7 @@ namespace ImageInfo
         Browse,
         ThisComputer,
         HPDotCom,
-        FilePath
+        FilePath,
+        Unknown
     };
 }

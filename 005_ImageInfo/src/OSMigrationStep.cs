@@ -324,27 +324,27 @@ namespace ImageInfo
 		public static void AddSummaryToHTML(ReportHTML report)
 		{
 			// Platform.
-			report.AddCardSubSectionLabel(GALRIREXResources.Strings.PLATFORM_DETAILS);
+			report.AddCardSubSectionLabel(HPIAResources.Strings.PLATFORM_DETAILS);
 			report.StartPropertiesTable();
-			report.AddPropertiesTableRow(GALRIREXResources.Strings.PRODUCT_NAME, FromTargetInfo.ProductName, string.Empty);
-			report.AddPropertiesTableRow(GALRIREXResources.Strings.SYSTEM_ID, FromTargetInfo.SystemID, string.Empty);
+			report.AddPropertiesTableRow(HPIAResources.Strings.PRODUCT_NAME, FromTargetInfo.ProductName, string.Empty);
+			report.AddPropertiesTableRow(HPIAResources.Strings.SYSTEM_ID, FromTargetInfo.SystemID, string.Empty);
 			report.EndPropertiesTable();
 
 			// Current configuration.
-			report.AddCardSubSectionLabel(GALRIREXResources.Strings.CURRENT_CONFIGURATION);
+			report.AddCardSubSectionLabel(HPIAResources.Strings.CURRENT_CONFIGURATION);
 			report.StartPropertiesTable();
-			report.AddPropertiesTableRow(GALRIREXResources.Strings.CHOOSE_OS_AND_PARTITION, string.Format("{0} {1}", CurrentCfgOSDisplay, CurrentCfgPartitionDisplay), string.Empty);
-			report.AddPropertiesTableRow(GALRIREXResources.Strings.CHOOSE_TPM_VERSION, (FromTargetInfo.SystemInfo.TPM == null) ? GALRIREXResources.Strings.UNKNOWN : FromTargetInfo.SystemInfo.TPM.Version, string.Empty);
+			report.AddPropertiesTableRow(HPIAResources.Strings.CHOOSE_OS_AND_PARTITION, string.Format("{0} {1}", CurrentCfgOSDisplay, CurrentCfgPartitionDisplay), string.Empty);
+			report.AddPropertiesTableRow(HPIAResources.Strings.CHOOSE_TPM_VERSION, (FromTargetInfo.SystemInfo.TPM == null) ? HPIAResources.Strings.UNKNOWN : FromTargetInfo.SystemInfo.TPM.Version, string.Empty);
 			report.EndPropertiesTable();
 
 			// Desired configuration.
-			report.AddCardSubSectionLabel(GALRIREXResources.Strings.DESIRED_CONFIGURATION);
+			report.AddCardSubSectionLabel(HPIAResources.Strings.DESIRED_CONFIGURATION);
 			report.StartPropertiesTable();
 			// The release is added to the description only when one was chosen; the partition and
 			// WinPE info are assumed not to be null.
-			report.AddPropertiesTableRow(GALRIREXResources.Strings.CHOOSE_OS_AND_PARTITION, (ToOSReleaseInfo != null) ? ToOSPartitionInfo.DescriptionWithRelease(ToOSReleaseInfo.ReleaseId) : ToOSPartitionInfo.Description, string.Empty);
-			report.AddPropertiesTableRow(GALRIREXResources.Strings.CHOOSE_WINPE_OS, ToWinPEOSInfo.Description, string.Empty);
-			report.AddPropertiesTableRow(GALRIREXResources.Strings.CHOOSE_TPM_VERSION, ToTpmVersionInfo.Version, string.Empty);
+			report.AddPropertiesTableRow(HPIAResources.Strings.CHOOSE_OS_AND_PARTITION, (ToOSReleaseInfo != null) ? ToOSPartitionInfo.DescriptionWithRelease(ToOSReleaseInfo.ReleaseId) : ToOSPartitionInfo.Description, string.Empty);
+			report.AddPropertiesTableRow(HPIAResources.Strings.CHOOSE_WINPE_OS, ToWinPEOSInfo.Description, string.Empty);
+			report.AddPropertiesTableRow(HPIAResources.Strings.CHOOSE_TPM_VERSION, ToTpmVersionInfo.Version, string.Empty);
 			report.EndPropertiesTable();
 		}
 

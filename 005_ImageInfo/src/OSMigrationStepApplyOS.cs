@@ -16,13 +16,13 @@ namespace ImageInfo
 		public OSMigrationStepApplyOS()
 		{
 			// Init title and stock message.
-			Title = GALRIREXResources.Strings.STEP_TITLE_APPLY_OS;
+			Title = HPIAResources.Strings.STEP_TITLE_APPLY_OS;
 
 			// Create the list of recommendations that will be associated with this step.
-			Package = GALRIREXResources.Strings.NOT_APPLICABLE;
+			Package = HPIAResources.Strings.NOT_APPLICABLE;
 
 			// Init title and stock message.
-			Notes = GALRIREXResources.Strings.USE_STANDARD_MICROSOFT_REC;
+			Notes = HPIAResources.Strings.USE_STANDARD_MICROSOFT_REC;
 		}
 
 		/// <summary>
@@ -33,7 +33,7 @@ namespace ImageInfo
 		public override void CreateReport(SolutionsHTMLReport rpt, Dictionary<RecommendationCategory, List<SolutionSoftpaq>> successfulSoftpaqs)
 		{
 			// This step downloads nothing, so the card holds only the notes.
-			rpt.StartCard(this.ReportTitleFormat(), GALRIREXResources.Strings.STEP_APPLY_OS_REPORT_NOTES, false, true);
+			rpt.StartCard(this.ReportTitleFormat(), HPIAResources.Strings.STEP_APPLY_OS_REPORT_NOTES, false, true);
 			rpt.EndCard();
 		}
 		#endregion Public Overrides

@@ -69,13 +69,13 @@ namespace ImageInfo
 		public OSMigrationStepBIOSPassword()
 		{
 			// Init title and stock message.
-			Title = GALRIREXResources.Strings.BIOS_PASSWORD;
+			Title = HPIAResources.Strings.BIOS_PASSWORD;
 
 			// Create the list of recommendations that will be associated with this step.
-			Package = GALRIREXResources.Strings.STEP_PACKAGE_BIOS_PASSWORD;
+			Package = HPIAResources.Strings.STEP_PACKAGE_BIOS_PASSWORD;
 
 			// Init title and stock message.
-			Notes = GALRIREXResources.Strings.STEP_NOTES_BIOS_PASSWORD;
+			Notes = HPIAResources.Strings.STEP_NOTES_BIOS_PASSWORD;
 
 			// Indicate that the package is a link.
 			IsPackageLink = true;
@@ -97,9 +97,9 @@ namespace ImageInfo
 
 			// Create a recommendation for the current password on the system.
 			SolutionCustom sol = new SolutionCustom(
-				GALRIREXResources.Strings.STEP_PACKAGE_BIOS_PASSWORD,
-				GALRIREXResources.Strings.SOLUTION_CURRENT_PASSWORD_NAME,
-				GALRIREXResources.Strings.NOT_APPLICABLE,
+				HPIAResources.Strings.STEP_PACKAGE_BIOS_PASSWORD,
+				HPIAResources.Strings.SOLUTION_CURRENT_PASSWORD_NAME,
+				HPIAResources.Strings.NOT_APPLICABLE,
 				this.DownloadBIOSPassword,
 				this.BIOSPWCreateReport);
 			// If a password is already set, the current-password row shows as present only in the
@@ -113,9 +113,9 @@ namespace ImageInfo
 
 			// Create a recommendation for the new password.
 			sol = new SolutionCustom(
-				GALRIREXResources.Strings.STEP_PACKAGE_BIOS_PASSWORD,
-				GALRIREXResources.Strings.SOLUTION_NEW_PASSWORD_NAME,
-				GALRIREXResources.Strings.NOT_APPLICABLE,
+				HPIAResources.Strings.STEP_PACKAGE_BIOS_PASSWORD,
+				HPIAResources.Strings.SOLUTION_NEW_PASSWORD_NAME,
+				HPIAResources.Strings.NOT_APPLICABLE,
 				this.DownloadBIOSPassword,
 				this.BIOSPWCreateReport);
 			NewPasswordRecommendation = recommendations.Add(
@@ -130,16 +130,16 @@ namespace ImageInfo
 			// password when one is set, otherwise the new one.
 			if (isBIOSPasswordSet == true)
 			{
-				CurrentPasswordRecommendation.Comments = GALRIREXResources.Strings.SOLUTION_CURRENT_PASSWORD_SET_COMMENTS;
-				NewPasswordRecommendation.Comments = GALRIREXResources.Strings.SOLUTION_CHANGE_PASSWORD_COMMENTS;
+				CurrentPasswordRecommendation.Comments = HPIAResources.Strings.SOLUTION_CURRENT_PASSWORD_SET_COMMENTS;
+				NewPasswordRecommendation.Comments = HPIAResources.Strings.SOLUTION_CHANGE_PASSWORD_COMMENTS;
 				// Both recommendations share one download and report callback, so which row is the
 				// link changes only where the UI navigates, not what gets downloaded.
 				PackageLinkRecommendation = CurrentPasswordRecommendation;
 			}
 			else
 			{
-				CurrentPasswordRecommendation.Comments = GALRIREXResources.Strings.SOLUTION_CURRENT_PASSWORD_NOT_SET_COMMENTS;
-				NewPasswordRecommendation.Comments = GALRIREXResources.Strings.SOLUTION_NEW_PASSWORD_COMMENTS;
+				CurrentPasswordRecommendation.Comments = HPIAResources.Strings.SOLUTION_CURRENT_PASSWORD_NOT_SET_COMMENTS;
+				NewPasswordRecommendation.Comments = HPIAResources.Strings.SOLUTION_NEW_PASSWORD_COMMENTS;
 				PackageLinkRecommendation = NewPasswordRecommendation;
 			}
 
@@ -387,15 +387,15 @@ namespace ImageInfo
 				bool isError = !string.IsNullOrEmpty(LastError);
 
 				// Start the step card.
-				rpt.StartCard(ReportTitleFormat(), GALRIREXResources.Strings.STEP_BIOS_PASSWORD_REPORT_NOTES_P1, true, true, (isError) ? ReportHTML.ITEM_ERROR : ReportHTML.ITEM_GOOD);
+				rpt.StartCard(ReportTitleFormat(), HPIAResources.Strings.STEP_BIOS_PASSWORD_REPORT_NOTES_P1, true, true, (isError) ? ReportHTML.ITEM_ERROR : ReportHTML.ITEM_GOOD);
 
 				// Write out the folder descriptions.
-				rpt.WriteParagraph(GALRIREXResources.Strings.STEP_BIOS_PASSWORD_REPORT_NOTES_P2);
-				rpt.WriteParagraph(GALRIREXResources.Strings.STEP_BIOS_PASSWORD_REPORT_NOTES_P3);
-				rpt.WriteParagraph(GALRIREXResources.Strings.STEP_BIOS_PASSWORD_REPORT_NOTES_P4);
+				rpt.WriteParagraph(HPIAResources.Strings.STEP_BIOS_PASSWORD_REPORT_NOTES_P2);
+				rpt.WriteParagraph(HPIAResources.Strings.STEP_BIOS_PASSWORD_REPORT_NOTES_P3);
+				rpt.WriteParagraph(HPIAResources.Strings.STEP_BIOS_PASSWORD_REPORT_NOTES_P4);
 
 				// Start the table.
-				rpt.StartTable(new string[] { GALRIREXResources.Strings.SOLUTION, GALRIREXResources.Strings.SOLUTION_CURRENT_PASSWORD_NAME, GALRIREXResources.Strings.SOLUTION_NEW_PASSWORD_NAME, GALRIREXResources.Strings.LIST_HDR_COMMENTS }, false);
+				rpt.StartTable(new string[] { HPIAResources.Strings.SOLUTION, HPIAResources.Strings.SOLUTION_CURRENT_PASSWORD_NAME, HPIAResources.Strings.SOLUTION_NEW_PASSWORD_NAME, HPIAResources.Strings.LIST_HDR_COMMENTS }, false);
 
 				// Show recommendations that were installed, with a link to the release notes.
 				int count = 0;
@@ -422,7 +422,7 @@ namespace ImageInfo
 						{
 							// Link to BCU script.
 							rpt.TableCellStart(string.Empty, false, false, 0, 0);
-							rpt.WriteLink(GALRIREXResources.Strings.BCU_SCRIPT, this.BCUScriptFullPath);
+							rpt.WriteLink(HPIAResources.Strings.BCU_SCRIPT, this.BCUScriptFullPath);
 							rpt.TableCellEnd(false);
 						}
 						else
@@ -454,7 +454,7 @@ namespace ImageInfo
 			else
 			{
 				// Nothing downloaded.
-				rpt.StartCard(ReportTitleFormat(), GALRIREXResources.Strings.NO_RECOMMENDATIONS_DOWNLOADED, false, true);
+				rpt.StartCard(ReportTitleFormat(), HPIAResources.Strings.NO_RECOMMENDATIONS_DOWNLOADED, false, true);
 				rpt.EndCard();
 			}
 

@@ -15,13 +15,13 @@ namespace ImageInfo
 		public OSMigrationStepBackupUserState()
 		{
 			// Init title and stock message.
-			Title = GALRIREXResources.Strings.STEP_TITLE_BACKUP_STATE;
+			Title = HPIAResources.Strings.STEP_TITLE_BACKUP_STATE;
 
 			// There is no package for this step.
-			Package = GALRIREXResources.Strings.NOT_APPLICABLE;
+			Package = HPIAResources.Strings.NOT_APPLICABLE;
 
 			// Init stock message.
-			Notes = GALRIREXResources.Strings.STEP_NOTES_BACKUP_STATE;
+			Notes = HPIAResources.Strings.STEP_NOTES_BACKUP_STATE;
 		}
 
 		/// <summary>
@@ -32,7 +32,7 @@ namespace ImageInfo
 		public override void CreateReport(SolutionsHTMLReport rpt, Dictionary<RecommendationCategory, List<SolutionSoftpaq>> successfulSoftpaqs)
 		{
 			// This step has no package, so the report card holds only its notes.
-			rpt.StartCard(this.ReportTitleFormat(), GALRIREXResources.Strings.STEP_BACKUP_STATE_REPORT_NOTES, false, true);
+			rpt.StartCard(this.ReportTitleFormat(), HPIAResources.Strings.STEP_BACKUP_STATE_REPORT_NOTES, false, true);
 			rpt.EndCard();
 		}
 		#endregion Public Overrides

@@ -48,16 +48,16 @@ namespace ImageInfo
 		public OSMigrationStepCreateWinPEImages()
 		{
 			// Init title and stock message.
-			Title = GALRIREXResources.Strings.STEP_TITLE_CREATE_WINPE_IMAGES;
+			Title = HPIAResources.Strings.STEP_TITLE_CREATE_WINPE_IMAGES;
 
 			// The package is the WinPE driver pack.
-			Package = GALRIREXResources.Strings.WINPE_DRIVER_PACK;
+			Package = HPIAResources.Strings.WINPE_DRIVER_PACK;
 
 			// Indicate that the package is a link.
 			IsPackageLink = true;
 
 			// Init stock message.
-			Notes = GALRIREXResources.Strings.STEP_WINPE_NOTES;
+			Notes = HPIAResources.Strings.STEP_WINPE_NOTES;
 
 			// Look up where the WinPE driver packs are.
 			string url;
@@ -116,7 +116,7 @@ namespace ImageInfo
 
 			// Add it to the recommendations.
 			Recommendation recommendation = recommendations.Add(sol, RecommendationCategory.WinPEDriverPack, CompareResultType.OnlyInBase);
-			recommendation.Comments = GALRIREXResources.Strings.WINPE_DRIVER_PACK;
+			recommendation.Comments = HPIAResources.Strings.WINPE_DRIVER_PACK;
 			// This is always true, since the link was cleared above, so each SetupPackage call
 			// points the link at the recommendation it just added.
 			if (PERecommendationLink == null)
@@ -157,7 +157,7 @@ namespace ImageInfo
 			if (packages != null && packages.Count != 0)
 			{
 				// Start the step card.
-				rpt.StartCard(this.ReportTitleFormat(), GALRIREXResources.Strings.STEP_WINPE_REPORT_NOTES, true, true);
+				rpt.StartCard(this.ReportTitleFormat(), HPIAResources.Strings.STEP_WINPE_REPORT_NOTES, true, true);
 
 				// Show the package softpaqs downloaded successfully.
 				rpt.SuccessfullyDownloadedSolutions(packages, Solutions.JobOperation.DownloadAndExtract);
@@ -168,7 +168,7 @@ namespace ImageInfo
 			else
 			{
 				// Nothing downloaded.
-				rpt.StartCard(this.ReportTitleFormat(), GALRIREXResources.Strings.NO_RECOMMENDATIONS_DOWNLOADED, false, true);
+				rpt.StartCard(this.ReportTitleFormat(), HPIAResources.Strings.NO_RECOMMENDATIONS_DOWNLOADED, false, true);
 				rpt.EndCard();
 			}
 		}

@@ -34,16 +34,16 @@ namespace ImageInfo
 		public OSMigrationStepUpdateFirmware()
 		{
 			// Init title and stock message.
-			Title = GALRIREXResources.Strings.STEP_TITLE_UPDATE_FIRMWARE;
+			Title = HPIAResources.Strings.STEP_TITLE_UPDATE_FIRMWARE;
 
 			// Create the list of recommendations that will be associated with this step.
-			Package = GALRIREXResources.Strings.FIRMWARE;
+			Package = HPIAResources.Strings.FIRMWARE;
 
 			// Indicate that this package is a link to other packages in the image.
 			IsPackageLink = true;
 
 			// Init title and stock message.
-			Notes = GALRIREXResources.Strings.STEP_NOTES_FIRMWARE;
+			Notes = HPIAResources.Strings.STEP_NOTES_FIRMWARE;
 		}
 
 		/// <summary>
@@ -80,7 +80,7 @@ namespace ImageInfo
 				this.IsPackageLink = false;
 				// With no firmware recommendations, the step changes to plain text marked not
 				// applicable, and its link is hidden.
-				this.Package = GALRIREXResources.Strings.NOT_APPLICABLE;
+				this.Package = HPIAResources.Strings.NOT_APPLICABLE;
 				this.Notes = string.Empty;
 			}
 
@@ -119,7 +119,7 @@ namespace ImageInfo
 			if (packages.Count != 0)
 			{
 				// Start the step card.
-				rpt.StartCard(this.ReportTitleFormat(), GALRIREXResources.Strings.STEP_FIRMWARE_REPORT_NOTES, true, true);
+				rpt.StartCard(this.ReportTitleFormat(), HPIAResources.Strings.STEP_FIRMWARE_REPORT_NOTES, true, true);
 
 				// Show the package softpaqs downloaded successfully.
 				rpt.SuccessfullyDownloadedSolutions(packages, Solutions.JobOperation.DownloadAndExtract);
@@ -130,7 +130,7 @@ namespace ImageInfo
 			else
 			{
 				// Nothing downloaded.
-				rpt.StartCard(this.ReportTitleFormat(), GALRIREXResources.Strings.NO_RECOMMENDATIONS_DOWNLOADED, false, true);
+				rpt.StartCard(this.ReportTitleFormat(), HPIAResources.Strings.NO_RECOMMENDATIONS_DOWNLOADED, false, true);
 				rpt.EndCard();
 			}
 		}

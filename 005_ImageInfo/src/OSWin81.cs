@@ -1,4 +1,3 @@
-using HPCommon;
 namespace ImageInfo
 {
     public class OSWin81 : OSWindows

@@ -1,6 +1,5 @@
 using System;
 using System.Security;
-using IXVEVO.Utility;
 
 namespace ImageInfo
 {

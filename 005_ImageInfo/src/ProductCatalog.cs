@@ -1,6 +1,4 @@
-using HPCommon;
 using HPIAResources;
-using HPIA.DriverPackBuilder;
 using System;
 using System.IO;
 using System.Threading;

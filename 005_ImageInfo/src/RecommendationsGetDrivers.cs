@@ -1,6 +1,3 @@
-using BaseLean;
-using Drivers;
-using HPCommon;
 using HPIAResources;
 using KnowledgeBase;
 

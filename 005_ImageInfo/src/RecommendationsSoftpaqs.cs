@@ -1,4 +1,3 @@
-using HPCommon;
 using HPIAResources;
 using KnowledgeBase;
 

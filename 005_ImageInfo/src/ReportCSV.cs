@@ -1,4 +1,3 @@
-using HPIA.DriverPackBuilder;
 using System;
 using System.IO;
 using System.Linq;

@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Xml.XPath;
-using IXVEVO.Utility;
 
 namespace ImageInfo
 {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using IXVEVO.Utility;
 using System.Web;
 
 namespace ImageInfo

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using HPCMSL;
-using HPCommon;
-using HPSSUI;
-using HPDPB;
 using System.Windows;
-using HPIAHelp;
 using TROSMigration;
 
 namespace ImageInfo.ViewModel

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using HPCommon;
-using HPIAHelp;
 using TROSMigration;
 
 namespace ImageInfo.ViewModel
