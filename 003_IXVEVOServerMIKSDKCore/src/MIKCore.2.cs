@@ -4,6 +4,7 @@ using IXVEVO.Server.MIK.Logger;
 using Microsoft.ConfigurationManagement.DesiredConfigurationManagement;
 using Microsoft.ConfigurationManagement.DesiredConfigurationManagement.ExpressionOperators;
 using Microsoft.ConfigurationManagement.AdminConsole.AppManFoundation;
+using Microsoft.ConfigurationManagement.ApplicationManagement;
 using System.Collections.Generic;
 using System.IO;
 using IXVEVO.Server.MIK.Common;
@@ -320,7 +321,7 @@ namespace IXVEVO.Server.MIK.SDKCore
                     return MIKResult.SAME_BASELINE_ALREADY_EXISTS;
                 }
 
-                MIKResult result = cici.CreateConfigurationBaseline(configurationBaselineName, out baselineConfigurationItem);
+                MIKResult result = cici.CreateConfigurationBaseline(configurationBaselineName, ref baselineConfigurationItem);
                 if (result != MIKResult.SUCCESS)
                 {
                     log.Error("Failed to create baseline");

@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using IXVEVO.Server.MIK.Logger;
 using IXVEVO.Server.MIK.Common;
-using IXVEVO.Server.MIK.SDK.FeatureComponents;
 
 namespace IXVEVO.Server.MIK.SDKCore
 {

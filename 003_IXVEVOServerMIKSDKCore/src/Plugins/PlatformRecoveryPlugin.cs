@@ -2,7 +2,6 @@ using IXVEVO.Server.MIK.Logger;
 using System.Collections.Generic;
 using IXVEVO.Server.MIK.SDK;
 using IXVEVO.Server.MIK.Common;
-using AdminUI.WqlQueryEngine;
 using System;
 using System.Management;
 using System.Text;
@@ -15,7 +14,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
     /// <summary>
     /// Platform Recovery Feature
     /// </summary>
-    internal class PlatformRecoveryPlugin : MIKPlugin
+    public class PlatformRecoveryPlugin : MIKPlugin
     {
         #region Constructors
         /// <summary>

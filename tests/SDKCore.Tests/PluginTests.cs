@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
+using IXVEVO.Server.MIK.SDKCore;
+using IXVEVO.Server.MIK.SDKCore.Plugins;
+using Microsoft.ConfigurationManagement.ManagementProvider;
+using Xunit;
+
+namespace SDKCore.Tests
+{
+    public class PluginTests
+    {
+        readonly TestSite site = new TestSite();
+
+        static X509Certificate2 Certificate => new X509Certificate2(TestSite.Data("p21.pfx"));
+
+        static string Script(MIKPlugin plugin, string setting, bool discovery = false)
+        {
+            ScriptCISetting script = ((CIProperty<ScriptCISetting>)plugin.ciPropertiesDictionary[setting]).ciSetting;
+            return discovery ? script.discoveryScriptContents : script.remediationScriptContents;
+        }
+
+        /// <summary>The (method, data bytes, sign bytes) of each command in the exec XML a remediation script carries.</summary>
+        static List<Tuple<string, byte[], byte[]>> Commands(string script)
+        {
+            return Regex.Matches(script, "<si:exec method=\"([^\"]+)\">(.*?)</si:exec>").Cast<Match>().Select(m => Tuple.Create(m.Groups[1].Value,
+                Convert.FromBase64String(Regex.Match(m.Groups[2].Value, "name=\"data\">([^<]*)<").Groups[1].Value),
+                Convert.FromBase64String(Regex.Match(m.Groups[2].Value, "name=\"sign\">([^<]*)<").Groups[1].Value))).ToList();
+        }
+
+        static bool Signed(Tuple<string, byte[], byte[]> command) =>
+            Certificate.GetRSAPublicKey().VerifyData(command.Item2, command.Item3, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+
+        [Fact]
+        public void PSGenerator_fills_the_plugins_discovery_template()
+        {
+            PSGenerator generator = new PSGenerator(new PlatformRecoveryPlugin(site.Core.mikSCCM, "Office"));
+            generator.InitializePSGenerator();
+
+            string script = generator.GeneratePSDiscoveryContent(FeatureType.PLATFORM_RECOVERY_POLICY, "Office: Recovery", new ProviderInfo(@"root\HP\InstrumentedServices\v1", "SW_HPHEPCPR", "exec"),
+                "PlatformRecovery", "Disable", "<si:siam xmlns:si=\"urn:ixvevo:mik:siam\" />", "False", "guid-1", "2");
+
+            Assert.Contains(@"$logFolder = $Env:ProgramData + '\IXVEVO\IXVEVO MIK\Logs' + '\Office- Recovery'", script);
+            Assert.Contains(@"Get-CimInstance -Namespace 'root\HP\InstrumentedServices\v1' -ClassName 'SW_HPHEPCPR'", script);
+            Assert.Contains("policy guid-1 version 2, time frequency mandatory False: checking PlatformRecovery", script);
+            Assert.Contains("\nDisable\n'@", script.Replace("\r", ""));
+            Assert.Contains("try {\n", script.Replace("\r", ""));
+        }
+
+        [Theory]
+        [InlineData("pkcs1.pem")]
+        [InlineData("x509.pem")]
+        [InlineData("cert.pem")]
+        public void RsaKeyHelper_reads_the_modulus_of_a_pem_file(string file)
+        {
+            Assert.Equal(Certificate.GetRSAPublicKey().ExportParameters(false).Modulus, RsaKeyHelper.keyFactory(TestSite.Data(file)).modulus());
+        }
+
+        [Fact]
+        public void Maps_a_feature_to_its_hardware_inventory_types()
+        {
+            Assert.Equal(new List<HardwareInventoryFeatureType> { HardwareInventoryFeatureType.SURE_START_PLUGIN_LOG, HardwareInventoryFeatureType.SS_AUDIT_LOG },
+                MIKSDKGlobals.GetHardwareInventoryFeatureType(FeatureType.SURE_START_POLICY));
+        }
+
+        [Fact]
+        public void Builds_the_signed_P21_initial_provision_settings()
+        {
+            site.StoreP21Certificates();
+            P21ProvisionPlugin plugin = new P21ProvisionPlugin(site.Core.mikSCCM, "Office");
+            Dictionary<string, object> properties = new Dictionary<string, object> { { "withPasswordPlainText", "pw" }, { "P21CommandType", P21Commands.INITIAL_PROVISION } };
+
+            Assert.Equal(ReturnType.SUCCESS, plugin.InitializeCISettingsDictionary(properties));
+
+            Assert.Equal(new[] { "FeatureType", "P21CommandType", "P21MethodInvoker", "PolicyGUID", "PolicyVersion" }, plugin.ciPropertiesDictionary.Keys.OrderBy(k => k));
+            string script = Script(plugin, "P21MethodInvoker");
+            Tuple<string, byte[], byte[]> command = Commands(script).Single();
+            Assert.Equal("set-blackjack-initial-provision", command.Item1);
+            Assert.Equal(BitConverter.GetBytes(1), command.Item2.Take(4));
+            Assert.Equal(Certificate.GetRSAPublicKey().ExportParameters(false).Modulus, command.Item2.Skip(4));
+            Assert.True(Signed(command));
+            Assert.Contains("<si:param name=\"password\">pw</si:param>", script);
+            Assert.Contains("Write-Host \"Non-Compliant\"", Script(plugin, "P21MethodInvoker", true));
+        }
+
+        [Fact]
+        public void Builds_the_signed_Platform_Recovery_settings()
+        {
+            site.StoreP21Certificates();
+            PlatformRecoveryPlugin plugin = new PlatformRecoveryPlugin(site.Core.mikSCCM, "Office");
+            Dictionary<string, object> properties = new Dictionary<string, object>
+            {
+                { "withPasswordPlainText", "" }, { "PlatformRecovery", "Enable" }, { "SchedulePlatformRecovery", "Enable" },
+                { "DayOfTheWeek", "3" }, { "Hour", "22" }, { "Minute", "30" },
+                { "ScheduleImageDownload", "Enable" }, { "ImageDownloadTime", "23:00" }, { "ImageDownloadDays", "Monday,Friday" }
+            };
+
+            Assert.Equal(ReturnType.SUCCESS, plugin.InitializeCISettingsDictionary(properties));
+
+            string script = Script(plugin, "PlatformRecoveryMethodInvoker");
+            List<Tuple<string, byte[], byte[]>> commands = Commands(script);
+            Assert.Equal(new[] { "cpr-deprovision", "set-cpr-schedule", "set-cpr-configuration" }, commands.Select(c => c.Item1));
+            Assert.Equal(new byte[] { 2, 0, 0, 0, 3, 22, 30, 60 }, commands[1].Item2);
+            Assert.All(commands, c => Assert.True(Signed(c)));
+            Assert.Contains("command counter 3,", script);
+            Assert.Contains("-DaysOfWeek @(\"Monday\",\"Friday\") -At '23:00'", Script(plugin, "ScheduleImageDownload"));
+        }
+
+        [Fact]
+        public void Creates_retrieves_and_modifies_the_image_assistant_task_sequence()
+        {
+            AutomatedDriverManagementSetting driverManagement = new AutomatedDriverManagementSetting
+            {
+                Categories = new Categories { BIOS = "Enabled", Driver = "Enabled", Firmware = "Enabled", Software = "Enabled" },
+                SoftpaqType = new SoftpaqType { Critical = "Enabled" },
+                Action = new Actions { UpdatesOnlyInstalled = "Enabled" },
+                Compliance = new Compliance { Measure = "Disabled" }
+            };
+            Dictionary<string, object> settings = new Dictionary<string, object> { { "DriverManagementJson", driverManagement }, { "UserAccount", @"DOMAIN\svc" } };
+            ImageAssistantPlugin2 plugin = new ImageAssistantPlugin2(site.Core.mikSCCM, "Image Assistant");
+
+            Assert.Equal(MIKResult.Success, plugin.InitializeTSSettings(settings));
+            Assert.Equal(MIKResult.Success, plugin.CreateTSPackage(null));
+
+            IResultObject package = site.Connection.GetInstance("SMS_TaskSequencePackage.PackageID='" + plugin.PluginID + "'");
+            List<IResultObject> steps = package.GetSingleItem("Sequence").GetArrayItems("Steps");
+            Assert.Equal(new[] { "Download HPIA Package", "Automated Updates Management (IXVEVO Recommended Updates)", "Remove HPIA Package", "Remove Junks" }, steps.Select(s => s["Name"].StringValue));
+            Assert.Equal(@"cmd.exe /c start /wait C:\SWSetup\sp91856\HPImageAssistant.exe /Operation:Analyze /Category:All /Selection:All /Action:Install /Debug /SoftpaqDownloadFolder:C:\SWSetup\HPIASoftpaqs /Silent /ReportFolder:C:\SWSetup\HPIA_Analysis\HPIA_Recommendation",
+                steps[1]["CommandLine"].StringValue);
+
+            Dictionary<string, object> retrieved;
+            Assert.Equal(MIKResult.Success, new ImageAssistantPlugin2(site.Core.mikSCCM, "Image Assistant") { PluginID = plugin.PluginID }
+                .TSRetrieveSettings(FeatureType.SYSTEM_MANAGEMENT, "Image Assistant", out retrieved));
+            Assert.Equal("Enabled", ((AutomatedDriverManagementSetting)retrieved["DriverManagementJson"]).Categories.BIOS);
+            Assert.Equal(@"DOMAIN\svc", retrieved["UserAccount"]);
+
+            ImageAssistantPlugin2 editor = new ImageAssistantPlugin2(site.Core.mikSCCM, "Image Assistant") { PluginID = plugin.PluginID };
+            settings["UserPassword"] = "pw";
+            editor.InitializeTSSettings(settings);
+            Assert.Equal(MIKResult.Success, editor.ModifyTSPackage(package));
+            package.Get();
+            Assert.Contains("\"UserPassword\":\"pw\"", package["ISVString"].StringValue);
+            Assert.True(package.GetSingleItem("Sequence").GetArrayItems("Steps")[0]["RunAsUser"].BooleanValue);
+        }
+
+        [Fact]
+        public void Unknown_features_missing_input_and_bad_key_files_are_rejected()
+        {
+            string bad = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            File.WriteAllText(bad + ".pem", "-----BEGIN PUBLIC KEY-----\nAAEC\n-----END PUBLIC KEY-----\n");
+            File.WriteAllText(bad + ".txt", File.ReadAllText(TestSite.Data("cert.pem")));
+            Dictionary<string, object> retrieved;
+
+            Assert.Equal(FeatureType.None, MIKPlugin.GetPluginType("No such feature"));
+            Assert.Empty(MIKSDKGlobals.GetHardwareInventoryFeatureType(FeatureType.None));
+            Assert.Null(RsaKeyHelper.keyFactory(bad + ".pem").modulus());
+            Assert.Null(RsaKeyHelper.keyFactory(bad + ".txt"));
+            Assert.Null(RsaKeyHelper.keyFactory(bad + ".missing.pem"));
+            Assert.Null(new PSGenerator(new PlatformRecoveryPlugin(site.Core.mikSCCM)).GeneratePSDiscoveryContent(FeatureType.PLATFORM_RECOVERY_POLICY, "x", null, "p", "v", "<x/>"));
+            Assert.Equal(ReturnType.INVALID_ARGUMENT, new PlatformRecoveryPlugin(site.Core.mikSCCM, "Office").InitializeCISettingsDictionary(new Dictionary<string, object>()));
+            Assert.Equal(ReturnType.FAILURE, new P21ProvisionPlugin(site.Core.mikSCCM, "Office").InitializeCISettingsDictionary(
+                new Dictionary<string, object> { { "withPasswordPlainText", "" }, { "P21CommandType", P21Commands.INITIAL_PROVISION } }));
+            Assert.Equal(MIKResult.IncorrectSettings, new ImageAssistantPlugin2(site.Core.mikSCCM, "x").InitializeTSSettings(new Dictionary<string, object>()));
+            Assert.Equal(MIKResult.PluginIDMissing, new ImageAssistantPlugin2(site.Core.mikSCCM, "x").TSRetrieveSettings(FeatureType.None, "x", out retrieved));
+        }
+    }
+}
