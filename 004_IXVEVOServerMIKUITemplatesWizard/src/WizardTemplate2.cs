@@ -604,7 +604,7 @@ namespace IXVEVO.Server.MIK.UI.Templates.WizardTemplate
             ITabPageNavigationNotifier tabPageNavigationNotifier = pluginUI as ITabPageNavigationNotifier;
             // The plugin can veto the save. An empty message means it vetoed without anything to
             // show.
-            if (tabPageNavigationNotifier != null && !tabPageNavigationNotifier.PreSavePolicyCheck(ref message))
+            if (tabPageNavigationNotifier != null && !tabPageNavigationNotifier.PreSavePolicyCheck(out message))
             {
                 if (!string.IsNullOrEmpty(message))
                 {
