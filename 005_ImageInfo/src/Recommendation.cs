@@ -3,7 +3,6 @@ using System.Data;
 using System.Windows;
 using GalaSoft.MvvmLight;
 using HPIAResources;
-using DriverPackBuilderClass;
 
 namespace ImageInfo
 {
@@ -307,8 +306,8 @@ namespace ImageInfo
 
       SolutionVisibility = System.Windows.Visibility.Visible;
       SolutionText = sol.Info.Id.Trim();
-      // Cool and MSKB ids are lower-cased for display; other ids keep their case.
-      if (sol.Type == Solution.SolutionType.Cool || sol.Type == Solution.SolutionType.MSKB) { SolutionText = SolutionText.ToLower(); }
+      // Custom and MSKB ids are lower-cased for display; other ids keep their case.
+      if (sol.Type == Solution.SolutionType.Custom || sol.Type == Solution.SolutionType.MSKB) { SolutionText = SolutionText.ToLower(); }
       SoftpaqName = sol.Info.Name;
       
       if (!string.IsNullOrEmpty(sol.Info.Url))

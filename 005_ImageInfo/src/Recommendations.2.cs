@@ -8,7 +8,6 @@ using System.Data;
 using System.Collections;
 using System.Text;
 using System.ComponentModel;
-using AKClass = DriverPackBuilderClass;
 using Res = HPIAResources.Strings;
 
 namespace ImageInfo

@@ -93,9 +93,9 @@ namespace ImageInfo
                 Devices();
             }
 
-            // Analysis skips additions when comparing results but keeps deletions; OS migration
-            // uses the opposite pair.
-            return new RecommendationComparer(skipIfAdd: true, skipIfDelete: false);
+            // Analysis tells items apart by their target version but not by category; OS
+            // migration uses the opposite pair.
+            return new RecommendationComparer(cmpTargetVersion: true, cmpCategory: false);
         }
 
         /// <summary>

@@ -116,9 +116,9 @@ namespace ImageInfo
                 }
             }
 
-            // Migration keeps additions and skips deletions, the opposite of the analysis
-            // comparer.
-            return new RecommendationComparer(skipIfAdd: false, skipIfDelete: true);
+            // Migration tells items apart by category but not by target version, the opposite
+            // of the analysis comparer.
+            return new RecommendationComparer(cmpTargetVersion: false, cmpCategory: true);
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using DriverPackBuilderClass;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Web;
 using static ImageInfo.Solution;
-using HPClientManagementCustomConfig;
 using System.Linq;
 using HPIAResources;
 
@@ -167,7 +166,7 @@ namespace ImageInfo
         {
             string retResult = string.Empty;
 
-            if (sol.InstallationStatus != InstallStatus.INSTALL_NONE)
+            if (sol.InstallationStatus != InstallStatus.INSTALL_UNKNOWN)
             {
                 if (sol.InstallationStatus == InstallStatus.INSTALL_PREREQ_NOT_MET)
                 {
@@ -230,7 +229,7 @@ namespace ImageInfo
                 // Solution Ids are compared upper-cased, so "sp123" and "SP123" produce a single
                 // row; the first one in sorted order wins and its components are gathered from
                 // every duplicate.
-                if (!string.IsNullOrEmpty(sol.Info.Id) && sol.InstallationStatus != InstallStatus.INSTALL_NONE && !added.Contains(sol.Info.Id.ToUpper()))
+                if (!string.IsNullOrEmpty(sol.Info.Id) && sol.InstallationStatus != InstallStatus.INSTALL_UNKNOWN && !added.Contains(sol.Info.Id.ToUpper()))
                 {
                     List<string> compsList = ComponentsFromSolution(sol, solutions);
                     StringBuilder comps = new StringBuilder();
@@ -293,7 +292,7 @@ namespace ImageInfo
                 // Non-solution types and solutions with their own report delegate write their own
                 // section and are then removed from the caller's list, along with every entry
                 // sharing their Id, so later tables leave them out.
-                if (sol.Type != Type.SOLUTION || sol.HasCreateReportDelegate)
+                if (sol.Type != SolutionType.Softpaq || sol.HasCreateReportDelegate)
                 {
                     sol.Report(this);
                     customSolutions.Add(sol);
@@ -443,9 +442,9 @@ namespace ImageInfo
             int row = 0;
             foreach (SolutionSoftpaq sol in solutions)
             {
-                // Only SOLUTION entries are listed; the components are built solely to skip
+                // Only softpaq entries are listed; the components are built solely to skip
                 // solutions that have none and are not shown in this table.
-                if (!string.IsNullOrEmpty(sol.Info.Id) && !added.Contains(sol.Info.Id.ToUpper()) && sol.Type == Type.SOLUTION)
+                if (!string.IsNullOrEmpty(sol.Info.Id) && !added.Contains(sol.Info.Id.ToUpper()) && sol.Type == SolutionType.Softpaq)
                 {
                     List<string> comps = ComponentsFromSolution(sol, solutions);
                     StringBuilder componentsHtml = new StringBuilder();

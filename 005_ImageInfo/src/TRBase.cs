@@ -46,6 +46,58 @@ namespace ImageInfo
         /// </summary>
         public StringBuilder ResultsHtml { get; protected set; }
 
+        /// <summary>
+        /// The workflow the analysis runs in; the knowledge base's ignore rules depend on it.
+        /// </summary>
+        public static WorkFlow WorkFlow { get; set; }
+
+        /// <summary>
+        /// A second part of the HTML report rows, for the areas whose summary writes two.
+        /// </summary>
+        public StringBuilder ResultsHtml2 { get; protected set; }
+
+        /// <summary>
+        /// The report rows of the last summary; empty before one.
+        /// </summary>
+        public string ResultsInHtml => ResultsHtml?.ToString() ?? string.Empty;
+        public string ResultsInHtml2 => ResultsHtml2?.ToString() ?? string.Empty;
+
+        /// <summary>
+        /// The recommendation a rule of an area writes into a row's "Recommendation" column, in
+        /// the words of the areas; each stands for the RecommendationType of the same value.
+        /// </summary>
+        public enum Recommendation
+        {
+            None = RecommendationType.None,
+            SetBIOS = RecommendationType.UpdateRecommended,
+            Add = RecommendationType.AddRecommended,
+            RecommendedAdd = RecommendationType.AddRecommended,
+            Critical = RecommendationType.AddCritical,
+            RecommendedAddCritical = RecommendationType.AddCritical,
+            OutOfDateCritical = RecommendationType.UpdateCritical,
+            RemovalSuggested = RecommendationType.RemoveRecommended,
+            RemovalSuggestedCritical = RecommendationType.RemoveCritical
+        }
+
+        /// <summary>
+        /// A new row of a result table, its compare result and recommendation columns at their
+        /// defaults; the caller adds it.
+        /// </summary>
+        protected DataRow NewRow(DataTable dt)
+        {
+            return dt.NewRow();
+        }
+
+        /// <summary>
+        /// Shows the target's version as the reference's too (colBase and the shown colVersion),
+        /// for a row whose reference version is not one to install.
+        /// </summary>
+        protected void ReplaceBaseVersionWithTarget(DataRow row, string colBase, string colTarget, string colVersion)
+        {
+            row[colBase] = row[colTarget];
+            row[colVersion] = row[colTarget];
+        }
+
         public abstract bool Compare(StreamReader xmlTarget, StreamReader xmlReference, out string error, out bool errorInTarget,
                                      object param = null, CompareCallbacks callbacks = null);
 

@@ -4,7 +4,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Media;
 using HPIAResources;
-using HPDriverPackCatalog;
 
 namespace ImageInfo
 {

@@ -738,7 +738,7 @@ namespace ImageInfo
             {
                 foreach (DataRow dr in DT.Rows)
                 {
-                    var drsol = dr.GetSolution();
+                    var drsol = Solutions.GetSolution(dr);
                     if ((drsol != null) && (drsol.Info != null) && !string.IsNullOrEmpty(drsol.Info.Id) && (string.Compare(sol.Info.Id, drsol.Info.Id, StringComparison.OrdinalIgnoreCase) == 0))
                     {
                         if ((CompareResultType)dr["CompareResultType"] != CompareResultType.OnlyInBase)
@@ -1425,7 +1425,7 @@ namespace ImageInfo
             {
                 foreach (var row in foundRows)
                 {
-                    var sp = row.GetSolution();
+                    var sp = Solutions.GetSolution(row);
                     if (sp != null)
                         return sp;
                 }
