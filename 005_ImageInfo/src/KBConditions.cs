@@ -8,7 +8,8 @@ namespace ImageInfo
     public partial class KnowledgeBase
     {
         /// <summary>
-        /// The conditions under which a rule applies, tested on the target; all must hold.
+        /// The conditions under which a rule applies, tested on the target (partition types on the
+        /// partition the current OS-migration plan is for); all must hold.
         /// </summary>
         public class ConditionItems
         {
@@ -16,13 +17,15 @@ namespace ImageInfo
             [XmlElement("Device")] public CondItemToDevice[] Devices { get; set; }
             [XmlElement("Software")] public CondItemToSoftware[] Software { get; set; }
             [XmlElement("BIOSSetting")] public CondItemToBIOSSetting[] BIOSSettings { get; set; }
+            [XmlElement("PartitionType")] public CondItemToPartitionType[] PartitionTypes { get; set; }
 
             public bool IsTrue(TargetInformation target)
             {
                 return (SystemInfo ?? new CondItemToSystemInfo[0]).All(c => c.IsTrue(target))
                     && (Devices ?? new CondItemToDevice[0]).All(c => c.IsTrue(target))
                     && (Software ?? new CondItemToSoftware[0]).All(c => c.IsTrue(target))
-                    && (BIOSSettings ?? new CondItemToBIOSSetting[0]).All(c => c.IsTrue(target));
+                    && (BIOSSettings ?? new CondItemToBIOSSetting[0]).All(c => c.IsTrue(target))
+                    && (PartitionTypes ?? new CondItemToPartitionType[0]).All(c => OsMigrationService.Instance != null && OsMigrationService.Instance.IsApplicable(c));
             }
         }
 

@@ -223,7 +223,7 @@ namespace ImageInfo
 				// Turns on the current-password checkbox by itself when a password is set and any
 				// recommendation needs the admin password; the user cannot reach the new-password
 				// step without supplying the current one.
-				if (CurrentPasswordRecommendation.IsChecked == false &&
+				if (CurrentPasswordRecommendation.IsSelected == false &&
 					isBIOSPasswordSet == true &&
 					isCriticalChecked == true)
 				{
@@ -238,7 +238,7 @@ namespace ImageInfo
 				// When a password is set and it is either supplied or not needed, the row looks
 				// satisfied; if it is needed but not checked, it is shown as out of date to warn
 				// the user.
-				if (CurrentPasswordRecommendation.IsChecked == true ||
+				if (CurrentPasswordRecommendation.IsSelected == true ||
 					isCriticalChecked == false)
 				{
 					CurrentPasswordRecommendation.ImageId = CompareResultType.OnlyInBase;
@@ -257,15 +257,15 @@ namespace ImageInfo
 			BiosAdminPasswordUsage = PasswordBIOSAdmin.Usage.None;
 			// Usage is rebuilt from both checkboxes on every event: current only gives Use,
 			// current and new gives Change, new only gives Set, and neither gives None.
-			if (CurrentPasswordRecommendation.IsChecked == true)
+			if (CurrentPasswordRecommendation.IsSelected == true)
 			{
 				BiosAdminPasswordUsage = PasswordBIOSAdmin.Usage.Use;
-				if (NewPasswordRecommendation.IsChecked == true)
+				if (NewPasswordRecommendation.IsSelected == true)
 				{
 					BiosAdminPasswordUsage = PasswordBIOSAdmin.Usage.Change;
 				}
 			}
-			else if (NewPasswordRecommendation.IsChecked == true)
+			else if (NewPasswordRecommendation.IsSelected == true)
 			{
 				BiosAdminPasswordUsage = PasswordBIOSAdmin.Usage.Set;
 			}

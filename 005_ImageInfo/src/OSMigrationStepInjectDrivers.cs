@@ -161,12 +161,12 @@ namespace ImageInfo
 			if (RecommendationCategoryMethods.IsEqualTo(recommendation.Category, RecommendationCategory.DriverPack))
 			{
 				recommendations.Check(RecommendationCategory.DPBDrivers,
-					explicitCheck: false);
+					check: false);
 			}
             else if (RecommendationCategoryMethods.IsEqualTo(recommendation.Category, RecommendationCategory.DPBDrivers))
             {
                 recommendations.Check(RecommendationCategory.DriverPack,
-                    explicitCheck: false);
+                    check: false);
             }
         }
 		#endregion
@@ -248,8 +248,8 @@ namespace ImageInfo
 				return;
 			}
 
-			rpt.StartCard(ReportTitleFormat(), string.Empty, true, cardIsExpanded:true,
-				cardIconCssClass: (string.IsNullOrEmpty(LastError)) ? ReportHTML.ITEM_GOOD : ReportHTML.ITEM_ERROR);
+			rpt.StartCard(ReportTitleFormat(), string.Empty, true, card3D: true,
+				includeInSummaryIconName: (string.IsNullOrEmpty(LastError)) ? ReportHTML.ITEM_GOOD : ReportHTML.ITEM_ERROR);
 
 			if (driverPack.Count != 0 || DPBDrivers.Count != 0)
             {

@@ -284,7 +284,7 @@ namespace ImageInfo
             {
                 if (UnhideTPMRecommendation != null)
                 {
-                    if (UnhideTPMRecommendation.IsChecked)
+                    if (UnhideTPMRecommendation.IsSelected)
                     {
                         UnhideTPMRecommendation.ImageId = CompareResultType.OnlyInBase;
                         UnhideTPMRecommendation.RecommendationType = Recommendations.RecommendationTypeFromCompareResultType(UnhideTPMRecommendation.ImageId);
@@ -300,7 +300,7 @@ namespace ImageInfo
             {
                 if (EnableTPMRecommendation != null)
                 {
-                    if (EnableTPMRecommendation.IsChecked)
+                    if (EnableTPMRecommendation.IsSelected)
                     {
                         EnableTPMRecommendation.ImageId = CompareResultType.OnlyInBase;
                         EnableTPMRecommendation.RecommendationType = Recommendations.RecommendationTypeFromCompareResultType(EnableTPMRecommendation.ImageId);
@@ -401,7 +401,7 @@ namespace ImageInfo
                             // below takes all checked non-unhide ones, so UNKNOWN settings appear
                             // in both.
                             if (TPMPrepTypeOf(sol.TheRecommendation.Component) != TPMPrepType.Enable &&
-                                sol.TheRecommendation.IsChecked)
+                                sol.TheRecommendation.IsSelected)
                             {
                                 // Stored scripts may use bare newlines; they are normalised to
                                 // CRLF and trimmed before writing.
@@ -416,7 +416,7 @@ namespace ImageInfo
                         foreach (SolutionCustom sol in SolutionToBCUScript.Keys)
                         {
                             if (TPMPrepTypeOf(sol.TheRecommendation.Component) != TPMPrepType.Unhide &&
-                                sol.TheRecommendation.IsChecked)
+                                sol.TheRecommendation.IsSelected)
                             {
                                 sw.WriteLine(((string)SolutionToBCUScript[sol]).Replace("\n", "\r\n").Trim());
                             }
@@ -502,7 +502,7 @@ namespace ImageInfo
             // Throws if the dictionary has no TPMPrep key.
             if (successfulSoftpaqs[RecommendationCategory.TPMPrep].Count == 0)
             {
-                rpt.StartCard(ReportTitleFormat(), HPIAResources.Strings.NO_RECOMMENDATIONS_DOWNLOADED, isPackageIDItem: false, isBrief: true);
+                rpt.StartCard(ReportTitleFormat(), HPIAResources.Strings.NO_RECOMMENDATIONS_DOWNLOADED, false, true);
                 rpt.EndCard();
             }
             else
@@ -521,10 +521,10 @@ namespace ImageInfo
                 string BCURepsetPath = Path.Combine(Path.Combine(DownloadFolder, DownloadFolderFormat(DOWNLOAD_SUBFOLDER)), BCU_REPSET_FILE_UNHIDE);
                 // A row is shown only when the recommendation is checked and both its files exist
                 // on disk; UnhideTPMRecommendation must be non-null here.
-                if (UnhideTPMRecommendation.IsChecked && File.Exists(BCUScriptPath) && File.Exists(BCURepsetPath))
+                if (UnhideTPMRecommendation.IsSelected && File.Exists(BCUScriptPath) && File.Exists(BCURepsetPath))
                 {
                     rpt.TableRowStart(ref row);
-                    rpt.TableCell(HPIAResources.Strings.UNHIDE_TPM, isBold: true);
+                    rpt.TableCell(HPIAResources.Strings.UNHIDE_TPM, makeBold: true);
                     rpt.TableCellStart(string.Empty);
                     rpt.WriteLink(BCU_SCRIPT_FILE_UNHIDE, BCUScriptPath);
                     rpt.TableCellEnd();
@@ -536,10 +536,10 @@ namespace ImageInfo
                 }
                 BCUScriptPath = Path.Combine(Path.Combine(DownloadFolder, DownloadFolderFormat(DOWNLOAD_SUBFOLDER)), BCU_SCRIPT_FILE_ENABLE);
                 BCURepsetPath = Path.Combine(Path.Combine(DownloadFolder, DownloadFolderFormat(DOWNLOAD_SUBFOLDER)), BCU_REPSET_FILE_ENABLE);
-                if (EnableTPMRecommendation.IsChecked && File.Exists(BCUScriptPath) && File.Exists(BCURepsetPath))
+                if (EnableTPMRecommendation.IsSelected && File.Exists(BCUScriptPath) && File.Exists(BCURepsetPath))
                 {
                     rpt.TableRowStart(ref row);
-                    rpt.TableCell(HPIAResources.Strings.ENABLE_TPM, isBold: true);
+                    rpt.TableCell(HPIAResources.Strings.ENABLE_TPM, makeBold: true);
                     rpt.TableCellStart(string.Empty);
                     rpt.WriteLink(BCU_SCRIPT_FILE_ENABLE, BCUScriptPath);
                     rpt.TableCellEnd();

@@ -16,7 +16,7 @@ namespace ImageInfo
         public override void CreateReport(SolutionsHTMLReport rpt, Dictionary<RecommendationCategory, List<SolutionSoftpaq>> successfulSoftpaqs)
         {
             // Always emitted as a brief card regardless of what was downloaded.
-            rpt.StartCard(ReportTitleFormat(), HPIAResources.Strings.STEP_RESTORE_DATA_REPORT_NOTES, isPackageIDItem: false, isBrief: true);
+            rpt.StartCard(ReportTitleFormat(), HPIAResources.Strings.STEP_RESTORE_DATA_REPORT_NOTES, false, true);
             rpt.EndCard();
         }
     }

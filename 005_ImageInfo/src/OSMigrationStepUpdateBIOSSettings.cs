@@ -57,6 +57,7 @@ namespace ImageInfo
         public override bool SetupPackage(RecommendationsOSMigration recommendations)
         {
             this.OSMigrationRecommendations = recommendations;
+            recommendations.CheckedUnchecked += CheckedUncheckedEventHandler;
             this.SolutionToBCUScript = new OrderedDictionary();
 
             // KB driven processing.
@@ -272,7 +273,7 @@ namespace ImageInfo
                         sw.WriteLine();                 // empty line to match the example in UG
                         foreach (SolutionCustom sol in this.SolutionToBCUScript.Keys)
                         {
-                            if (sol.TheRecommendation.IsChecked)
+                            if (sol.TheRecommendation.IsSelected)
                             {
                                 // Script text from the knowledge base may use bare "\n";
                                 // converting to the platform newline keeps each line separate in
@@ -377,7 +378,7 @@ namespace ImageInfo
                 int rowCount = 0;
                 foreach (SolutionCustom sc in SolutionToBCUScript.Keys)
                 {
-                    if (sc.TheRecommendation.IsChecked)
+                    if (sc.TheRecommendation.IsSelected)
                     {
                         rpt.TableRowStart(ref rowCount);
                         // The first checked row holds the cells that span rows (solution links, or

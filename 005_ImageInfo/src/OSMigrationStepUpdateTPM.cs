@@ -502,7 +502,7 @@ namespace ImageInfo
                             sw.WriteLine(":: ---------------------------------------------------------------------------");
                             // The wrapper's argument is the subfolder name followed by the spec
                             // version, for example "TPM2.0".
-                            string sCommandLine = string.Format("{0} {1}",TPM_WRAPPER_FILENAME,DOWNLOAD_SUBFOLDER + this.ToTpmVersionInfo.Version);
+                            string sCommandLine = string.Format("{0} {1}",TPM_WRAPPER_FILENAME,DOWNLOAD_SUBFOLDER + ToTpmVersionInfo.Version);
                             if (!string.IsNullOrEmpty(sBAPFilename))
                             {
                                 // The password file name is quoted so that a name containing

@@ -126,6 +126,29 @@ namespace ImageInfo
         }
 
         /// <summary>
+        /// Unpacks the softpaq into folder with its own silent switches (-e -s -f); true when it
+        /// ends with exit code 0.
+        /// </summary>
+        public bool Extract(string folder)
+        {
+            try
+            {
+                Directory.CreateDirectory(folder);
+                var start = new System.Diagnostics.ProcessStartInfo(FilePath, "-e -s -f \"" + folder + "\"") { UseShellExecute = false, CreateNoWindow = true };
+                using (var process = System.Diagnostics.Process.Start(start))
+                {
+                    process.WaitForExit();
+                    return process.ExitCode == 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Default.HandledException(ex);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Authenticode verification of a file (the signature's hash against the file) by Windows.
         /// </summary>
         private static class WinTrust

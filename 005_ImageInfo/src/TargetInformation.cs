@@ -52,6 +52,35 @@ namespace ImageInfo
             }
         }
 
+        /// <summary>
+        /// The partition scheme of the target's system disk by its boot mode (the UEFI property):
+        /// PARTITION_SCHEME_GPT when it boots UEFI, PARTITION_SCHEME_MBR when it boots legacy BIOS,
+        /// empty when the configuration does not say.
+        /// </summary>
+        public string PartitionScheme
+        {
+            get
+            {
+                bool uefi;
+                return bool.TryParse(SystemValue(TRSystemInfo.PROP_NAME_UEFI), out uefi)
+                    ? (uefi ? HPIAResources.Strings.PARTITION_SCHEME_GPT : HPIAResources.Strings.PARTITION_SCHEME_MBR)
+                    : string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// Whether the target's BIOS is of the generation that can update the TPM firmware: its
+        /// version ("N01 Ver. 02.39") is numbered, where older BIOSes carry a letter ("F.52"). Null
+        /// when the version is unknown.
+        /// </summary>
+        public bool? IsGondorBIOS()
+        {
+            string version = SystemValue(TRSystemInfo.PROP_NAME_BIOS_VERSION);
+            int ver = version.LastIndexOf("Ver.", System.StringComparison.OrdinalIgnoreCase);
+            version = (ver < 0 ? string.Empty : version.Substring(ver + 4)).Trim();
+            return version.Length == 0 ? (bool?)null : char.IsDigit(version[0]);
+        }
+
         private string SystemValue(string property)
         {
             DataTable dt = SystemInfo?.DT;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows;
-using TROSMigration;
+using static ImageInfo.TROSMigration;
 
 namespace ImageInfo.ViewModel
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using TROSMigration;
+using static ImageInfo.TROSMigration;
 
 namespace ImageInfo.ViewModel
 {

@@ -36,6 +36,7 @@ namespace ImageInfo.ViewModel
         public override bool SetupPackage(RecommendationsOSMigration recommendations)
         {
             OSMigrationRecommendations = recommendations;
+            recommendations.CheckedUnchecked += CheckedUncheckedEventHandler;
             // The map is rebuilt on each setup, so recommendations from an earlier run do not
             // carry over.
             SolutionToBCUScript = new OrderedDictionary();
