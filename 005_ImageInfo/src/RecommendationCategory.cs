@@ -20,6 +20,7 @@ namespace ImageInfo
         QFEs,
         Software,
         Firmware,
-        Accessories
+        Accessories,
+        Total
     }
 }

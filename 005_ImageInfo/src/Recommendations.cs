@@ -12,7 +12,7 @@ namespace ImageInfo
 
         /// <summary>
         /// The list is built once on first call and cached; each call returns a fresh array copy.
-        /// None is left out. Strings are resolved at the first call, so a later UI culture change
+        /// None and Total are left out. Strings are resolved at the first call, so a later UI culture change
         /// is not reflected.
         /// </summary>
         public static string[] ToArray()
@@ -23,7 +23,7 @@ namespace ImageInfo
                 Categories = new List<string>();
                 foreach (var cat in categories)
                 {
-                    if (cat == RecommendationCategory.None) continue;
+                    if (cat == RecommendationCategory.None || cat == RecommendationCategory.Total) continue;
                     Categories.Add(cat.ToLocalizedString());
                 }
             }

@@ -32,7 +32,8 @@ namespace ImageInfo
             Recommended,
             Routine,
             SSM,
-            None
+            None,
+            GetBiosSettings
         };
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace ImageInfo
     /// A downloaded softpaq file: its Authenticode signature, and the meaning of its installer's
     /// exit codes.
     /// </summary>
-    public class Softpaq
+    public partial class Softpaq
     {
         public enum IntegrityResults
         {

@@ -12,7 +12,7 @@ namespace ImageInfo
     /// reference or the knowledge base says of it, and what its download, extraction and CVA
     /// (the softpaq's install description) gave.
     /// </summary>
-    public class SolutionSoftpaq : Solution
+    public partial class SolutionSoftpaq : Solution
     {
         public SolutionSoftpaq(SolutionType solutionType, Recommendation recommendation = null, DownloadDelegate downloader = null, CreateReportDelegate report = null)
             : base(solutionType, recommendation, downloader, report)

@@ -22,7 +22,10 @@ namespace ImageInfo
          DownloadOnly,
          DownloadAndExtract,
          DownloadAndInstall,
-         UpdateCVA
+         UpdateCVA,
+         List,
+         CreateDriverPack,
+         Sync
       }
 
       // The column name in DataTable created from parsing downloaded recommendation.

@@ -18,6 +18,27 @@ namespace ImageInfo
             ServerDisk
         }
 
+        /// <summary>A source as the configuration lists show it.</summary>
+        public class Info
+        {
+            public Info(Source id, string name)
+            {
+                Id = id;
+                Name = name;
+            }
+
+            public Source Id { get; }
+            public string Name { get; }
+        }
+
+        public static Info[] Sources { get; } =
+        {
+            new Info(Source.NOT_FILE_THIS_COMPUTER, HPIAResources.Strings.CONFIGURATION_SOURCE_THIS_COMPUTER),
+            new Info(Source.NOT_FILE_FROM_HP, HPIAResources.Strings.CONFIGURATION_SOURCE_FROM_HP),
+            new Info(Source.HP, HPIAResources.Strings.CONFIGURATION_SOURCE_FROM_HP),
+            new Info(Source.ImageRef, HPIAResources.Strings.CONFIGURATION_SOURCE_FROM_HP)
+        };
+
         /// <summary>
         /// True for the sources that deliver the maker's reference configurations.
         /// </summary>

@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Management;
+using Microsoft.Win32;
 
 namespace ImageInfo
 {
@@ -13,14 +15,14 @@ namespace ImageInfo
     {
         public const string XPATH = "/ImagePal/SystemInfo/System";
 
-        public string SystemID { get; }
-        public string SystemFamily { get; }
-        public string OSVersion { get; }
-        public string OSArchitecture { get; }
-        public string OSDescription { get; }
-        public string ServicePack { get; }
+        public string SystemID { get; private set; }
+        public string SystemFamily { get; private set; }
+        public string OSVersion { get; private set; }
+        public string OSArchitecture { get; private set; }
+        public string OSDescription { get; private set; }
+        public string ServicePack { get; private set; }
         public string ReleaseId { get; set; }
-        public string OSBranch { get; }
+        public string OSBranch { get; private set; }
 
         /// <summary>
         /// The key read last by Get.
@@ -78,6 +80,71 @@ namespace ImageInfo
                             col("ServicePack"), releaseId, OSWindows.BranchFromDescription(col("OSDescription")));
             Current = key;
             return key.IsValid;
+        }
+
+        /// <summary>
+        /// The key of this computer, read from the system (WMI and the registry); empty values
+        /// where the system does not tell.
+        /// </summary>
+        public TRKey(bool thisComputer) : this(string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty)
+        {
+            if (!thisComputer) return;
+            try
+            {
+                using (var searcher = new ManagementObjectSearcher(new ManagementScope("root\\wmi"), new SelectQuery("MS_SystemInformation")))
+                    foreach (ManagementObject mo in searcher.Get())
+                    {
+                        SystemID = mo.GetPropertyValue("BaseBoardProduct")?.ToString().ToUpper() ?? string.Empty;
+                        SystemFamily = mo.GetPropertyValue("SystemFamily")?.ToString() ?? string.Empty;
+                        break;
+                    }
+                using (var searcher = new ManagementObjectSearcher(new ManagementScope("root\\cimv2"), new SelectQuery("CIM_OperatingSystem")))
+                    foreach (ManagementObject mo in searcher.Get())
+                    {
+                        OSDescription = mo.GetPropertyValue("Caption")?.ToString() ?? string.Empty;
+                        OSVersion = mo.GetPropertyValue("Version")?.ToString() ?? string.Empty;
+                        OSArchitecture = mo.GetPropertyValue("OSArchitecture")?.ToString() ?? string.Empty;
+                        break;
+                    }
+                ReleaseId = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId", string.Empty)?.ToString().Trim() ?? string.Empty;
+            }
+            catch (Exception ex)
+            {
+                Logger.Default.HandledException(ex);
+            }
+            OSBranch = OSWindows.BranchFromDescription(OSDescription);
+        }
+
+        /// <summary>
+        /// The file name of the configuration on the server, as a capture names it
+        /// (SYSTEMID_64_10.0.RELEASE.BRANCH) with ext; rootName is the name without release and
+        /// branch, cdsName the name of its advisories (CDS) file.
+        /// </summary>
+        public string Filenames(string ext, out string rootName, out string cdsName)
+        {
+            int hyphen = OSArchitecture.IndexOf('-');
+            string root = string.Format("{0}_{1}_{2}", SystemID.ToUpper(), hyphen > 0 ? OSArchitecture.Substring(0, hyphen) : OSArchitecture,
+                                        string.Join(".", OSVersion.Split('.').Take(2)));
+            string name = root + (ReleaseId.Length > 0 ? "." + ReleaseId : string.Empty) + (OSBranch.Length > 0 ? "." + OSBranch : string.Empty);
+            rootName = root + ext;
+            cdsName = name + "_CDS" + ext;
+            return name + ext;
+        }
+
+        public void SetServicePack(int servicePack)
+        {
+            ServicePack = servicePack.ToString();
+        }
+
+        /// <summary>
+        /// The configuration and its CDS file in the "ref" folder beside the application
+        /// (/UseLocalRef).
+        /// </summary>
+        public void LocalFilePaths(out string xml, out string xmlCDS)
+        {
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ref");
+            xml = Path.Combine(folder, Filenames(".xml", out _, out string cds));
+            xmlCDS = Path.Combine(folder, cds);
         }
 
         public override string ToString()

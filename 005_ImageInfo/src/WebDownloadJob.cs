@@ -175,8 +175,9 @@ namespace ImageInfo
                 }
                 else
                 {
-                    string uri = _UseAWS && IsUriRelative(filename) ? _relativePath + filename : filename;
-                    _job = GetDownloadJob(ref uri);
+                    bool aws = _UseAWS && IsUriRelative(filename) && !DownloadJobAWS.FallbackToHPDotCom;
+                    string uri = aws ? _relativePath + filename : filename;
+                    _job = aws ? new DownloadJobAWS(uri, null) : GetDownloadJob(ref uri);
                 }
                 Logger.Default.WriteLine("Requesting {0}", _job.Uri);
                 _job.GetResponse();

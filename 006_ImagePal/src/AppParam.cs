@@ -5,8 +5,8 @@ namespace ImagePal
     using System.IO;
     using System.Linq;
     using ImageInfo;
-    using ImageInfo.RecommendationsAnalysis;
-    using ImageInfo.Solutions;
+    using static ImageInfo.RecommendationsAnalysis;
+    using static ImageInfo.Solutions;
 
     internal class AppParam
     {
@@ -108,6 +108,8 @@ namespace ImagePal
             {
                 Properties.Settings.Default.UseFTP = true;
             }
+            // The AWS bucket (/AWSBucket: or the config file) that relative downloads go to.
+            DownloadJobAWS.DefaultBucket = Properties.Settings.Default.AWSBucket2;
 
             // With /SPList the folders given on the command line are kept only in the ...ForSPList
             // fields. The persisted settings get back the values they held before the folder
@@ -218,7 +220,7 @@ namespace ImagePal
                 }
                 else if (arg.StartsWith(@"/ProxyPassword:", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    Properties.Settings.Default.ProxyPassword = val;
+                    Properties.Settings.Default.ProxyPassword = ProtectedString.Encrypt(val);
                 }
                 else if (arg.StartsWith(@"/ProxyDomain:", StringComparison.CurrentCultureIgnoreCase))
                 {
@@ -385,7 +387,7 @@ namespace ImagePal
                     // protocol included
                     else if (kvp.Length > 2)
                     {
-                        Properties.Settings.Default.FTPURL = @"ftp:" + string.Join(string.Empty, kvp.Skip(2));
+                        Properties.Settings.Default.FTPURL = @"ftp:" + string.Join(":", kvp.Skip(2));
                     }
                     // A trailing slash is always ensured so that relative paths can be appended to
                     // the base address.
@@ -405,7 +407,7 @@ namespace ImagePal
                     // protocol included
                     else if (kvp.Length > 2)
                     {
-                        Properties.Settings.Default.HTTPURL2 = @"https:" + string.Join(string.Empty, kvp.Skip(2));
+                        Properties.Settings.Default.HTTPURL2 = @"https:" + string.Join(":", kvp.Skip(2));
                     }
                     if (!Properties.Settings.Default.HTTPURL2.EndsWith(@"/"))
                     {
@@ -420,7 +422,7 @@ namespace ImagePal
                     }
                     else if (kvp.Length > 2)
                     {
-                        Properties.Settings.Default.ProxyURL = string.Join(string.Empty, kvp.Skip(2)).Substring(2);
+                        Properties.Settings.Default.ProxyURL = string.Join(":", kvp.Skip(2)).Substring(2);
                     }
                 }
                 else { bRet = false; }
@@ -455,7 +457,7 @@ namespace ImagePal
                 Properties.Settings.Default.Operation = STR_OPERATION_ANALYZE;
                 Operation = WorkFlow.AnalyzeImage;
                 Properties.Settings.Default.Action = STR_ACTION_INSTALL;
-                Action = JobOperation.Install;
+                Action = JobOperation.DownloadAndInstall;
             }
             else if (string.Compare(arg, @"/AUTOREPORT", StringComparison.OrdinalIgnoreCase) == 0)
             {
@@ -470,17 +472,17 @@ namespace ImagePal
             else if (String.Compare(arg, @"/DOWNONLY", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 Properties.Settings.Default.Action = STR_ACTION_DOWNLOAD;
-                Action = JobOperation.Download;
+                Action = JobOperation.DownloadOnly;
             }
             else if (String.Compare(arg, @"/DOWNUNPACK", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 Properties.Settings.Default.Action = STR_ACTION_EXTRACT;
-                Action = JobOperation.Extract;
+                Action = JobOperation.DownloadAndExtract;
             }
             else if (String.Compare(arg, @"/DOWNINSTALL", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 Properties.Settings.Default.Action = STR_ACTION_INSTALL;
-                Action = JobOperation.Install;
+                Action = JobOperation.DownloadAndInstall;
             }
             else if (String.Compare(arg, @"/SELECTCRITICAL", StringComparison.OrdinalIgnoreCase) == 0)
             {
@@ -561,17 +563,17 @@ namespace ImagePal
             }
             if (String.Compare(Properties.Settings.Default.Action, STR_ACTION_DOWNLOAD, StringComparison.OrdinalIgnoreCase) == 0)
             {
-                Action = JobOperation.Download;
+                Action = JobOperation.DownloadOnly;
                 return;
             }
             if (String.Compare(Properties.Settings.Default.Action, STR_ACTION_EXTRACT, StringComparison.OrdinalIgnoreCase) == 0)
             {
-                Action = JobOperation.Extract;
+                Action = JobOperation.DownloadAndExtract;
                 return;
             }
             if (String.Compare(Properties.Settings.Default.Action, STR_ACTION_INSTALL, StringComparison.OrdinalIgnoreCase) == 0)
             {
-                Action = JobOperation.Install;
+                Action = JobOperation.DownloadAndInstall;
                 return;
             }
             if (String.Compare(Properties.Settings.Default.Action, STR_ACTION_UPDATECVA, StringComparison.OrdinalIgnoreCase) == 0)
@@ -843,7 +845,7 @@ namespace ImagePal
                     bValid = false;
                     Logger.Default.WriteLine(@"Silent mode must specify an Operation with valid Action, Categories, and Selections.");
                 }
-                if (Action == JobOperation.Install && !string.IsNullOrEmpty(Properties.Settings.Default.TargetFile))
+                if (Action == JobOperation.DownloadAndInstall && !string.IsNullOrEmpty(Properties.Settings.Default.TargetFile))
                 {
                     bValid = false;
                     Logger.Default.WriteLine(@"/Action:Install is only applicable if TargetFile is This Computer.");
@@ -871,9 +873,9 @@ namespace ImagePal
             if (bValid && Operation == WorkFlow.AnalyzeImage)
             {
                 if (Action != JobOperation.List &&
-                    Action != JobOperation.Download &&
-                    Action != JobOperation.Extract &&
-                    Action != JobOperation.Install)
+                    Action != JobOperation.DownloadOnly &&
+                    Action != JobOperation.DownloadAndExtract &&
+                    Action != JobOperation.DownloadAndInstall)
                 {
                     bValid = false;
                     Logger.Default.WriteLine(@"AnalyzeImage operation is only valid with List, Download, Extract, and Install actions.");
@@ -886,7 +888,7 @@ namespace ImagePal
                 // Download is the default instead.
                 if (string.IsNullOrEmpty(Properties.Settings.Default.Action))
                 {
-                    Action = JobOperation.Download;
+                    Action = JobOperation.DownloadOnly;
                 }
                 // SelectLatest is the default download mode when neither /SELECTUPDATE nor
                 // /SELECTLATEST was given.
@@ -895,8 +897,8 @@ namespace ImagePal
                     SoftpaqDownloadMode = DownloadSoftpaqMode.SelectLatest;
                 }
                 if (Action != JobOperation.List &&
-                    Action != JobOperation.Download &&
-                    Action != JobOperation.Extract &&
+                    Action != JobOperation.DownloadOnly &&
+                    Action != JobOperation.DownloadAndExtract &&
                     Action != JobOperation.UpdateCVA)
                 {
                     bValid = false;

@@ -38,7 +38,7 @@ namespace ImagePal
         public override void DoCreateInstallAllScript(SolutionSoftpaq[] sols, ImageInfo.Solutions.JobOperation jobOperation, string downloadFolder)
         {
             // Nothing is written for a null list or a Create job.
-            if (sols == null || jobOperation == ImageInfo.Solutions.JobOperation.Create) return;
+            if (sols == null || jobOperation == ImageInfo.Solutions.JobOperation.CreateDriverPack) return;
 
             string batPath = CfgSettings.Default.InstallAllFilePath(downloadFolder, out string installAllFolder);
 
@@ -60,9 +60,9 @@ namespace ImagePal
                         string softpaqId = sol.Info.Id.ToLower();
 
                         // The working folder path should be as short as possible, so a relative path is used here.
-                        string relFolderIS = ReportHTML.RelativePath(installAllFolder, jobOperation == ImageInfo.Solutions.JobOperation.Extract
+                        string relFolderIS = ReportHTML.RelativePath(installAllFolder, jobOperation == ImageInfo.Solutions.JobOperation.DownloadAndExtract
                             ? CfgSettings.Default.DownloadFolder(sol, downloadFolder)
-                            : CfgSettings.Default.UnpackFolder(sol, downloadFolder: downloadFolder));
+                            : CfgSettings.Default.UnpackFolder(sol, customUserDownloadFolder: downloadFolder));
 
                         string downloadFolderSS = CfgSettings.Default.DownloadFolder(sol, downloadFolder);
                         if (sol.DownloadSubFolder != null)
@@ -77,7 +77,7 @@ namespace ImagePal
                         // downloaded exe, a silent install command, and CreateInstallScript.
                         if ((jobOperation == ImageInfo.Solutions.JobOperation.Sync
                             && File.Exists(Path.Combine(sol.UnpackFolderPath, "install.cmd")))
-                            || (jobOperation == ImageInfo.Solutions.JobOperation.Extract
+                            || (jobOperation == ImageInfo.Solutions.JobOperation.DownloadAndExtract
                             && File.Exists(Path.Combine(downloadFolderSS, softpaqId + ".exe"))
                             && !string.IsNullOrEmpty(sol.CVASilentInstall)
                             && sol.CreateInstallScript))
@@ -86,7 +86,7 @@ namespace ImagePal
                             sw.WriteLine();
                             // The name is escaped because the echo line is interpreted by cmd.
                             sw.WriteLine("echo " + string.Format(Strings.INSTALLING_SOLUTION_FMT, EscapeForBatch(sol.Info.Name)));
-                            if (jobOperation == ImageInfo.Solutions.JobOperation.Extract)
+                            if (jobOperation == ImageInfo.Solutions.JobOperation.DownloadAndExtract)
                             {
                                 // An empty relative path falls back to a per-softpaq folder under
                                 // %SystemDrive%\SWSetup.

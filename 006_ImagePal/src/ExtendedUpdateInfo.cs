@@ -1,7 +1,6 @@
-using Compress;
 using HPIAResources;
 using ImageInfo;
-using ImageInfo.Solution;
+using static ImageInfo.Solution;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

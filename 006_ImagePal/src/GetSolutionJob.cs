@@ -117,9 +117,9 @@ namespace ImagePal
                 var valParams = sol.CVASilentInstall;
                 // An unpack folder is passed only when this run downloads. In Install mode the
                 // argument is null.
-                sol.OnInstallScriptParams(ref valParams, _jobOperation != Solutions.JobOperation.Install ? CfgSettings.Default.UnpackFolder(sol, null, true, DownloadFolder) : null);
+                sol.OnInstallScriptParams(ref valParams, _jobOperation != Solutions.JobOperation.DownloadAndInstall ? CfgSettings.Default.UnpackFolder(sol, null, true, DownloadFolder) : null);
             }
-            if (_jobOperation != Solutions.JobOperation.Install || CvaHtmlOnly)
+            if (_jobOperation != Solutions.JobOperation.DownloadAndInstall || CvaHtmlOnly)
             {
                 //Check if a different model has common softpaq that had been downloaded
                 if (sol != null && string.IsNullOrEmpty(sol.DownloadedPath) && !string.IsNullOrEmpty(sol.Info.Id) && IsDownloaded(sol))
@@ -180,7 +180,7 @@ namespace ImagePal
             // DownloadInstall mode. For example, 4 items give 400 + 20 = 420.
             OverallProgressTotal = _recommendations.TotalItemsChecked * 100;
             OverallProgressSoFar = 0;
-            if (_jobOperation == Solutions.JobOperation.DownloadInstall)
+            if (_jobOperation == Solutions.JobOperation.DownloadAndInstall)
                 OverallProgressTotal += _recommendations.TotalItemsChecked * INSTALL_PROGRESS_COUNT;
             // The noninteractive step shares an estimated 40 percent across the items. For
             // example, 8 items give 5 per message.
@@ -266,8 +266,8 @@ namespace ImagePal
             {
                 // The install sequence must be set before DoInstall, which orders items by it.
                 _recommendations.SetupInstallSequencePerKB();
-                Solutions.OnDownloaded(downloadedRecommendations.ToArray(), CfgSettings.Default.DownloadFolder(null, DownloadFolder, false), _jobOperation != Solutions.JobOperation.Install);
-                if (_jobOperation == Solutions.JobOperation.DownloadInstall)
+                Solutions.OnDownloaded(downloadedRecommendations.ToArray(), CfgSettings.Default.DownloadFolder(null, DownloadFolder, false), _jobOperation != Solutions.JobOperation.DownloadAndInstall);
+                if (_jobOperation == Solutions.JobOperation.DownloadAndInstall)
                     DoInstall();
             }
 
@@ -298,13 +298,13 @@ namespace ImagePal
                         {
                             // lastRetry is true only on the third pass (count 2), when a missing
                             // CVA or release note no longer fails the softpaq.
-                            if (GetSolution(recommendation, sol, 100, currentRetry, (currentRetry + 1 >= NUM_RETRIES), false, _jobOperation != Solutions.JobOperation.Install))
+                            if (GetSolution(recommendation, sol, 100, currentRetry, (currentRetry + 1 >= NUM_RETRIES), false, _jobOperation != Solutions.JobOperation.DownloadAndInstall))
                             {
                                 SolutionDownloadCompleted(recommendation, downloadedRecommendations, curMsg);
                             }
                         }
                     }
-                    else if (GetSolution(recommendation, sol, 100, currentRetry, (currentRetry + 1 >= NUM_RETRIES), false, _jobOperation != Solutions.JobOperation.Install))
+                    else if (GetSolution(recommendation, sol, 100, currentRetry, (currentRetry + 1 >= NUM_RETRIES), false, _jobOperation != Solutions.JobOperation.DownloadAndInstall))
                     {
                         SolutionDownloadCompleted(recommendation, downloadedRecommendations, curMsg);
                     }

@@ -630,7 +630,7 @@ namespace ImagePal
             if (value is ImageInfo.Solution.ContentType)
             {
                 valueContentType = (Solution.ContentType)value;
-                ImageInfo.Solution.ContentType paramContentType = Solution.ContentType.None;
+                ImageInfo.Solution.ContentType paramContentType = Solution.ContentType.Unknown;
                 if (parameter != null)
                 {
                     paramContentType = (ImageInfo.Solution.ContentType)Enum.Parse(typeof(ImageInfo.Solution.ContentType), (string)parameter);

@@ -266,7 +266,7 @@ namespace ImagePal
                 // reaching fully checked.
                 if (r.CheckBoxVisibility != Recommendation.CheckBoxVisibilityMode.Visible)
                 {
-                    if ((r.CheckBoxVisibility == Recommendation.CheckBoxVisibilityMode.Default && r.SolutionVisibility != Visibility.Visible) ||
+                    if ((r.CheckBoxVisibility == Recommendation.CheckBoxVisibilityMode.Auto && r.SolutionVisibility != Visibility.Visible) ||
                         r.CheckBoxVisibility == Recommendation.CheckBoxVisibilityMode.Hidden)
                     {
                         cb.IsChecked = false;

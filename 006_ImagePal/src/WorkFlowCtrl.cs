@@ -62,6 +62,7 @@ namespace ImagePal
         public virtual void Analyze()
         {
             AnalysisCompleted = false;
+            TRBase.WorkFlow = WorkFlow;
         }
         internal virtual void TargetReferenceKey(TRKey targetRefKey) { }
         public virtual void ContentRendered() { }
@@ -694,7 +695,7 @@ namespace ImagePal
             if (TRService.Default.ReferenceGeneralInfo.FromHP)
             {
                 kbData = GetKBDataFromHP(other, out kbDataSp);
-                KnowledgeBase.Init(Settings.Default.UseLocalKB, other, kbData, kbDataSp, TargetInfo);
+                ImageInfo.KnowledgeBase.Init(Settings.Default.UseLocalKB, other, kbData, kbDataSp, TargetInfo);
                 GetRecommendations();
             }
         }

@@ -213,7 +213,7 @@ namespace ImagePal
             TRConfiguration.Source refSource;
             TRConfiguration.Source targetSource;
             if (!base.LoadTargetBaseConfigs(out targetReportConfig, out refReportConfig, out refCva, out refSource, out targetSource,
-                    wfVm.ReferenceText.Trim(), refMandatory: true))
+                    wfVm.ReferenceText.Trim()))
             {
                 return;
             }

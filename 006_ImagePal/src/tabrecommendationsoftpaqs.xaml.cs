@@ -1,9 +1,8 @@
 using GalaSoft.MvvmLight.Messaging;
-using GALRIREXResources;
+using HPIAResources;
 using ImageInfo;
-using ImageInfo.RecommendationsAnalysis;
-using ImageInfo.ServerScan;
-using ImageInfo.Solution;
+using static ImageInfo.RecommendationsAnalysis;
+using static ImageInfo.Solution;
 using ImagePal.ViewModel;
 using System;
 using System.Collections.Generic;

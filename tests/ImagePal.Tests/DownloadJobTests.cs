@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using ImageInfo;
+using ImagePal.Properties;
+using Xunit;
+
+namespace ImagePal.Tests
+{
+    /// <summary>
+    /// The product catalog download job: started as the main window starts it, from a server on
+    /// this machine that the HTTPURL setting points at, and run on the offline repository.
+    /// </summary>
+    public class DownloadJobTests : AppState
+    {
+        private const string Catalog = "<NewDataSet><ProductCatalog CatalogVersion=\"3.4\"><CatalogUrl>https://example.test/catalog.cab</CatalogUrl></ProductCatalog></NewDataSet>";
+
+        [Fact]
+        public void TheCatalogIsDownloadedFromTheServerOfTheSettings()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            using (var server = new HttpListener())
+            {
+                server.Prefixes.Add(baseUrl);
+                server.Start();
+                string requested = null;
+                new Thread(() =>
+                {
+                    HttpListenerContext context = server.GetContext();
+                    requested = context.Request.Url.AbsolutePath;
+                    byte[] data = Encoding.UTF8.GetBytes(Catalog);
+                    context.Response.ContentLength64 = data.Length;
+                    context.Response.OutputStream.Write(data, 0, data.Length);
+                    context.Response.Close();
+                }) { IsBackground = true }.Start();
+
+                // No AWS bucket is set, so the AWS default falls back to the HTTP server.
+                Parse();
+                Settings.Default.HTTPURL2 = baseUrl;
+                using (var done = new ManualResetEvent(false))
+                {
+                    GetProductCatalogUpdateJob.Start(() => done.Set());
+                    Assert.True(done.WaitOne(30000));
+                }
+
+                Assert.Equal("/" + GetProductCatalogUpdateJob.SUBDIR + GetProductCatalogUpdateJob.FILENAME, requested);
+                Assert.Equal("3.4", ProductCatalog.Instance.CatalogVersion);
+            }
+        }
+
+        private static GetProductCatalogUpdateJob RunOffline()
+        {
+            var job = new GetProductCatalogUpdateJob();
+            job.SetConnectionInfo(Settings.Default);
+            using (var done = new AutoResetEvent(false))
+            {
+                job.Start(done);
+                Assert.True(done.WaitOne(30000));
+            }
+            return job;
+        }
+
+        [Fact]
+        public void TheCatalogJobReadsTheOfflineRepository()
+        {
+            string folder = Path.Combine(Folder, Settings.Default.OfflinePlatformListRelativePath);
+            Directory.CreateDirectory(folder);
+            Parse("/OfflineMode:" + Folder);
+
+            using (GetProductCatalogUpdateJob missing = RunOffline())
+            {
+                Assert.Equal(BackgroundJob.ErrorEnum.FILE_NOT_FOUND, missing.ErrorCode);
+                Assert.NotEmpty(missing.LastError);
+            }
+
+            File.WriteAllText(Path.Combine(folder, GetProductCatalogUpdateJob.FILENAME), Catalog);
+            using (GetProductCatalogUpdateJob found = RunOffline())
+            {
+                Assert.Equal(BackgroundJob.ErrorEnum.None, found.ErrorCode);
+                Assert.Empty(found.LastError);
+            }
+        }
+    }
+}

@@ -1,0 +1,98 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using ImagePal.Properties;
+using Xunit;
+
+namespace ImagePal.Tests
+{
+    /// <summary>
+    /// Settings kept in a /File: configuration, and the My Products list kept in a file or in the
+    /// settings.
+    /// </summary>
+    public class SettingsFileTests : AppState
+    {
+        private string WriteConfig(params (string name, string value)[] settings)
+        {
+            const string System = "System, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089";
+            string path = Path.Combine(Folder, "custom.config");
+            new XDocument(new XElement("configuration",
+                new XElement("configSections", new XElement("sectionGroup", new XAttribute("name", "userSettings"), new XAttribute("type", "System.Configuration.UserSettingsGroup, " + System),
+                    new XElement("section", new XAttribute("name", "ImagePal.Properties.Settings"), new XAttribute("type", "System.Configuration.ClientSettingsSection, " + System),
+                        new XAttribute("allowExeDefinition", "MachineToLocalUser"), new XAttribute("requirePermission", "false")))),
+                new XElement("userSettings", new XElement("ImagePal.Properties.Settings",
+                    settings.Select(s => new XElement("setting", new XAttribute("name", s.name), new XAttribute("serializeAs", "String"), new XElement("value", s.value))))))).Save(path);
+            return path;
+        }
+
+        private static string[] SettingNames(string config)
+        {
+            return XDocument.Load(config).Descendants("setting").Select(s => (string)s.Attribute("name")).ToArray();
+        }
+
+        [Fact]
+        public void SettingsAreLoadedFromAndSavedToTheFileConfig()
+        {
+            string config = WriteConfig(("DownloadFolder", "/data/softpaqs"), ("UnpackOption", "2"));
+
+            Parse("/File:" + config, "/ProxyPort:3128", "/Operation:Analyze");
+            Assert.Equal("/data/softpaqs", Settings.Default.DownloadFolder);
+            Assert.Equal(2u, Settings.Default.UnpackOption);
+            Assert.Equal(3128u, Settings.Default.ProxyPort);
+
+            // A changed setting is written with the ones the file held; the command line's are not.
+            Settings.Default.MaxDownloadNum = 5;
+            Assert.True(CfgSettings.Default.Save());
+            Assert.Equal(new[] { "DownloadFolder", "MaxDownloadNum", "UnpackOption" }, SettingNames(config).OrderBy(n => n));
+            Assert.False(File.Exists(config + ".bak"));
+
+            Settings.Default.Reload();
+            Assert.True(CfgSettings.Default.LoadSettings(config));
+            Assert.Equal(5u, Settings.Default.MaxDownloadNum);
+            Assert.Equal("/data/softpaqs", Settings.Default.DownloadFolder);
+            Assert.Equal(0u, Settings.Default.ProxyPort);
+        }
+
+        private static ProductInfoCollection MyProducts()
+        {
+            var product = new ProductInfo { Name = "EliteBook 840", ProductID = "123", SystemFamily = "EliteBook", SystemIdList = { "8470", "8471" } };
+            product.OSList.Add(new OSInfo { Name = "Windows 11 22H2", SupportedOSID = "4175", OSVersion = "10.0", ReleaseID = "22H2", IsSelected = true, ParentProduct = product });
+            product.OSList.Add(new OSInfo { Name = "Windows 10 22H2", SupportedOSID = "4174", OSVersion = "10.0", ReleaseID = "22H2", ParentProduct = product });
+            product.SetIsSelectedWithoutToggle(null);
+            return new ProductInfoCollection { product };
+        }
+
+        private static void AssertMyProducts(ProductInfoCollection loaded)
+        {
+            ProductInfo product = Assert.Single(loaded);
+            Assert.Equal(new[] { "8470", "8471" }, product.SystemIdList);
+            Assert.Null(product.IsSelected);
+            Assert.Equal(new[] { "4175", "4174" }, product.OSList.Select(os => os.SupportedOSID));
+            Assert.All(product.OSList, os => Assert.Same(product, os.ParentProduct));
+            Assert.Equal("4175", Assert.Single(product.SelectedOSList).SupportedOSID);
+        }
+
+        [Fact]
+        public void MyProductsAreSavedAndLoaded()
+        {
+            string file = Path.Combine(Folder, Constants.SavedMyProductsListPath);
+            MyProducts().SerializeItems(file);
+            var fromFile = new ProductInfoCollection();
+            fromFile.DeserializeItems(file);
+            AssertMyProducts(fromFile);
+
+            // Kept in the settings, they go into the configuration file with them.
+            string config = WriteConfig(("DownloadFolder", "/data/softpaqs"));
+            Parse("/File:" + config);
+            MyProducts().SerializeItems();
+            Assert.Contains("MyProductsList", SettingNames(config));
+
+            Settings.Default.Reload();
+            Assert.Null(Settings.Default.MyProductsList);
+            CfgSettings.Default.LoadSettings(config);
+            var fromSettings = new ProductInfoCollection();
+            fromSettings.DeserializeItems();
+            AssertMyProducts(fromSettings);
+        }
+    }
+}
