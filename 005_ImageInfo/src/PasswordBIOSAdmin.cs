@@ -85,6 +85,25 @@ namespace ImageInfo
         }
 
         /// <summary>
+        /// Puts the password files into folder, where the install scripts read them: pwdFile, a
+        /// file the command line names (/BIOSPwdFile:), stands for the current password; else the
+        /// files of this password move there. The channel of the program that started the app
+        /// (ipc) takes no part.
+        /// </summary>
+        public void CreatePasswordFile(string folder, InterProc ipc, string pwdFile)
+        {
+            if (!string.IsNullOrEmpty(pwdFile) && File.Exists(pwdFile))
+            {
+                Directory.CreateDirectory(folder);
+                File.Copy(pwdFile, Path.Combine(folder, CURRENT_PWD_FILENAME), true);
+            }
+            else
+            {
+                MoveTo(folder);
+            }
+        }
+
+        /// <summary>
         /// Moves the password files into folder, where they stay.
         /// </summary>
         public void MoveTo(string folder)

@@ -23,6 +23,16 @@ namespace ImageInfo
         }
 
         /// <summary>
+        /// A softpaq's state on the target, in the order the softpaq report lists them.
+        /// </summary>
+        public enum Status
+        {
+            NewerVersionAvailable,
+            NotInstalled,
+            Installed
+        }
+
+        /// <summary>
         /// The organizations (the O= of the signer's certificate) whose signature makes a file the
         /// maker's; the same names the app checks its own tools against.
         /// </summary>
@@ -43,6 +53,35 @@ namespace ImageInfo
         {
             FilePath = filePath;
             FileInfo = new FileInfo(filePath);
+        }
+
+        /// <summary>
+        /// The host and path the softpaqs are served from, without protocol. A placeholder for the
+        /// maker's softpaq server.
+        /// </summary>
+        public static string Host { get; set; } = "downloads.example/softpaq/";
+
+        /// <summary>
+        /// The file names of softpaq number (for example "12345"): sp12345.exe, with its .cva and
+        /// .html.
+        /// </summary>
+        public static string Filenames(string number, out string cvaName, out string htmlName)
+        {
+            cvaName = "sp" + number + ".cva";
+            htmlName = "sp" + number + ".html";
+            return "sp" + number + ".exe";
+        }
+
+        /// <summary>
+        /// The URLs of softpaq number and its .cva and .html on Host, over HTTPS or else FTP.
+        /// </summary>
+        public static string Uri(string number, out string cvaUri, out string htmlUri, bool https)
+        {
+            string prefix = (https ? "https://" : "ftp://") + Host;
+            string name = Filenames(number, out string cvaName, out string htmlName);
+            cvaUri = prefix + cvaName;
+            htmlUri = prefix + htmlName;
+            return prefix + name;
         }
 
         /// <summary>

@@ -167,5 +167,18 @@ namespace ImageInfo
             CVASoftwareDependencies = other.CVASoftwareDependencies;
             CVAReturnCodes = other.CVAReturnCodes;
         }
+
+        /// <summary>
+        /// Picks up an earlier download: the softpaq's file (Id.exe or Id.iso) in downloadFolder
+        /// becomes DownloadedPath, and unpackFolder, when it holds anything, the unpack folder;
+        /// what isn't there is cleared.
+        /// </summary>
+        public void UpdateDownloadedState(string downloadFolder, string unpackFolder)
+        {
+            DownloadedPath = string.IsNullOrEmpty(Info?.Id) ? null :
+                new[] { ".exe", ".iso" }.Select(ext => Path.Combine(downloadFolder, Info.Id + ext)).FirstOrDefault(File.Exists);
+            SoftpaqExtracted = Directory.Exists(unpackFolder) && Directory.EnumerateFileSystemEntries(unpackFolder).Any();
+            UnpackFolderPath = SoftpaqExtracted ? unpackFolder : null;
+        }
     }
 }

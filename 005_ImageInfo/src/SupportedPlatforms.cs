@@ -54,13 +54,13 @@ namespace ImageInfo
 
             /// <summary>
             /// Whether one of its OSes has the OS version (major.minor) and, where given, the
-            /// architecture, release and branch.
+            /// architecture, release (any release with ignoreReleaseId) and branch.
             /// </summary>
-            public bool IsSupported(string osVersion, string osArchitecture, string releaseId, string osBranch, WorkFlow workFlow)
+            public bool IsSupported(string osVersion, string osArchitecture, string releaseId, string osBranch, WorkFlow workFlow, bool ignoreReleaseId = false)
             {
                 return OSes.Any(os => MajorMinor(os.OSVersion) == MajorMinor(osVersion)
                     && (string.IsNullOrEmpty(osArchitecture) || string.Equals(os.OSArchitecture, osArchitecture, StringComparison.OrdinalIgnoreCase))
-                    && (string.IsNullOrEmpty(releaseId) || string.Equals(os.OSReleaseId, releaseId, StringComparison.OrdinalIgnoreCase))
+                    && (ignoreReleaseId || string.IsNullOrEmpty(releaseId) || string.Equals(os.OSReleaseId, releaseId, StringComparison.OrdinalIgnoreCase))
                     && (osBranch ?? string.Empty) == OSWindows.BranchFromDescription(os.OSDescription));
             }
         }

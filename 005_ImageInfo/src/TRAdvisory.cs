@@ -98,20 +98,5 @@ namespace ImageInfo
                 data.Add(new AdvisoryData { type = row["Type"].ToString(), title = row["Title"].ToString(), lastUpdated = row["LastUpdatedFormatted"].ToString(), doc = row["CDSDoc"] as CDSPlusDoc });
             }
         }
-
-        /// <summary>Writes table, under headers, to a CSV file the user chooses (named name).</summary>
-        public void SaveToCSV(DataTable table, string[] headers, string name)
-        {
-            string path = FileDialog.GetSaveFilename(HPIAResources.Strings.FILEDIALOG_CSV_FILTER, null, name);
-            if (string.IsNullOrEmpty(path)) return;
-            using (var csv = new ReportCSV(path))
-            {
-                csv.WriteLine(string.Join(",", headers.Select(ReportCSV.Sanitize)));
-                foreach (DataRow row in table.Rows)
-                {
-                    csv.WriteLine(string.Join(",", row.ItemArray.Select(v => ReportCSV.Sanitize(v?.ToString() ?? string.Empty))));
-                }
-            }
-        }
     }
 }

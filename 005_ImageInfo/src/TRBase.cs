@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Windows.Media;
 using ImageInfo.Interfaces;
@@ -61,6 +62,21 @@ namespace ImageInfo
         /// </summary>
         public string ResultsInHtml => ResultsHtml?.ToString() ?? string.Empty;
         public string ResultsInHtml2 => ResultsHtml2?.ToString() ?? string.Empty;
+
+        /// <summary>Writes table, under headers, to a CSV file the user chooses (named name).</summary>
+        public void SaveToCSV(DataTable table, string[] headers, string name)
+        {
+            string path = FileDialog.GetSaveFilename(HPIAResources.Strings.FILEDIALOG_CSV_FILTER, null, name);
+            if (string.IsNullOrEmpty(path)) return;
+            using (var csv = new ReportCSV(path))
+            {
+                csv.WriteLine(string.Join(",", headers.Select(ReportCSV.Sanitize)));
+                foreach (DataRow row in table.Rows)
+                {
+                    csv.WriteLine(string.Join(",", row.ItemArray.Select(v => ReportCSV.Sanitize(v?.ToString() ?? string.Empty))));
+                }
+            }
+        }
 
         /// <summary>
         /// The recommendation a rule of an area writes into a row's "Recommendation" column, in

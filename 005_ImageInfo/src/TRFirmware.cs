@@ -1,6 +1,8 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Windows.Media;
+using System.Text;
 using HPIAResources;
 
 namespace ImageInfo
@@ -108,6 +110,31 @@ namespace ImageInfo
                 row["RecommendationComments"] = Strings.INSTALLED;
             }
             DT.Rows.Add(row);
+        }
+
+        public struct SummaryDisplay
+        {
+            public string OutOfDateLabel { get; set; }
+            public string OutOfDateCount { get; set; }
+            public Brush OutOfDateFontColor { get; set; }
+        }
+
+        /// <summary>
+        /// The number of the target's firmware older than the reference's, also written as the
+        /// report's row.
+        /// </summary>
+        public SummaryDisplay GetSummary(WorkFlow workFlow)
+        {
+            int outOfDate = DT == null ? 0 : DT.Select("CompareResultType = " + (int)CompareResultType.OutOfDate).Length;
+            var summary = new SummaryDisplay
+            {
+                OutOfDateLabel = Strings.OUT_OF_DATE,
+                OutOfDateCount = outOfDate.ToString(),
+                OutOfDateFontColor = outOfDate > 0 ? FairStatusColor : OkColor
+            };
+            ResultsHtml = new StringBuilder();
+            ResultsHtml.AppendFormat(ReportHTML.PROPERTY_ROW_FMT, summary.OutOfDateLabel, ReportHTML.ItemColor(summary.OutOfDateFontColor), summary.OutOfDateCount);
+            return summary;
         }
     }
 }

@@ -25,6 +25,26 @@ namespace ImageInfo
         public string OSBranch { get; private set; }
 
         /// <summary>
+        /// How the OS-migration screen shows the key: its OS, architecture, the partition scheme
+        /// its boot mode gives and its TPM's spec version; empty when unknown.
+        /// </summary>
+        public string OSDescriptionDisplay => OSDescription;
+        public string OSArchitectureDisplay => OSArchitecture;
+        public string PartitionDisplay { get; private set; } = string.Empty;
+        public string TPMVersionDisplay { get; private set; } = string.Empty;
+
+        /// <summary>
+        /// The TPM maker's id and firmware version; 0 and empty when unknown.
+        /// </summary>
+        public uint TPMManufacturerId { get; private set; }
+        public string TPMManufacturerVersion { get; private set; } = string.Empty;
+
+        /// <summary>
+        /// The key of this computer, read from the system.
+        /// </summary>
+        public static TRKey ThisComputer => new TRKey(true);
+
+        /// <summary>
         /// The key read last by Get.
         /// </summary>
         public static TRKey Current { get; private set; }
@@ -78,6 +98,14 @@ namespace ImageInfo
 
             key = new TRKey(col("SystemID"), col("SystemFamily"), col("OSVersion"), col("OSArchitecture"), col("OSDescription"),
                             col("ServicePack"), releaseId, OSWindows.BranchFromDescription(col("OSDescription")));
+            key.PartitionDisplay = PartitionScheme(col("UEFI"));
+            InfoTPM tpm = InfoTPM.Serialize(xml);
+            if (tpm != null)
+            {
+                key.TPMVersionDisplay = tpm.Version ?? string.Empty;
+                key.TPMManufacturerId = tpm.ManufacturerId;
+                key.TPMManufacturerVersion = tpm.ManufacturerVersion ?? string.Empty;
+            }
             Current = key;
             return key.IsValid;
         }
@@ -106,6 +134,16 @@ namespace ImageInfo
                         OSArchitecture = mo.GetPropertyValue("OSArchitecture")?.ToString() ?? string.Empty;
                         break;
                     }
+                using (var searcher = new ManagementObjectSearcher(new ManagementScope("root\\cimv2\\Security\\MicrosoftTpm"), new SelectQuery("Win32_Tpm")))
+                    foreach (ManagementObject mo in searcher.Get())
+                    {
+                        TPMVersionDisplay = mo.GetPropertyValue("SpecVersion")?.ToString().Split(',')[0].Trim() ?? string.Empty;
+                        TPMManufacturerId = Convert.ToUInt32(mo.GetPropertyValue("ManufacturerId") ?? 0u);
+                        TPMManufacturerVersion = mo.GetPropertyValue("ManufacturerVersion")?.ToString() ?? string.Empty;
+                        break;
+                    }
+                // Only a system booted through UEFI has the secure boot state key.
+                PartitionDisplay = PartitionScheme((Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\SecureBoot\State") != null).ToString());
                 ReleaseId = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId", string.Empty)?.ToString().Trim() ?? string.Empty;
             }
             catch (Exception ex)
@@ -113,6 +151,12 @@ namespace ImageInfo
                 Logger.Default.HandledException(ex);
             }
             OSBranch = OSWindows.BranchFromDescription(OSDescription);
+        }
+
+        private static string PartitionScheme(string uefi)
+        {
+            bool isUefi;
+            return bool.TryParse(uefi, out isUefi) ? (isUefi ? HPIAResources.Strings.PARTITION_SCHEME_GPT : HPIAResources.Strings.PARTITION_SCHEME_MBR) : string.Empty;
         }
 
         /// <summary>

@@ -1,6 +1,9 @@
 using System;
 using System.Data;
 using System.IO;
+using HPIAResources;
+using System.Windows.Media;
+using System.Text;
 
 namespace ImageInfo
 {
@@ -93,6 +96,31 @@ namespace ImageInfo
         {
             if (ds == null || ds.Tables.Count == 0 || !ds.Tables[0].Columns.Contains(COL_ID)) return null;
             return new DataView(ds.Tables[0], string.Empty, COL_ID + " ASC", DataViewRowState.CurrentRows);
+        }
+
+        public struct SummaryDisplay
+        {
+            public string MissingLabel { get; set; }
+            public string MissingCount { get; set; }
+            public Brush MissingFontColor { get; set; }
+        }
+
+        /// <summary>
+        /// The number of the reference's QFEs missing from the target, also written as the
+        /// report's row.
+        /// </summary>
+        public SummaryDisplay GetSummary(WorkFlow workFlow)
+        {
+            int missing = DT == null ? 0 : DT.Select("CompareResultType = " + (int)CompareResultType.OnlyInBase).Length;
+            var summary = new SummaryDisplay
+            {
+                MissingLabel = Strings.MISSING,
+                MissingCount = missing.ToString(),
+                MissingFontColor = missing > 0 ? FairStatusColor : OkColor
+            };
+            ResultsHtml = new StringBuilder();
+            ResultsHtml.AppendFormat(ReportHTML.PROPERTY_ROW_FMT, summary.MissingLabel, ReportHTML.ItemColor(summary.MissingFontColor), summary.MissingCount);
+            return summary;
         }
     }
 }

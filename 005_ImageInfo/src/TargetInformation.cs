@@ -40,6 +40,8 @@ namespace ImageInfo
 
         public string ProductName => SystemValue(TRSystemInfo.PROP_NAME_PRODUCT_NAME);
 
+        public string ComputerName => SystemValue(TRSystemInfo.PROP_NAME_COMPUTER_NAME);
+
         /// <summary>
         /// The target's system id; the key's when the system information has none.
         /// </summary>

@@ -21,7 +21,7 @@ namespace ImagePal
         public string Name { get; set; }
         public string ProductID { get; set; }
         public string SystemFamily { get; set; }
-        public string DPBCompliant { get; set; }
+        public bool DPBCompliant { get; set; }
         public List<string> SystemIdList { get; set; } = new List<string>();
         public List<OSInfo> OSList { get; set; } = new List<OSInfo>();
 

@@ -30,6 +30,7 @@ namespace ImagePal
 			this.WorkflowViewModel.WorkflowControl = this;
 
 			Messenger.Default.Register<WfDownloadSoftpaqsViewModel.DownloadCompletedMsg>(this, this.OnDoAnalysis);
+			Messenger.Default.Register<NotificationMessage>(this, Constants.UserSavedProductListHasChanged, this.OnUserSavedProductListHasChanged);
 
 			// to make it easier to find specific viewmodels
 			this.DriversViewModel = Locator.DownloadSoftPaqsDrivers;
@@ -183,7 +184,7 @@ namespace ImagePal
 				{
 					wf.AddRecommendationsToUpdatesList(item);
 				}
-				RecommendationsViewModel.SetRecommendationTabVisibility(true);
+				((RecommendationsDownloadSoftpaqsViewModel)RecommendationsViewModel).SetDisplayDataOnSelectedOrReset();
 				AdvisoriesViewModel.SetDisplayData();
 				// Subscribed once per completed batch, so every batch adds another handler.
 				Solutions.Downloaded += wf.Solutions_Downloaded;

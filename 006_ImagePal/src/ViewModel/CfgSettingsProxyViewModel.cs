@@ -161,7 +161,7 @@ namespace ImagePal.ViewModel
             {
                 if (!String.IsNullOrEmpty(Properties.Settings.Default.ProxyPassword))
                 {
-                    _ProxyPassword = ProtectedString.Decrypt(Properties.Settings.Default.ProxyPassword);
+                    _ProxyPassword = new System.Net.NetworkCredential(string.Empty, ProtectedString.Decrypt(Properties.Settings.Default.ProxyPassword)).SecurePassword;
                 }
             }
             _ProxyDomain   = Properties.Settings.Default.ProxyDomain;

@@ -237,7 +237,7 @@ namespace ImagePal.ViewModel
             {
                 if (!String.IsNullOrEmpty(Properties.Settings.Default.DownloadPass))
                 {
-                    _DownloadPass = ProtectedString.Decrypt(Properties.Settings.Default.DownloadPass);
+                    _DownloadPass = new System.Net.NetworkCredential(string.Empty, ProtectedString.Decrypt(Properties.Settings.Default.DownloadPass)).SecurePassword;
                 }
             }
 

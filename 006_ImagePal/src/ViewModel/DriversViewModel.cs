@@ -1,8 +1,6 @@
 using ImageInfo;
-using ImagePal.HpClasses;
 using System.Data;
 using System.Windows;
-using ImagePal.HpClasses.WPF;
 using GalaSoft.MvvmLight.Messaging;
 using TRService = ImageInfo.TRService;
 using GalaSoft.MvvmLight.Command;

@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.Data;
 using ImageInfo;
-using ImagePal.HpClasses;
-using ImagePal.HpClasses.WPF;
 using GalaSoft.MvvmLight.Messaging;
 using TRService = ImageInfo.TRService;
 using GalaSoft.MvvmLight.Command;

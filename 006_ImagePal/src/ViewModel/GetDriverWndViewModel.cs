@@ -5,10 +5,10 @@ using System.ComponentModel;
 using GalaSoft.MvvmLight.Command;
 using System.Windows;
 using System.Windows.Input;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using ImageInfo;
 using ImagePal.Properties;
-using ImageInfo.Solutions;
+using static ImageInfo.Solutions;
 
 namespace ImagePal.ViewModel
 {
@@ -240,11 +240,11 @@ namespace ImagePal.ViewModel
             // If neither option is set, JobOperation keeps its previous value.
             if (IsDownloadOnly)
             {
-                JobOperation = JobOperation.NoPackOperation;
+                JobOperation = JobOperation.DownloadOnly;
             }
             else if (IsDownloadAndCreateDriverPack)
             {
-                JobOperation = JobOperation.PackCreationOperation;
+                JobOperation = JobOperation.CreateDriverPack;
             }
 
             _LastDownloadOnly = IsDownloadOnly;

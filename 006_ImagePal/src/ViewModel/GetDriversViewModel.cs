@@ -58,7 +58,7 @@ namespace ImagePal.ViewModel
         private RelayCommand<string> onRadioButtonUpdateFilterCommand;
         private RelayCommand<DataGrid> onSaveAsCSVCommand;
 
-        private DownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType updatesListCollectionViewFilter = DownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType.Latest;
+        private WfDownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType updatesListCollectionViewFilter = WfDownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType.Latest;
 
         private string driverPackDir, driverPackInitArchive, driverPackArchive;
 
@@ -228,11 +228,11 @@ namespace ImagePal.ViewModel
             IEnumerable<ExtendedUpdateInfo> collection = null;
             switch (updatesListCollectionViewFilter)
             {
-                case DownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType.Latest:
+                case WfDownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType.Latest:
                     // Non-driver rows are never shown, whichever filter is selected.
                     collection = UpdatesList.Where(i => i.IsDriver && i.IsLatest);
                     break;
-                case DownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType.All:
+                case WfDownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType.All:
                 default:
                     collection = UpdatesList.Where(i => i.IsDriver);
                     break;
@@ -447,7 +447,7 @@ namespace ImagePal.ViewModel
             };
         }
 
-        public override void ExecuteOnClearOSFilterCommand()
+        public override void ExecuteOnClearOSFilterCommand(bool raiseSelectedOsFilterPropertyChanged = false)
         {
             base.ExecuteOnClearOSFilterCommand();
             SelectedOS = null;
@@ -539,9 +539,9 @@ namespace ImagePal.ViewModel
         private void ExecuteOnRadioButtonUpdateFilterCommand(string tag)
         {
             if (tag == "Latest")
-                this.updatesListCollectionViewFilter = DownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType.Latest;
+                this.updatesListCollectionViewFilter = WfDownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType.Latest;
             else
-                this.updatesListCollectionViewFilter = DownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType.All;
+                this.updatesListCollectionViewFilter = WfDownloadSoftpaqsViewModel.UpdatesListCollectionViewFilterType.All;
 
             Messenger.Default.Send(new NotificationMessage(""), "DriverPackRbDPUpdateFilterChanged");
             RaisePropertyChanged("UpdatesListCollectionView");
@@ -989,7 +989,7 @@ namespace ImagePal.ViewModel
                                         fields.Add(String.Format("<a href=https://{0}>{1}</a>", info.Url, info.Id));
                                         fields.Add(String.Format("&nbsp;&nbsp;&nbsp;[<a href=\"https://{0}\" Target=\"_blank\">{1}</a>]", info.ReleaseNotesUrl, Strings.NOTES));
                                         fields.Add(String.Format("&nbsp;&nbsp;&nbsp;[<a href=\"https://{0}\" Target=\"_blank\">{1}</a>]", info.CvaUrl, Strings.CVA));
-                                        if (info.ContentTypes.HasFlag(ImageInfo.Solution.ContentType.UWP))
+                                        if (info.ContentTypes.HasFlag(ImageInfo.Solution.ContentType.Uwp))
                                         {
                                             fields.Add(String.Format("&nbsp;&nbsp;&nbsp;[<a href=\"{0}\" Target=\"_blank\">{1}</a>]", ImageInfo.Solution.UpdateInfo.UwpUrl, Strings.APP_TYPE_UWP));
                                         }
@@ -1075,7 +1075,7 @@ namespace ImagePal.ViewModel
                                                                     {
                                                                         if (column.Header.ToString() == Strings.LIST_HDR_INSTALL_NOTES)
                                                                         {
-                                                                            if (info.ContentTypes.HasFlag(ImageInfo.Solution.ContentType.UWP))
+                                                                            if (info.ContentTypes.HasFlag(ImageInfo.Solution.ContentType.Uwp))
                                                                             {
                                                                                 fields.Add(String.Format("<td>[<a href={0}>{1}</a>]", Recommendation.UwpUrl, Strings.INSTALL_NOTES_UWP));
                                                                             }
@@ -1103,7 +1103,7 @@ namespace ImagePal.ViewModel
                 fields.Add("</td>");
             }
             fields.Add("</tr>");
-            if (info.Dependencies != null && info.Dependencies.Length > 0 && locator.DownloadSoftpaqsViewModel.RowPrerequisitesVisibility == Visibility.Visible)
+            if (info.Dependencies != null && info.Dependencies.Length > 0 && locator.WfDownloadSoftpaqsViewModel.RowPrerequisitesVisibility == Visibility.Visible)
             {
                 // The extra 6 on the span makes it cover the report's added columns.
                 fields.Add(String.Format("<tr><td colspan=\"{0}\">", orderedColumns.Count() + 6));
@@ -1114,7 +1114,7 @@ namespace ImagePal.ViewModel
                 }
                 fields.Add("</td></tr>");
             }
-            if (info.Advisories != null && info.Advisories.Length > 0 && locator.DownloadSoftpaqsViewModel.RowAdvisoriesVisibility == Visibility.Visible)
+            if (info.Advisories != null && info.Advisories.Length > 0 && locator.WfDownloadSoftpaqsViewModel.RowAdvisoriesVisibility == Visibility.Visible)
             {
                 fields.Add(String.Format("<tr><td colspan=\"{0}\">", orderedColumns.Count() + 6));
                 fields.Add(String.Format("<strong>{0}</strong><br/>", Strings.ADVISORIES));
@@ -1396,7 +1396,7 @@ namespace ImagePal.ViewModel
                                         fields.Add(String.Format("https://{0}", info.ReleaseNotesUrl));
                                         fields.Add(String.Format("https://{0}", info.CvaUrl));
                                         ContentTypeToVisibilityConverter converter = new ContentTypeToVisibilityConverter();
-                                        var converterResult = (Visibility)converter.Convert(info.ContentTypes, null, ImageInfo.Solution.ContentType.UWP.ToString(), null);
+                                        var converterResult = (Visibility)converter.Convert(info.ContentTypes, null, ImageInfo.Solution.ContentType.Uwp.ToString(), null);
                                         if (converterResult == Visibility.Visible)
                                         {
                                             fields.Add(Strings.TRUE);
@@ -1470,7 +1470,7 @@ namespace ImagePal.ViewModel
                                                                         if (column.Header.ToString() == Strings.LIST_HDR_INSTALL_NOTES)
                                                                         {
                                                                             ContentTypeToVisibilityConverter converter = new ContentTypeToVisibilityConverter();
-                                                                            var converterResult = (Visibility)converter.Convert(info.ContentTypes, null, ImageInfo.Solution.ContentType.UWP.ToString(), null);
+                                                                            var converterResult = (Visibility)converter.Convert(info.ContentTypes, null, ImageInfo.Solution.ContentType.Uwp.ToString(), null);
                                                                             if (converterResult == Visibility.Visible)
                                                                             {
                                                                                 fields.Add(ImageInfo.Solution.UpdateInfo.UwpUrl);
@@ -1505,17 +1505,17 @@ namespace ImagePal.ViewModel
         {
             // Reset runs on the calling thread, and only the display refresh is sent to the UI
             // dispatcher.
-            this.TabAdvisory.Advisories.Reset();
+            locator.GetDriversAdvisories.Advisories.Reset();
             if (Dispatcher.CurrentDispatcher != Application.Current.Dispatcher)
             {
                 System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() => 
                 {
-                    this.TabAdvisory.SetDisplayData();
+                    locator.GetDriversAdvisories.SetDisplayData();
                 }));
             }
             else
             {
-                this.TabAdvisory.SetDisplayData();
+                locator.GetDriversAdvisories.SetDisplayData();
             }            
         }
 

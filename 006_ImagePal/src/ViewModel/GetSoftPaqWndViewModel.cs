@@ -10,7 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using static ImageInfo.Solutions;
 using HPIAResources;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.Collections.ObjectModel;
 
 namespace ImagePal.ViewModel
@@ -283,15 +283,15 @@ namespace ImagePal.ViewModel
             // and extract.
             switch (AppParam.Action)
             {
-                case JobOperation.DoDownloadOnly:
+                case JobOperation.DownloadOnly:
                     IsDownloadOnly = true;
                     break;
 
-                case JobOperation.DoDownloadAndInstall:
+                case JobOperation.DownloadAndInstall:
                     IsDownloadAndInstall = true;
                     break;
 
-                case JobOperation.DoDownloadAndUnPack:
+                case JobOperation.DownloadAndExtract:
                 default:
                     IsDownloadAndExtract = true;
                     break;
@@ -358,25 +358,25 @@ namespace ImagePal.ViewModel
         }
 
         /// <summary>
-        /// The Usage value decides which password boxes are shown. Create needs only the current
-        /// one, Clear only the new one, Reset both, and None or any other value neither.
+        /// The Usage value decides which password boxes are shown. Use needs only the current
+        /// one, Set only the new one, Change both, and None or any other value neither.
         /// </summary>
         private void SetupPasswordPrompts( PasswordBIOSAdmin.Usage biosAdminPasswordUsage )
         {
             BIOSAdminPasswordUsage = biosAdminPasswordUsage;
             IsBiosPasswordNeeded = (BIOSAdminPasswordUsage != PasswordBIOSAdmin.Usage.None);
 
-            if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Create)
+            if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Use)
             {
                 IsBiosAdminCurrentPasswordNeeded = true;
                 IsBiosAdminNewPasswordNeeded = false;
             }
-            else if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Clear)
+            else if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Set)
             {
                 IsBiosAdminNewPasswordNeeded = true;
                 IsBiosAdminCurrentPasswordNeeded = false;
             }
-            else if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Reset)
+            else if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Change)
             {
                 IsBiosAdminCurrentPasswordNeeded = true;
                 IsBiosAdminNewPasswordNeeded = true;
@@ -396,21 +396,21 @@ namespace ImagePal.ViewModel
         {
             if (IsDownloadOnly)
             {
-                JobOperation = JobOperation.DoDownloadOnly;
+                JobOperation = JobOperation.DownloadOnly;
             }
             else if (IsDownloadAndExtract)
             {
-                JobOperation = JobOperation.DoDownloadAndUnPack;
+                JobOperation = JobOperation.DownloadAndExtract;
             }
             else if (IsDownloadAndInstall)
             {
-                JobOperation = JobOperation.DoDownloadAndInstall;
+                JobOperation = JobOperation.DownloadAndInstall;
             }
             else if (IsDownloadAndCreateDriverPack)
             {
                 // Building a driver pack is passed on as a plain download-and-unpack job. What
                 // marks it as a driver pack is IsCreateDriverPack, not the job operation.
-                JobOperation = JobOperation.DoDownloadAndUnPack;
+                JobOperation = JobOperation.DownloadAndExtract;
             }
 
             // These statics outlive the dialog instance but are only written here and never read
@@ -425,17 +425,17 @@ namespace ImagePal.ViewModel
 
             if (BIOSAdminPasswordUsage != PasswordBIOSAdmin.Usage.None)
             {
-                if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Create)
+                if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Use)
                 {
-                    BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Create, BIOSAdminCurrentPassword, null);
+                    BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Use, BIOSAdminCurrentPassword, null);
                 }
-                else if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Clear)
+                else if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Set)
                 {
-                    BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Clear, null, BIOSAdminNewPassword);
+                    BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Set, null, BIOSAdminNewPassword);
                 }
-                else if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Reset)
+                else if (BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Change)
                 {
-                    BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Reset, BIOSAdminCurrentPassword, BIOSAdminNewPassword);
+                    BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Change, BIOSAdminCurrentPassword, BIOSAdminNewPassword);
                 }
                 // Only Create, Clear and Reset give BIOSAdminPassword a value; any other usage
                 // other than None leaves it as it was before this call. The folder is created

@@ -25,7 +25,7 @@ namespace ImagePal.ViewModel
         /// </summary>
         public void  Initialize(string downloadPath)
         {
-            Initialize(false, ImageInfo.PasswordBIOSAdmin.Usage.Disabled);
+            Initialize(false, ImageInfo.PasswordBIOSAdmin.Usage.None);
 
             IsDownloadOnly = true;
             IsDownloadAndExtract = _lastExtractFiles;

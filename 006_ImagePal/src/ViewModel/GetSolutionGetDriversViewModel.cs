@@ -33,7 +33,7 @@ namespace ImagePal.ViewModel
         /// <param name="dpbDriverCount">A count of the drivers in the DPB</param>
         public void Initialize(int dpbDriverCount)
         {
-            Initialize(false, ImageInfo.PasswordBIOSAdmin.Usage.Disabled);
+            Initialize(false, ImageInfo.PasswordBIOSAdmin.Usage.None);
 
             // The folder remembered from the last OK takes priority. The saved setting is used
             // only before the first confirmation in this process.

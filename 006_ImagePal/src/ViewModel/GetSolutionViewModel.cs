@@ -94,21 +94,21 @@ namespace ImagePal.ViewModel
             IsBiosPasswordNeeded = biosAdminPasswordRequired;
             switch (jobOperation)
             {
-                case ImageInfo.Solutions.JobOperation.Download:
+                case ImageInfo.Solutions.JobOperation.DownloadOnly:
                     IsDownloadOnly = true;
                     IsDownloadAndExtract = false;
                     break;
-                case ImageInfo.Solutions.JobOperation.Extract:
+                case ImageInfo.Solutions.JobOperation.DownloadAndExtract:
                     IsDownloadOnly = true;
                     IsDownloadAndExtract = true;
                     break;
                 // Extract is cleared first, then setting install disables the extract option via
                 // OnDownloadExtractInstallChanged.
-                case ImageInfo.Solutions.JobOperation.Install:
+                case ImageInfo.Solutions.JobOperation.DownloadAndInstall:
                     IsDownloadAndExtract = false;
                     IsDownloadAndInstall = true;
                     break;
-                case ImageInfo.Solutions.JobOperation.UpdateCva:
+                case ImageInfo.Solutions.JobOperation.UpdateCVA:
                     IsUpdateCva = true;
                     break;
             }
@@ -122,11 +122,11 @@ namespace ImagePal.ViewModel
             IsBiosPasswordNeeded = BIOSAdminPasswordUsage != ImageInfo.PasswordBIOSAdmin.Usage.None;
             switch (BIOSAdminPasswordUsage)
             {
-                case ImageInfo.PasswordBIOSAdmin.Usage.Current:
+                case ImageInfo.PasswordBIOSAdmin.Usage.Use:
                     IsBiosAdminCurrentPasswordNeeded = true;
                     IsBiosAdminNewPasswordNeeded = false;
                     break;
-                case ImageInfo.PasswordBIOSAdmin.Usage.New:
+                case ImageInfo.PasswordBIOSAdmin.Usage.Set:
                     IsBiosAdminNewPasswordNeeded = true;
                     IsBiosAdminCurrentPasswordNeeded = false;
                     break;
@@ -165,11 +165,11 @@ namespace ImagePal.ViewModel
 
             switch (BIOSAdminPasswordUsage)
             {
-                case ImageInfo.PasswordBIOSAdmin.Usage.Current:
-                    BIOSAdminPassword = new ImageInfo.PasswordBIOSAdmin(ImageInfo.PasswordBIOSAdmin.Usage.Current, currentPwd, null);
+                case ImageInfo.PasswordBIOSAdmin.Usage.Use:
+                    BIOSAdminPassword = new ImageInfo.PasswordBIOSAdmin(ImageInfo.PasswordBIOSAdmin.Usage.Use, currentPwd, null);
                     break;
-                case ImageInfo.PasswordBIOSAdmin.Usage.New:
-                    BIOSAdminPassword = new ImageInfo.PasswordBIOSAdmin(ImageInfo.PasswordBIOSAdmin.Usage.New, null, newPwd);
+                case ImageInfo.PasswordBIOSAdmin.Usage.Set:
+                    BIOSAdminPassword = new ImageInfo.PasswordBIOSAdmin(ImageInfo.PasswordBIOSAdmin.Usage.Set, null, newPwd);
                     break;
                 case ImageInfo.PasswordBIOSAdmin.Usage.Change:
                     BIOSAdminPassword = new ImageInfo.PasswordBIOSAdmin(ImageInfo.PasswordBIOSAdmin.Usage.Change, currentPwd, newPwd);
@@ -216,7 +216,7 @@ namespace ImagePal.ViewModel
 
         protected virtual void OnDownloadExtractInstallChanged(ImageInfo.Solutions.JobOperation jobOperation)
         {
-            if (jobOperation == ImageInfo.Solutions.JobOperation.Install)
+            if (jobOperation == ImageInfo.Solutions.JobOperation.DownloadAndInstall)
             {
                 // Only an install change re-evaluates this. Download and extract notifications are
                 // ignored here, and subclasses may override.
@@ -268,9 +268,9 @@ namespace ImagePal.ViewModel
                 // that was checked on.
                 if (_isDownloadOnly)
                 {
-                    JobOperation = ImageInfo.Solutions.JobOperation.Download;
+                    JobOperation = ImageInfo.Solutions.JobOperation.DownloadOnly;
                 }
-                OnDownloadExtractInstallChanged(ImageInfo.Solutions.JobOperation.Download);
+                OnDownloadExtractInstallChanged(ImageInfo.Solutions.JobOperation.DownloadOnly);
             }
         }
 
@@ -282,13 +282,13 @@ namespace ImagePal.ViewModel
                 Set(() => IsDownloadAndExtract, ref _isDownloadAndExtract, value);
                 if (_isDownloadAndExtract)
                 {
-                    JobOperation = ImageInfo.Solutions.JobOperation.Extract;
+                    JobOperation = ImageInfo.Solutions.JobOperation.DownloadAndExtract;
                 }
-                else if (JobOperation == ImageInfo.Solutions.JobOperation.Extract && IsDownloadOnly)
+                else if (JobOperation == ImageInfo.Solutions.JobOperation.DownloadAndExtract && IsDownloadOnly)
                 {
-                    JobOperation = ImageInfo.Solutions.JobOperation.Download;
+                    JobOperation = ImageInfo.Solutions.JobOperation.DownloadOnly;
                 }
-                OnDownloadExtractInstallChanged(ImageInfo.Solutions.JobOperation.Extract);
+                OnDownloadExtractInstallChanged(ImageInfo.Solutions.JobOperation.DownloadAndExtract);
             }
         }
 
@@ -300,9 +300,9 @@ namespace ImagePal.ViewModel
                 Set(() => IsDownloadAndInstall, ref _isDownloadAndInstall, value);
                 if (_isDownloadAndInstall)
                 {
-                    JobOperation = ImageInfo.Solutions.JobOperation.Install;
+                    JobOperation = ImageInfo.Solutions.JobOperation.DownloadAndInstall;
                 }
-                OnDownloadExtractInstallChanged(ImageInfo.Solutions.JobOperation.Install);
+                OnDownloadExtractInstallChanged(ImageInfo.Solutions.JobOperation.DownloadAndInstall);
             }
         }
 
@@ -314,7 +314,7 @@ namespace ImagePal.ViewModel
                 Set(() => IsUpdateCva, ref _isUpdateCva, value);
                 if (_isUpdateCva)
                 {
-                    JobOperation = ImageInfo.Solutions.JobOperation.UpdateCva;
+                    JobOperation = ImageInfo.Solutions.JobOperation.UpdateCVA;
                 }
             }
         }
@@ -328,7 +328,7 @@ namespace ImagePal.ViewModel
                 if (_isCreateDriverPack)
                 {
                     // A driver pack is run as an Extract operation.
-                    JobOperation = ImageInfo.Solutions.JobOperation.Extract;
+                    JobOperation = ImageInfo.Solutions.JobOperation.DownloadAndExtract;
                 }
             }
         }

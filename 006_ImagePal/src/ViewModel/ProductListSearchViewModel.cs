@@ -2,10 +2,7 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using ImageInfo;
-using ImageInfo.SoftPaqUpdate.ViewModel;
 using ImagePal.Common;
-using ImagePal.Common.Interfaces;
-using ImagePal.VPro.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -349,7 +346,7 @@ namespace ImagePal.ViewModel
                             };
                             newProduct.SystemIdList.Add(platform.SystemID);
                             newProduct.ProductID = product.ID;
-                            newProduct.DPBCompliant = product.DPBCompliant;
+                            newProduct.DPBCompliant = string.Equals(product.DPBCompliant, "true", StringComparison.OrdinalIgnoreCase);
                             newProduct.OSList = new List<OSInfo>();
 
                             foreach (var os in platform.OSes)

@@ -131,7 +131,7 @@ namespace ImagePal.ViewModel
 
                 string folder;
                 // Falls back to the program data folder when no report folder is configured.
-                if (!CfgSettings.Default.GetReportFolder(out folder))
+                if (!CfgSettings.Default.GetReportFolder(out folder, false))
                 {
                     folder = CfgSettings.Default.ProgramDataFolder(true);
                 }
@@ -176,11 +176,11 @@ namespace ImagePal.ViewModel
                 // Preemptively set the UserPwdStatus value
                 var downloadSolutionService = DownloadSolutionSrv;
                 // Usage is None only when both flags are exactly true. A null flag counts as false
-                // and gives Plain.
+                // and gives Use.
                 downloadSolutionService.BiosAdminPasswordUsage = (ViewModelLocator.AnalyzeImageSecurity.SecurityCenter.IsBeamEnabled == true)
                     && (ViewModelLocator.AnalyzeImageSecurity.SecurityCenter.IsSecurePlatformManagementProvisioned == true)
                     ? PasswordBIOSAdmin.Usage.None
-                    : PasswordBIOSAdmin.Usage.Plain;
+                    : PasswordBIOSAdmin.Usage.Use;
 
                 // With a repository in use, the dialog opens even when CanDownload reports false.
                 if (Settings.Default.UseRepository || DownloadSolutionSrv.CanDownload())
@@ -254,7 +254,7 @@ namespace ImagePal.ViewModel
         {
             // The auto-report path only writes the CSV. Selection changes and downloads happen
             // only on the other path.
-            if (AppParam.Action == ImageInfo.Solutions.JobOperation.Scan && Settings.Default.Action == AppParam.STR_ACTION_AUTOREPORT)
+            if (AppParam.Action == ImageInfo.Solutions.JobOperation.List && Settings.Default.Action == AppParam.STR_ACTION_AUTOREPORT)
             {
                 HandleAutoReport();
             }
@@ -264,7 +264,7 @@ namespace ImagePal.ViewModel
 
                 // The selection steps run in this order after the base handling: critical
                 // selection, the install-type filters, then UWP.
-                if (AppParam.Selections.Contains(RecommendationsAnalysis.SelectComponentsOption.SelectCritical))
+                if (AppParam.Selections.Contains(RecommendationsAnalysis.SelectComponentsOption.Critical))
                 {
                     ((RecommendationsAnalysis)Recommendations).CheckCritical(true, AppParam.Categories);
                 }
@@ -286,7 +286,7 @@ namespace ImagePal.ViewModel
 
 
                 // Non-scan actions go straight to download. A scan only rebuilds the HTML results.
-                if (AppParam.Action != Solutions.JobOperation.Scan)
+                if (AppParam.Action != Solutions.JobOperation.List)
                 {
                     OnGetSolutions();
                 }

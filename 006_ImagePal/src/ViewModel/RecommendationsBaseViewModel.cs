@@ -13,8 +13,8 @@ using System.Windows.Navigation;
 using GalaSoft.MvvmLight.Command;
 using ImageInfo;
 using ImageInfo.Interfaces;
-using ImageInfo.RecommendationsAnalysis;
-using ImageInfo.Solutions;
+using static ImageInfo.RecommendationsAnalysis;
+using static ImageInfo.Solutions;
 using HPIAResources;
 
 namespace ImagePal.ViewModel
@@ -193,7 +193,7 @@ namespace ImagePal.ViewModel
                 return (SolutionsHTMLReport)Activator.CreateInstance(SolutionHtmlReportType, param);
             }
 
-            return new SolutionsHTMLReport(fs);
+            return new SolutionsHTMLReport(fs, null);
         }
 
         public override void SetDisplayData(string filters)
@@ -223,7 +223,7 @@ namespace ImagePal.ViewModel
                 // Clears every selection first. Only the categories passed on the command line get
                 // checked, and only when the "all" selection option was given.
                 Recommendations.CheckAll(false);
-                if (AppParam.Selections.Contains(SelectComponentsOption.all) && AppParam.Categories != null)
+                if (AppParam.Selections.Contains(SelectComponentsOption.All) && AppParam.Categories != null)
                     foreach (var item in AppParam.Categories)
                         Recommendations.Check(item, true);
                 rtnVal = true;
@@ -271,7 +271,7 @@ namespace ImagePal.ViewModel
 
                         // Return codes exist only when the job did more than download, so a plain
                         // download leaves this section out.
-                        if (jobOperation != JobOperation.download)
+                        if (jobOperation != JobOperation.DownloadOnly)
                             sw.DownloadedSolutionsReturnCodes(successfullyDownloaded);
 
                         // The advisories card and its table header are always written. Rows are

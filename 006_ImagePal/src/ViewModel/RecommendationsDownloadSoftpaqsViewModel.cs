@@ -2,7 +2,6 @@ using HPIAResources;
 using ImageInfo;
 using ImageInfo.Interfaces;
 using ImagePal.Properties;
-using ImagePal.View;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -433,7 +432,7 @@ namespace ImagePal.ViewModel
                                 }
 
                                 // Extract the Softpaq 
-                                if (AppParam.Action == JobOperation.Extract && downloadInfo[0].IsDownloaded)
+                                if (AppParam.Action == JobOperation.DownloadAndExtract && downloadInfo[0].IsDownloaded)
                                 {
                                     // The extract folder is "sp" followed by the line exactly as
                                     // read, for example sp12345 under the unpack folder.
@@ -513,7 +512,7 @@ namespace ImagePal.ViewModel
                         // The true flag distinguishes this metadata-only fetch from the full
                         // download in OnGetSolutions. The return value and the result lists are
                         // not used here.
-                        DownloadSolutionSrv.DownloadSolutions(recommendations, downloadFolder, JobOperation.Download, ref dItems /*success*/, ref fItems /*failed*/, true, null);
+                        DownloadSolutionSrv.DownloadSolutions(recommendations, downloadFolder, JobOperation.DownloadOnly, ref dItems /*success*/, ref fItems /*failed*/, true, null);
                     }
                 }
             }

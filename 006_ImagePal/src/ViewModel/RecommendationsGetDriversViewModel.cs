@@ -134,7 +134,7 @@ namespace ImagePal.ViewModel
                         report.EndCard();
                         report.FailedDownloadedSolutions(failedToDownload);
 
-                        if (jobOperation != Solutions.JobOperation.CheckForUpdates)
+                        if (jobOperation != Solutions.JobOperation.List)
                         {
                             report.DownloadedSolutionsReturnCodes(successfullyDownloaded);
                         }

@@ -35,7 +35,7 @@ namespace ImagePal.ViewModel
         #region Properties
         //Summary data;
 
-        private TRSystemInfo.SummaryDisplay _systemInfoSummaryDisplay = null;
+        private TRSystemInfo.SummaryDisplay _systemInfoSummaryDisplay;
         public TRSystemInfo.SummaryDisplay SystemInfoSummaryDisplay
         {
             get { return _systemInfoSummaryDisplay; }
@@ -45,7 +45,7 @@ namespace ImagePal.ViewModel
             }
         }
 
-        private TRSecurityCenter.SummaryDisplay _securityCenter = null;
+        private TRSecurityCenter.SummaryDisplay _securityCenter;
         public TRSecurityCenter.SummaryDisplay SecurityCenter
         {
             get { return _securityCenter; }
@@ -55,7 +55,7 @@ namespace ImagePal.ViewModel
             }
         }
 
-        private TRSoftwareInstalled.SummaryDisplay _installedSoftware = null;
+        private TRSoftwareInstalled.SummaryDisplay _installedSoftware;
         public TRSoftwareInstalled.SummaryDisplay InstalledSoftware
         {
             get { return _installedSoftware; }
@@ -65,7 +65,7 @@ namespace ImagePal.ViewModel
             }
         }
 
-        private TRQFEs.SummaryDisplay _installedQfes = null;
+        private TRQFEs.SummaryDisplay _installedQfes;
         public TRQFEs.SummaryDisplay InstalledQfes
         {
             get { return _installedQfes; }
@@ -76,7 +76,7 @@ namespace ImagePal.ViewModel
         }
 
 
-        private TRBIOSSettings.SummaryDisplay _biosSettings = null;
+        private TRBIOSSettings.SummaryDisplay _biosSettings;
         public TRBIOSSettings.SummaryDisplay BiosSettings
         {
             get { return _biosSettings; }
@@ -86,7 +86,7 @@ namespace ImagePal.ViewModel
             }
         }
         
-        private TRDevices.SummaryDisplay _devicesInfo = null;
+        private TRDevices.SummaryDisplay _devicesInfo;
         public TRDevices.SummaryDisplay DevicesInfo
         {
             get { return _devicesInfo; }
@@ -96,7 +96,7 @@ namespace ImagePal.ViewModel
             }
         }
 
-        private TRFirmware.SummaryDisplay _firmwareInfo = null;
+        private TRFirmware.SummaryDisplay _firmwareInfo;
         public TRFirmware.SummaryDisplay FirmwareInfo
         {
             get { return _firmwareInfo; }

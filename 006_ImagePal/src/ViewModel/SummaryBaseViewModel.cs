@@ -1,8 +1,5 @@
 using ImageInfo;
 using ImagePal.Common;
-using ImagePal.Common.Common;
-using ImagePal.Common.Interfaces;
-using ImagePal.VPro.ModelView;
 using System.Runtime.CompilerServices;
 using System.Security.Policy;
 

@@ -1,7 +1,7 @@
 using HPIAResources;
 using ImageInfo;
 using ImageInfo.Interfaces;
-using ImageInfo.TROSMigration;
+using static ImageInfo.TROSMigration;
 using ImageInfo.ViewModel;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using ImagePal.Model;
 using ImageInfo;
 using System;
 using System.Collections.Generic;
@@ -59,7 +58,7 @@ namespace ImagePal.ViewModel
             get
             {
                 // Return a new list with only the products that are selected by the user and have at least one OS
-                return new ProductInfoCollection(EditableMyProductsList.Where(i => i.IsSelected == true && i.OSList.Count > 0));
+                return new ProductInfoCollection(EditableMyProductsList.Where(i => i.IsSelected == true && i.OSList.Count > 0), null, null);
             }
         }
 
@@ -617,7 +616,7 @@ namespace ImagePal.ViewModel
                     foreach (OSInfo os in selectedProduct.OSList)
                     {
                         // isSupported is computed for each OS but nothing reads it afterwards.
-                        var platforms = ImageInfo.SupportedPlatforms.PlatformInfoFromId(TabSupportedPlatforms.SupportedPlatforms, selectedProduct.ProductID, true);
+                        var platforms = ImageInfo.SupportedPlatforms.PlatformInfoFromId(ImageInfo.SupportedPlatforms.Items, selectedProduct.ProductID, true);
                         bool isSupported = false;
 
                         if ((platforms != null) && (platforms.Length > 0))

@@ -1056,7 +1056,7 @@ namespace ImagePal.ViewModel
             return sb.ToString();
         }
 
-        private void AddHtmlDataToStringBuildInColOrder(StringBuilder sb, List<DataGridColumn> orderedColumns, ExtendedUpdateInfo info)
+        internal void AddHtmlDataToStringBuildInColOrder(StringBuilder sb, List<DataGridColumn> orderedColumns, ExtendedUpdateInfo info)
         {
             // Build a list, and concatenate later in a single operation, due to many reports showing performance issue because StringBuilder.Append operations showed up excessively as a CPU hotspot
             List<string> fields = new List<string>();
@@ -1098,7 +1098,7 @@ namespace ImagePal.ViewModel
                     fields.Add(string.Format("[<span class=\"releaseNotes\"><a href=\"https://{0}\" Target=\"_blank\">{1}</a></span>]", info.ReleaseNotesUrl, Strings.NOTES));
                     fields.Add(string.Format("[<span class=\"cvaField\"><a href=\"https://{0}\" Target=\"_blank\">{1}</a></span>]", info.CvaUrl, Strings.CVA));
 
-                    if (info.ContentTypes.HasFlag(Solution.ContentType.UWP))
+                    if (info.ContentTypes.HasFlag(Solution.ContentType.Uwp))
                     {
                         fields.Add(string.Format("[<span class=\"uwpField\"><a href=\"{0}\" Target=\"_blank\">{1}</a></span>]", Solution.UpdateInfo.UwpUrl, Strings.APP_TYPE_UWP));
                     }
@@ -1178,7 +1178,7 @@ namespace ImagePal.ViewModel
                 }
                 else if (column.Header.ToString() == Strings.LIST_HDR_INSTALL_NOTES)
                 {
-                    if (info.ContentTypes.HasFlag(Solution.ContentType.UWP))
+                    if (info.ContentTypes.HasFlag(Solution.ContentType.Uwp))
                     {
                         fields.Add(string.Format("<td><a href={0}>{1}</a>", Solution.UpdateInfo.UwpUrl, Strings.INSTALL_NOTES_UWP));
                     }
@@ -1483,7 +1483,7 @@ namespace ImagePal.ViewModel
             AreAllSoftpaqsSelected = isChecked;
         }
 
-        private static void AddDataToCSVStringBuilderInColumnDisplayOrder(StringBuilder sb, List<string> fields, List<DataGridColumn> orderedColumns, ExtendedUpdateInfo info)
+        internal static void AddDataToCSVStringBuilderInColumnDisplayOrder(StringBuilder sb, List<string> fields, List<DataGridColumn> orderedColumns, ExtendedUpdateInfo info)
         {
             foreach (DataGridColumn column in orderedColumns)
             {
@@ -1519,7 +1519,7 @@ namespace ImagePal.ViewModel
 
                     ContentTypeToVisibilityConverter convert = new ContentTypeToVisibilityConverter();
 
-                    if ((Visibility)convert.Convert(info.ContentTypes, null, Solution.ContentType.UWP.ToString(), null) == Visibility.Visible)
+                    if ((Visibility)convert.Convert(info.ContentTypes, null, Solution.ContentType.Uwp.ToString(), null) == Visibility.Visible)
                     {
                         fields.Add(Strings.TRUE);
                     }
@@ -1579,7 +1579,7 @@ namespace ImagePal.ViewModel
                 {
                     ContentTypeToVisibilityConverter convert = new ContentTypeToVisibilityConverter();
 
-                    if ((Visibility)convert.Convert(info.ContentTypes, null, Solution.ContentType.UWP.ToString(), null) == Visibility.Visible)
+                    if ((Visibility)convert.Convert(info.ContentTypes, null, Solution.ContentType.Uwp.ToString(), null) == Visibility.Visible)
                     {
                         fields.Add(Solution.UpdateInfo.UwpUrl);
                     }
