@@ -79,11 +79,11 @@ namespace ImagePal
             // Extract. IsChecked is bool?, so the cast throws if it is ever null.
             if ((bool)(rbDownloadOnly.IsChecked))
             {
-                JobOperation = ImageInfo.Solutions.JobOperation.Download;
+                JobOperation = ImageInfo.Solutions.JobOperation.DownloadOnly;
             }
             else
             {
-                JobOperation = ImageInfo.Solutions.JobOperation.Extract;
+                JobOperation = ImageInfo.Solutions.JobOperation.DownloadAndExtract;
             }
             locator.GetDriverWndViewModel.DownloadFolder = tbDownloadFolder.Text.Trim();
             GoDownload = true;

@@ -146,15 +146,15 @@ namespace ImagePal
             // it is ever null.
             if ((bool)(rbDownloadOnly.IsChecked))
             {
-                JobOperation = ImageInfo.Solutions.JobOperation.Download;
+                JobOperation = ImageInfo.Solutions.JobOperation.DownloadOnly;
             }
             else if (rbExtract.IsChecked == true || tbCreateDriverPack.Visibility == Visibility.Visible)
             {
-                JobOperation = ImageInfo.Solutions.JobOperation.Extract;
+                JobOperation = ImageInfo.Solutions.JobOperation.DownloadAndExtract;
             }
             else
             {
-                JobOperation = ImageInfo.Solutions.JobOperation.Install;
+                JobOperation = ImageInfo.Solutions.JobOperation.DownloadAndInstall;
             }
 
             // Remember download option for this session
@@ -167,17 +167,17 @@ namespace ImagePal
             // With usage None no password object is built and no password file is written.
             if (BIOSAdminPasswordUsage != ImageInfo.PasswordBIOSAdmin.Usage.None)
             {
-                if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.ClearPassword)
+                if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.Use)
                 {
                     // Each usage passes only the passwords whose prompts SetupPasswordPrompts
                     // shows: the current one to clear, the new one to set, and both to update.
                     BIOSAdminPassword = new ImageInfo.PasswordBIOSAdmin(BIOSAdminPasswordUsage, tbBIOSAdminCurrentPassword.SecurePassword, null);
                 }
-                else if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.SetPassword)
+                else if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.Set)
                 {
                     BIOSAdminPassword = new ImageInfo.PasswordBIOSAdmin(BIOSAdminPasswordUsage, null, tbBIOSAdminNewPassword.SecurePassword);
                 }
-                else if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.UpdatePassword)
+                else if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.Change)
                 {
                     BIOSAdminPassword = new ImageInfo.PasswordBIOSAdmin(BIOSAdminPasswordUsage, tbBIOSAdminCurrentPassword.SecurePassword, tbBIOSAdminNewPassword.SecurePassword);
                 }
@@ -205,15 +205,15 @@ namespace ImagePal
             gdBIOSAdminCurrentPassword.Visibility = Visibility.Collapsed;
             gdBIOSAdminNewPassword.Visibility = Visibility.Collapsed;
 
-            if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.ClearPassword)
+            if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.Use)
             {
                 gdBIOSAdminCurrentPassword.Visibility = Visibility.Visible;
             }
-            else if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.SetPassword)
+            else if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.Set)
             {
                 gdBIOSAdminNewPassword.Visibility = Visibility.Visible;
             }
-            else if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.UpdatePassword)
+            else if (BIOSAdminPasswordUsage == ImageInfo.PasswordBIOSAdmin.Usage.Change)
             {
                 gdBIOSAdminCurrentPassword.Visibility = Visibility.Visible;
                 gdBIOSAdminNewPassword.Visibility = Visibility.Visible;

@@ -33,7 +33,7 @@ namespace ImagePal
 
             // Silent mode runs GoGetSolutions without showing the dialog, so these values and the
             // restored check states are what it uses.
-            this.JobOperation = Solutions.JobOperation.DownloadExtract;
+            this.JobOperation = Solutions.JobOperation.DownloadAndExtract;
             this.AllowInstall = allowInstall;
             this.BIOSAdminPasswordUsage = biosAdminPasswordUsage;
             this.GoDownload = false;
@@ -142,15 +142,15 @@ namespace ImagePal
         {
             if (this.rbDownloadOnly.IsChecked.Value)   // Download only
             {
-                this.JobOperation = Solutions.JobOperation.Download;
+                this.JobOperation = Solutions.JobOperation.DownloadOnly;
                 if (this.cbExtractFiles.IsChecked.Value)
                 {
-                    this.JobOperation = Solutions.JobOperation.DownloadExtract;
+                    this.JobOperation = Solutions.JobOperation.DownloadAndExtract;
                 }
             }
             else
             {
-                this.JobOperation = Solutions.JobOperation.DownloadExtractInstall;
+                this.JobOperation = Solutions.JobOperation.DownloadAndInstall;
             }
 
             _LastRBDownloadOnly = this.rbDownloadOnly.IsChecked.Value;
@@ -160,21 +160,21 @@ namespace ImagePal
 
 
             // Which password boxes are read for each usage must match which boxes
-            // SetupPasswordPrompts shows. Set reads the current box, Change the new box, and Clear
+            // SetupPasswordPrompts shows. Use reads the current box, Set the new box, and Change
             // both.
             if (this.BIOSAdminPasswordUsage != PasswordBIOSAdmin.Usage.None)
             {
-                if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Set)   // Set
+                if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Use)
                 {
-                    this.BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Set, this.tbBIOSAdminCurrentPassword.SecurePassword, null);
+                    this.BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Use, this.tbBIOSAdminCurrentPassword.SecurePassword, null);
                 }
-                else if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Change)   // Change
+                else if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Set)
                 {
-                    this.BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Change, null, this.tbBIOSAdminNewPassword.SecurePassword);
+                    this.BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Set, null, this.tbBIOSAdminNewPassword.SecurePassword);
                 }
-                else if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Clear)   // Clear
+                else if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Change)
                 {
-                    this.BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Clear, this.tbBIOSAdminCurrentPassword.SecurePassword, this.tbBIOSAdminNewPassword.SecurePassword);
+                    this.BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Change, this.tbBIOSAdminCurrentPassword.SecurePassword, this.tbBIOSAdminNewPassword.SecurePassword);
                 }
                 // The password file is written into the download folder, so the folder must exist
                 // first. CreateDirectory does nothing if it already exists. If either call throws,
@@ -197,15 +197,15 @@ namespace ImagePal
             this.gbBIOSAdminPassword.Visibility = this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.None ? Visibility.Collapsed : Visibility.Visible;
             this.gdBIOSAdminCurrentPassword.Visibility = Visibility.Collapsed;
             this.gdBIOSAdminNewPassword.Visibility = Visibility.Collapsed;
-            if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Set) // Set BIOS password
+            if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Use) // Use the current BIOS password
             {
                 this.gdBIOSAdminCurrentPassword.Visibility = Visibility.Visible;
             }
-            else if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Change) // Change BIOS password
+            else if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Set) // Set a first BIOS password
             {
                 this.gdBIOSAdminNewPassword.Visibility = Visibility.Visible;
             }
-            else if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Clear) // Remove BIOS password
+            else if (this.BIOSAdminPasswordUsage == PasswordBIOSAdmin.Usage.Change) // Change the BIOS password
             {
                 this.gdBIOSAdminCurrentPassword.Visibility = Visibility.Visible;
                 this.gdBIOSAdminNewPassword.Visibility = Visibility.Visible;

@@ -1,5 +1,5 @@
 using ImageInfo;
-using ImageInfo.TROSMigration;
+using static ImageInfo.TROSMigration;
 using ImagePal.ViewModel;
 using System.Collections.Generic;
 using System.Windows;

@@ -1,4 +1,4 @@
-using ImageInfo.TRAdvisory;
+using static ImageInfo.TRAdvisory;
 using System.Windows;
 using System.Windows.Controls;
 

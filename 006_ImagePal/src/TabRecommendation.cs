@@ -9,7 +9,7 @@ using System.Data;
 using ImageInfo;
 using ImagePal.Properties;
 using ImagePal.ViewModel;
-using GALRIREXResources;
+using HPIAResources;
 using static ImagePal.ViewModel.RecommendationsBaseViewModel;
 
 namespace ImagePal
@@ -459,15 +459,15 @@ namespace ImagePal
             // refreshing groups, then the other driver pack is cleared, and only the last call
             // refreshes the group boxes.
             CheckRecommendedItems(false, true);
-            CheckAllCategoryItems(RecommendationCategory.CustomPack, false, false, false);
-            CheckAllCategoryItems(RecommendationCategory.HpPack, true, true, true);
+            CheckAllCategoryItems(RecommendationCategory.DPBDrivers, false, false, false);
+            CheckAllCategoryItems(RecommendationCategory.DriverPack, true, true, true);
         }
 
         protected void CheckAllRecommendedAndCustomDriverPack()
         {
             CheckRecommendedItems(false, true);
-            CheckAllCategoryItems(RecommendationCategory.HpPack, false, false, false);
-            CheckAllCategoryItems(RecommendationCategory.CustomPack, true, true, true);
+            CheckAllCategoryItems(RecommendationCategory.DriverPack, false, false, false);
+            CheckAllCategoryItems(RecommendationCategory.DPBDrivers, true, true, true);
         }
 
         public virtual void SelectComponentsSelectionChanged(object sender, RoutedEventArgs e)

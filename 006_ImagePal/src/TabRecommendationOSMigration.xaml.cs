@@ -1,8 +1,5 @@
-using Compress;
 using GalaSoft.MvvmLight;
 using HPIAResources;
-using ImagePal.Model;
-using ImagePal.View;
 using ImageInfo;
 using System;
 using System.Linq;

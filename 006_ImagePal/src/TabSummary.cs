@@ -16,5 +16,9 @@ namespace ImagePal
         public SummaryBaseViewModel ViewModel { get; protected set; }
 
         public MainWindow MainWindow { get; protected set; }
+
+        public virtual void SetDisplayData(bool showData = true) { }
+
+        public virtual void SaveResults(ImageInfo.ResultsHTML s, string targetConfig, string baseConfig) { }
     }
 }

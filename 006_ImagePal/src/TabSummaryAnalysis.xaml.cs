@@ -37,7 +37,7 @@ namespace ImagePal
             // running.
             if (TRService.Default.ReferenceGeneralInfo.FromHP)
             {
-                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.SoftwareUpgrade);
+                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.Software);
                 return;
             }
 
@@ -56,7 +56,7 @@ namespace ImagePal
             // references, otherwise the drivers analysis view.
             if (TRService.Default.ReferenceGeneralInfo.FromHP)
             {
-                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.DriverUpgrade);
+                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.Drivers);
                 return;
             }
 
@@ -76,7 +76,7 @@ namespace ImagePal
             // when the reference is FromHP.
             if (TRService.Default.ReferenceGeneralInfo.FromHP)
             {
-                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.BiosAttribute);
+                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.BIOS);
                 return;
             }
 
@@ -96,7 +96,7 @@ namespace ImagePal
             // unlike the other rows.
             if (TRService.Default.ReferenceGeneralInfo.FromHP)
             {
-                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.QfesUpgrade);
+                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.QFEs);
                 return;
             }
 
@@ -114,7 +114,7 @@ namespace ImagePal
             // other reference images.
             if (TRService.Default.ReferenceGeneralInfo.FromHP)
             {
-                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.BiosSettingPasswords);
+                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.BIOSPassword);
             }
         }
 
@@ -129,7 +129,7 @@ namespace ImagePal
             // otherwise the firmware analysis view.
             if (TRService.Default.ReferenceGeneralInfo.FromHP)
             {
-                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.FirmwareUpgrade);
+                ViewModelLocator.RecommendationsAnalyzeImage.SelectFirstItemInCategoryFunc(RecommendationCategory.Firmware);
                 return;
             }
 

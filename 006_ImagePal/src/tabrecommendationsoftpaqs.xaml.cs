@@ -378,7 +378,7 @@ namespace ImagePal
                             }
                         }
                         else
-                        if (i.Text == Strings.SELECT_COMPONENTS_UWP && (l.ContentTypes & ContentType.UWP) == ContentType.UWP)
+                        if (i.Text == Strings.SELECT_COMPONENTS_UWP && (l.ContentTypes & ContentType.Uwp) == ContentType.Uwp)
                         {
                             isSelected = true;
                         }

@@ -1,8 +1,7 @@
 using GalaSoft.MvvmLight.Messaging;
-using GALRIREXResources;
+using HPIAResources;
 using ImageInfo;
 using ImageInfo.Interfaces;
-using ImageInfo.ServerSearch;
 using ImagePal.ViewModel;
 using System.Data;
 using System.Windows;
