@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using IXVEVO.Server.MIK.SDKCore.Plugins;
 using Microsoft.ConfigurationManagement.DesiredConfigurationManagement;
 using Microsoft.ConfigurationManagement.ManagementProvider;
 using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
@@ -44,7 +43,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Example
             if (result != MIKResult.SUCCESS)
                 return Fail("Unable to create the baseline: " + result);
 
-            PlatformRecoveryPlugin plugin = new PlatformRecoveryPlugin(core.mikSCCM, baseline.Name);
+            MIKPlugin plugin = core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY, baseline.Name);
             if (plugin.InitializeCISettingsDictionary(new Dictionary<string, object> { { "withPasswordPlainText", "" }, { "PlatformRecovery", "Disable" } }) != ReturnType.SUCCESS)
                 return Fail("Unable to build the policy settings");
             MIKCI mikCI = new MIKCI(core.mikSCCM);

@@ -17,17 +17,6 @@ namespace IXVEVO.Server.MIK.SDKCore
         private static readonly Dictionary<FeatureType, string> pluginNames = new Dictionary<FeatureType, string>
         {
             { FeatureType.Biospassword, "BIOS Password" },
-            { FeatureType.BIOSConfiguration, "BIOS Configuration" },
-            { FeatureType.SYSTEM_MANAGEMENT, "System Management" },
-            { FeatureType.SURE_START_POLICY, "Sure Start" },
-            { FeatureType.DEVICE_GUARD_POLICY, "Device Guard" },
-            { FeatureType.POWER_MGMT_POLICY, "Power Management" },
-            { FeatureType.CLIENT_SECURITY_POLICY, "Client Security" },
-            { FeatureType.DEVICE_ACCESS_MANAGER_POLICY, "Device Access Manager" },
-            { FeatureType.TPM_FIRMWARE_UPDATE_POLICY, "TPM Firmware Update" },
-            { FeatureType.WORK_WISE_POLICY, "Work Wise" },
-            { FeatureType.BCU_POLICY, "BIOS Configuration Utility" },
-            { FeatureType.SURE_VIEW_POLICY, "Sure View" },
             { FeatureType.P21_PROVISION_POLICY, "P21 Provision" },
             { FeatureType.PLATFORM_RECOVERY_POLICY, "Platform Recovery" }
         };

@@ -101,8 +101,6 @@ namespace IXVEVO.Server.MIK.UI.Templates.Interfaces
         StartPageInfo StartPageInfo { get; }
         Func<Dictionary<string, object>, Dictionary<string, object>, bool> DictionaryComparer { get; }
         List<PluginSummaryData> SummaryPageData { get; }
-        Dictionary<string, string> SummaryGroups { get; }
-        Dictionary<string, object> SummaryDataDictionary { get; }
         event Action ClosePolicy;
     }
 

@@ -67,13 +67,9 @@ namespace Microsoft.ConfigurationManagement.ApplicationManagement
         public DeploymentType(Installer installer, string technology, string hostType)
         {
             Installer = installer;
-            Technology = technology;
-            HostType = hostType;
         }
 
         public Installer Installer { get; }
-        public string Technology { get; }
-        public string HostType { get; }
         public string Title { get; set; }
         public string Description { get; set; }
     }
@@ -81,7 +77,6 @@ namespace Microsoft.ConfigurationManagement.ApplicationManagement
     public class Content
     {
         public string Location { get; set; }
-        public List<string> Files { get; } = new List<string>();
         public ContentHandlingMode OnFastNetwork { get; set; }
         public ContentHandlingMode OnSlowNetwork { get; set; }
         public bool FallbackToUnprotectedDP { get; set; }
@@ -89,23 +84,13 @@ namespace Microsoft.ConfigurationManagement.ApplicationManagement
 
     public class ContentRef
     {
-        public ContentRef(Content content)
-        {
-            Content = content;
-        }
-
-        public Content Content { get; }
+        public ContentRef(Content content) { }
     }
 
     public static class ContentImporter
     {
-        /// <summary>Content holding the files of the folder.</summary>
-        public static Content CreateContentFromFolder(string folder)
-        {
-            Content content = new Content { Location = folder };
-            content.Files.AddRange(System.IO.Directory.GetFiles(folder, "*", System.IO.SearchOption.AllDirectories));
-            return content;
-        }
+        /// <summary>Content whose source is the folder.</summary>
+        public static Content CreateContentFromFolder(string folder) => new Content { Location = folder };
     }
 }
 

@@ -64,13 +64,11 @@ namespace Microsoft.ConfigurationManagement.DesiredConfigurationManagement
             AuthoringScopeId = authoringScopeId;
             LogicalName = logicalName;
             PackageVersion = packageVersion;
-            ItemType = itemType;
         }
 
         public string AuthoringScopeId { get; }
         public string LogicalName { get; }
         public int PackageVersion { get; }
-        public ConfigurationItemType ItemType { get; }
     }
 
     public class SettingsContainer
@@ -125,18 +123,7 @@ namespace Microsoft.ConfigurationManagement.DesiredConfigurationManagement
 
     public class Annotation
     {
-        public Annotation(string displayName, string id, string description, string helpText)
-        {
-            DisplayName = displayName;
-            Id = id;
-            Description = description;
-            HelpText = helpText;
-        }
-
-        public string DisplayName { get; }
-        public string Id { get; }
-        public string Description { get; }
-        public string HelpText { get; }
+        public Annotation(string displayName, string id, string description, string helpText) { }
     }
 }
 

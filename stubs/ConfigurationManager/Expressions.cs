@@ -1,6 +1,6 @@
 // Stand-in for the systems-management server's SDK (DesiredConfigurationManagement expressions and
 // rules): plain data holders, not the real product. The server evaluates rules on the clients; the
-// stand-in only keeps them.
+// stand-in keeps only what its callers read back (a rule's name and expected value).
 using Microsoft.ConfigurationManagement.DesiredConfigurationManagement;
 using Microsoft.ConfigurationManagement.DesiredConfigurationManagement.ExpressionOperators;
 using Microsoft.SystemsManagementServer.DesiredConfigurationManagement.Expressions;
@@ -15,11 +15,9 @@ namespace Microsoft.SystemsManagementServer.DesiredConfigurationManagement.Expre
     {
         public Expression(ExpressionOperator expressionOperator, CustomCollection<ExpressionBase> operands)
         {
-            Operator = expressionOperator;
             Operands = operands;
         }
 
-        public ExpressionOperator Operator { get; }
         public CustomCollection<ExpressionBase> Operands { get; }
     }
 
@@ -30,57 +28,27 @@ namespace Microsoft.SystemsManagementServer.DesiredConfigurationManagement.Expre
         public ConstantValue(string value, DataType dataType)
         {
             Value = value;
-            DataType = dataType;
         }
 
         public string Value { get; set; }
-        public DataType DataType { get; }
     }
 
     public class SettingReference : ExpressionBase
     {
         public SettingReference(string authoringScopeId, string logicalName, int version, string settingLogicalName,
-            DataType dataType, ConfigurationItemSettingSourceType sourceType, bool isUserContext)
-        {
-            AuthoringScopeId = authoringScopeId;
-            LogicalName = logicalName;
-            Version = version;
-            SettingLogicalName = settingLogicalName;
-            DataType = dataType;
-            SourceType = sourceType;
-            IsUserContext = isUserContext;
-        }
+            DataType dataType, ConfigurationItemSettingSourceType sourceType, bool isUserContext) { }
 
-        public string AuthoringScopeId { get; }
-        public string LogicalName { get; }
-        public int Version { get; }
-        public string SettingLogicalName { get; }
-        public DataType DataType { get; }
-        public ConfigurationItemSettingSourceType SourceType { get; }
-        public bool IsUserContext { get; }
         public ConfigurationItemSettingMethodType MethodType { get; set; }
     }
 
     public class RuleExpression : ExpressionBase
     {
-        public RuleExpression(string ruleId)
-        {
-            RuleId = ruleId;
-        }
-
-        public string RuleId { get; }
+        public RuleExpression(string ruleId) { }
     }
 
     public class OperatingSystemExpression : ExpressionBase
     {
-        public OperatingSystemExpression(ExpressionOperator expressionOperator, CustomCollection<RuleExpression> operands)
-        {
-            Operator = expressionOperator;
-            Operands = operands;
-        }
-
-        public ExpressionOperator Operator { get; }
-        public CustomCollection<RuleExpression> Operands { get; }
+        public OperatingSystemExpression(ExpressionOperator expressionOperator, CustomCollection<RuleExpression> operands) { }
     }
 }
 
@@ -90,17 +58,11 @@ namespace Microsoft.SystemsManagementServer.DesiredConfigurationManagement.Rules
     {
         public Rule(string id, NoncomplianceSeverity severity, Annotation annotation, Expression expression)
         {
-            Id = id;
             Name = id;
-            Severity = severity;
-            Annotation = annotation;
             Expression = expression;
         }
 
-        public string Id { get; }
         public string Name { get; set; }
-        public NoncomplianceSeverity Severity { get; }
-        public Annotation Annotation { get; }
         public Expression Expression { get; }
         /// <summary>The expected value side of the rule's expression.</summary>
         public ExpressionBase SecondOperand => Expression.Operands.Count > 1 ? Expression.Operands[1] : null;
@@ -109,11 +71,6 @@ namespace Microsoft.SystemsManagementServer.DesiredConfigurationManagement.Rules
 
     public class PlatformApplicabilityConditionRule
     {
-        public PlatformApplicabilityConditionRule(OperatingSystemExpression expression)
-        {
-            Expression = expression;
-        }
-
-        public OperatingSystemExpression Expression { get; }
+        public PlatformApplicabilityConditionRule(OperatingSystemExpression expression) { }
     }
 }

@@ -21,7 +21,7 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider
     }
 
     /// <summary>A connection to one site; Connect (WqlConnectionManager) binds it to the site's store.</summary>
-    public abstract class ConnectionManagerBase : IDisposable
+    public abstract class ConnectionManagerBase
     {
         internal SiteStore site;
 
@@ -49,8 +49,6 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider
             => Site.ExecuteMethod(this, className, methodName, methodParameters);
 
         public void Close() => site = null;
-
-        public void Dispose() => Close();
     }
 
     /// <summary>One instance (or, for query results, a list of instances) of a server class.</summary>

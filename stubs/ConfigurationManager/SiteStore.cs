@@ -28,7 +28,7 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider
 
         static readonly Regex selectPattern = new Regex(@"^\s*select\s+.+?\s+from\s+(\w+)(?:\s+where\s+(.+?))?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         static readonly Regex pathPattern = new Regex(@"^\s*(\w+)\.(.+?)\s*$", RegexOptions.Singleline);
-        static readonly Regex conditionPattern = new Regex(@"\G\s*(?:\w+\.)?(\w+)\s*=\s*(?:'((?:[^'\\]|\\.)*)'|""((?:[^""\\]|\\.)*)""|([^\s,'""]+))\s*(and\b|,|$)", RegexOptions.IgnoreCase);
+        static readonly Regex conditionPattern = new Regex(@"\G\s*(?:\w+\.)?(\w+)\s*=\s*(?:'((?:[^'\\]|\\.)*)'|([^\s,']+))\s*(and\b|,|$)", RegexOptions.IgnoreCase);
 
         readonly Dictionary<string, List<Dictionary<string, object>>> classes = new Dictionary<string, List<Dictionary<string, object>>>(StringComparer.OrdinalIgnoreCase);
         int lastId = 16777216;
@@ -147,10 +147,10 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider
                 Match match = conditionPattern.Match(text, position);
                 if (!match.Success)
                     throw new SmsException(String.Format("Unsupported condition \"{0}\"", text));
-                string value = match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Success ? match.Groups[3].Value : match.Groups[4].Value;
+                string value = match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value;
                 conditions.Add(new KeyValuePair<string, string>(match.Groups[1].Value, Regex.Replace(value, @"\\(.)", "$1")));
                 position = match.Index + match.Length;
-                if (match.Groups[5].Length == 0)
+                if (match.Groups[4].Length == 0)
                     break;
             }
             return conditions;

@@ -38,7 +38,7 @@ namespace SDKCore.Tests
         [Fact]
         public void PSGenerator_fills_the_plugins_discovery_template()
         {
-            PSGenerator generator = new PSGenerator(new PlatformRecoveryPlugin(site.Core.mikSCCM, "Office"));
+            PSGenerator generator = new PSGenerator(site.Core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY, "Office"));
             generator.InitializePSGenerator();
 
             string script = generator.GeneratePSDiscoveryContent(FeatureType.PLATFORM_RECOVERY_POLICY, "Office: Recovery", new ProviderInfo(@"root\HP\InstrumentedServices\v1", "SW_HPHEPCPR", "exec"),
@@ -71,7 +71,7 @@ namespace SDKCore.Tests
         public void Builds_the_signed_P21_initial_provision_settings()
         {
             site.StoreP21Certificates();
-            P21ProvisionPlugin plugin = new P21ProvisionPlugin(site.Core.mikSCCM, "Office");
+            MIKPlugin plugin = site.Core.CreatePlugin(FeatureType.P21_PROVISION_POLICY, "Office");
             Dictionary<string, object> properties = new Dictionary<string, object> { { "withPasswordPlainText", "pw" }, { "P21CommandType", P21Commands.INITIAL_PROVISION } };
 
             Assert.Equal(ReturnType.SUCCESS, plugin.InitializeCISettingsDictionary(properties));
@@ -91,7 +91,7 @@ namespace SDKCore.Tests
         public void Builds_the_signed_Platform_Recovery_settings()
         {
             site.StoreP21Certificates();
-            PlatformRecoveryPlugin plugin = new PlatformRecoveryPlugin(site.Core.mikSCCM, "Office");
+            MIKPlugin plugin = site.Core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY, "Office");
             Dictionary<string, object> properties = new Dictionary<string, object>
             {
                 { "withPasswordPlainText", "" }, { "PlatformRecovery", "Enable" }, { "SchedulePlatformRecovery", "Enable" },
@@ -160,9 +160,9 @@ namespace SDKCore.Tests
             Assert.Null(RsaKeyHelper.keyFactory(bad + ".pem").modulus());
             Assert.Null(RsaKeyHelper.keyFactory(bad + ".txt"));
             Assert.Null(RsaKeyHelper.keyFactory(bad + ".missing.pem"));
-            Assert.Null(new PSGenerator(new PlatformRecoveryPlugin(site.Core.mikSCCM)).GeneratePSDiscoveryContent(FeatureType.PLATFORM_RECOVERY_POLICY, "x", null, "p", "v", "<x/>"));
-            Assert.Equal(ReturnType.INVALID_ARGUMENT, new PlatformRecoveryPlugin(site.Core.mikSCCM, "Office").InitializeCISettingsDictionary(new Dictionary<string, object>()));
-            Assert.Equal(ReturnType.FAILURE, new P21ProvisionPlugin(site.Core.mikSCCM, "Office").InitializeCISettingsDictionary(
+            Assert.Null(new PSGenerator(site.Core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY)).GeneratePSDiscoveryContent(FeatureType.PLATFORM_RECOVERY_POLICY, "x", null, "p", "v", "<x/>"));
+            Assert.Equal(ReturnType.INVALID_ARGUMENT, site.Core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY, "Office").InitializeCISettingsDictionary(new Dictionary<string, object>()));
+            Assert.Equal(ReturnType.FAILURE, site.Core.CreatePlugin(FeatureType.P21_PROVISION_POLICY, "Office").InitializeCISettingsDictionary(
                 new Dictionary<string, object> { { "withPasswordPlainText", "" }, { "P21CommandType", P21Commands.INITIAL_PROVISION } }));
             Assert.Equal(MIKResult.IncorrectSettings, new ImageAssistantPlugin2(site.Core.mikSCCM, "x").InitializeTSSettings(new Dictionary<string, object>()));
             Assert.Equal(MIKResult.PluginIDMissing, new ImageAssistantPlugin2(site.Core.mikSCCM, "x").TSRetrieveSettings(FeatureType.None, "x", out retrieved));

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using IXVEVO.Server.MIK.SDKCore;
-using IXVEVO.Server.MIK.SDKCore.Plugins;
 using Microsoft.ConfigurationManagement.DesiredConfigurationManagement;
 using Microsoft.ConfigurationManagement.ManagementProvider;
 using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
@@ -15,9 +14,9 @@ namespace SDKCore.Tests
 
         MIKCI CI => new MIKCI(site.Core.mikSCCM);
 
-        PlatformRecoveryPlugin Policy(BaselineConfigurationItem baseline, string policyVersion = "")
+        MIKPlugin Policy(BaselineConfigurationItem baseline, string policyVersion = "")
         {
-            PlatformRecoveryPlugin plugin = new PlatformRecoveryPlugin(site.Core.mikSCCM, baseline.Name);
+            MIKPlugin plugin = site.Core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY, baseline.Name);
             plugin.InitializeCISettingsDictionary(new Dictionary<string, object> { { "withPasswordPlainText", "" }, { "Unmanage", "False" } }, "", policyVersion);
             return plugin;
         }
@@ -57,7 +56,7 @@ namespace SDKCore.Tests
         public void Creates_a_policy_in_an_empty_baseline_and_reads_it_back()
         {
             BaselineConfigurationItem baseline = Baseline("IXVEVO MIK Office");
-            PlatformRecoveryPlugin plugin = Policy(baseline);
+            MIKPlugin plugin = Policy(baseline);
 
             Assert.Equal(MIKResult.SUCCESS, CI.CreatePolicy(baseline, plugin.sPluginName, plugin));
 
@@ -75,12 +74,12 @@ namespace SDKCore.Tests
         public void Modifies_a_stored_policy()
         {
             BaselineConfigurationItem baseline = Baseline("IXVEVO MIK Lab");
-            PlatformRecoveryPlugin plugin = Policy(baseline);
+            MIKPlugin plugin = Policy(baseline);
             CI.CreatePolicy(baseline, plugin.sPluginName, plugin);
             ConfigurationItemInfo info;
             CI.GetSpecificConfigurationItemFromBaseline(plugin, baseline, out info);
 
-            PlatformRecoveryPlugin changed = Policy(baseline, "1");
+            MIKPlugin changed = Policy(baseline, "1");
             Assert.Equal(MIKResult.SUCCESS, CI.ModifyPolicy(baseline, info, null, changed));
 
             Assert.Equal("2", ReadBack(plugin.sPluginName)["PolicyVersion"]);
@@ -153,7 +152,7 @@ namespace SDKCore.Tests
             MIKSCCM sccm = site.Core.mikSCCM;
             BaselineConfigurationItem baseline = Baseline("IXVEVO MIK Twice");
             BaselineConfigurationItem none;
-            PlatformRecoveryPlugin plugin = Policy(baseline);
+            MIKPlugin plugin = Policy(baseline);
             CI.CreatePolicy(baseline, plugin.sPluginName, plugin);
             ConfigurationBaselineInfo info;
             string secret = null, property = "unchanged";

@@ -9,7 +9,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
     /// In the instantiation, loads the WMI provider which is the 
     /// end point of this Plugin.
     /// </summary>
-    public class P21ProvisionPlugin : MIKPlugin
+    class P21ProvisionPlugin : MIKPlugin
     {
         #region CONSTRUCTORS
 

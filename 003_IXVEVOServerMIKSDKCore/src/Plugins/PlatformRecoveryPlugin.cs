@@ -14,7 +14,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
     /// <summary>
     /// Platform Recovery Feature
     /// </summary>
-    public class PlatformRecoveryPlugin : MIKPlugin
+    internal class PlatformRecoveryPlugin : MIKPlugin
     {
         #region Constructors
         /// <summary>
