@@ -11,8 +11,8 @@ namespace ImageInfo
     /// The list of supported platforms (platformList.xml): per platform its system id, family,
     /// product names and supported OSes.
     /// <code>
-    /// &lt;PlatformList&gt;&lt;Platform&gt;&lt;SystemID&gt;8470&lt;/SystemID&gt;&lt;SystemFamily&gt;EliteBook&lt;/SystemFamily&gt;&lt;Family&gt;2&lt;/Family&gt;
-    ///   &lt;ProductName ID="123" DPBCompliant="true"&gt;EliteBook 840&lt;/ProductName&gt;
+    /// &lt;PlatformList&gt;&lt;Platform&gt;&lt;SystemID&gt;8470&lt;/SystemID&gt;&lt;SystemFamily&gt;Notebook&lt;/SystemFamily&gt;&lt;Family&gt;2&lt;/Family&gt;
+    ///   &lt;ProductName ID="123" DPBCompliant="true"&gt;Notebook 840&lt;/ProductName&gt;
     ///   &lt;OS&gt;&lt;ID&gt;4175&lt;/ID&gt;&lt;OSVersion&gt;10.0&lt;/OSVersion&gt;&lt;OSArchitecture&gt;64-bit&lt;/OSArchitecture&gt;
     ///     &lt;OSDescription&gt;Microsoft Windows 10&lt;/OSDescription&gt;&lt;OSReleaseId&gt;22H2&lt;/OSReleaseId&gt;&lt;/OS&gt;
     /// &lt;/Platform&gt;&lt;/PlatformList&gt;

@@ -15,7 +15,7 @@ namespace ImageInfo.Tests
 
         public static string SystemPart(string name, string biosVersion, string solutions = "")
         {
-            return "<System><ComputerName>" + name + "</ComputerName><ProductName>Elite 800</ProductName><SystemID>8470</SystemID>" +
+            return "<System><ComputerName>" + name + "</ComputerName><ProductName>Desktop 800</ProductName><SystemID>8470</SystemID>" +
                    "<BiosVersion>" + biosVersion + "</BiosVersion><OSVersion>10.0.17134</OSVersion>" + solutions + "</System>" +
                    "<TPM><Version>2.0</Version><ManufacturerVersion>7.2</ManufacturerVersion></TPM>";
         }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -16,44 +14,18 @@ namespace ImageInfo.Tests
     /// </summary>
     public class DownloadTests : IDisposable
     {
-        private readonly HttpListener _server = new HttpListener();
-        private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
+        private readonly LoopbackServer _server = new LoopbackServer();
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "ImageInfoTests" + Guid.NewGuid().ToString("N"));
-        private readonly string _baseUrl;
 
         public DownloadTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _baseUrl = "http://127.0.0.1:" + port + "/";
-            _server.Prefixes.Add(_baseUrl);
-            _server.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
             Directory.CreateDirectory(_folder);
         }
 
         public void Dispose()
         {
-            _server.Close();
+            _server.Dispose();
             Directory.Delete(_folder, true);
-        }
-
-        private void Serve()
-        {
-            while (_server.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = _server.GetContext(); }
-                catch (Exception) { return; }
-                byte[] data;
-                context.Response.StatusCode = _files.TryGetValue(context.Request.Url.AbsolutePath, out data) ? 200 : 404;
-                data = data ?? Encoding.UTF8.GetBytes("not found");
-                context.Response.ContentLength64 = data.Length;
-                context.Response.OutputStream.Write(data, 0, data.Length);
-                context.Response.Close();
-            }
         }
 
         /// <summary>
@@ -113,9 +85,9 @@ namespace ImageInfo.Tests
         public void WebDownloadJob_DownloadsAFileFromTheServerInTheBackground()
         {
             string xml = "<Platforms>" + new string('x', 200000) + "</Platforms>";
-            _files["/imagepal/ref/platformList.xml"] = Encoding.UTF8.GetBytes(xml);
+            _server.Files["/imagepal/ref/platformList.xml"] = Encoding.UTF8.GetBytes(xml);
 
-            using (var job = new TextJob("platformList.xml", _baseUrl + "imagepal/ref/"))
+            using (var job = new TextJob("platformList.xml", _server.BaseUrl + "imagepal/ref/"))
             {
                 job.Run();
 
@@ -130,14 +102,14 @@ namespace ImageInfo.Tests
         [Fact]
         public void WebDownloadJob_ReportsWhatIsMissing_AndRefusesUnsignedDataWhereTheMakersSignatureIsRequired()
         {
-            _files["/ref/HPIAMsg.cab"] = Encoding.UTF8.GetBytes("<Messages/>");
+            _server.Files["/ref/HPIAMsg.cab"] = Encoding.UTF8.GetBytes("<Messages/>");
             Directory.CreateDirectory(Path.Combine(_folder, "ref"));
             File.WriteAllText(Path.Combine(_folder, "ref", "offline.xml"), "<Offline/>");
 
-            using (var notOnServer = new TextJob("missing.xml", _baseUrl + "ref/"))
-            using (var notOffline = new TextJob("missing.xml", _baseUrl + "ref/", _folder))
-            using (var offline = new TextJob("offline.xml", _baseUrl + "ref/", _folder))
-            using (var unsigned = new TextJob("HPIAMsg.cab", _baseUrl + "ref/", signed: true))
+            using (var notOnServer = new TextJob("missing.xml", _server.BaseUrl + "ref/"))
+            using (var notOffline = new TextJob("missing.xml", _server.BaseUrl + "ref/", _folder))
+            using (var offline = new TextJob("offline.xml", _server.BaseUrl + "ref/", _folder))
+            using (var unsigned = new TextJob("HPIAMsg.cab", _server.BaseUrl + "ref/", signed: true))
             {
                 foreach (var job in new[] { notOnServer, notOffline, offline, unsigned }) job.Run();
 
@@ -150,12 +122,12 @@ namespace ImageInfo.Tests
                 Assert.Equal(string.Empty, unsigned.Text.ToString());
 
                 // A solution's files are fetched by their URLs; a failed one gives false.
-                _files["/sp/sp100.cva"] = Encoding.UTF8.GetBytes("[General]");
+                _server.Files["/sp/sp100.cva"] = Encoding.UTF8.GetBytes("[General]");
                 using (var cva = new MemoryStream())
                 {
-                    Assert.True(notOnServer.Download(_baseUrl + "sp/sp100.cva", cva, 25));
+                    Assert.True(notOnServer.Download(_server.BaseUrl + "sp/sp100.cva", cva, 25));
                     Assert.Equal("[General]", Encoding.UTF8.GetString(cva.ToArray()));
-                    Assert.False(notOnServer.Download(_baseUrl + "sp/sp200.cva", cva, 25));
+                    Assert.False(notOnServer.Download(_server.BaseUrl + "sp/sp200.cva", cva, 25));
                     Assert.Equal(BackgroundJob.ErrorEnum.FILE_NOT_FOUND, notOnServer.ErrorCode);
                 }
             }

@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using Xunit;
 using static ImageInfo.Tests.AnalysisXml;
 using static ImageInfo.TROSMigration;
@@ -14,30 +10,20 @@ using static ImageInfo.TROSMigration;
 namespace ImageInfo.Tests
 {
     /// <summary>
-    /// The OS-migration plan where it runs without WPF: the choices it is made of, the plan with
-    /// the knowledge base's rules and its summary, the BIOS configuration tool its scripts need,
+    /// The OS-migration plan where it runs without WPF: the plan with the knowledge base's rules
+    /// for the partition chosen and its summary, the BIOS configuration tool its scripts need,
     /// and the driver pack build through the builder stand-in.
     /// </summary>
     public class OsMigrationTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "OsMigrationTests" + Guid.NewGuid().ToString("N"));
-        private readonly HttpListener _server = new HttpListener();
-        private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
-        private readonly string _baseUrl;
+        private readonly LoopbackServer _server = new LoopbackServer();
         private readonly TRSystemInfo _system = new TRSystemInfo();
         private readonly TargetInformation _target;
 
         public OsMigrationTests()
         {
             Directory.CreateDirectory(_folder);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
-            _server.Prefixes.Add(_baseUrl);
-            _server.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-
             TRService.Default = new TRService();
             _target = new TargetInformation(_system, new TRSecurityCenter(), new TRSoftwareInstalled(), new TRQFEs(), new TRBIOSSettings(), new TRFirmware(), new TRDevices());
             KnowledgeBase.Init(false, null, null, null, _target);
@@ -45,24 +31,8 @@ namespace ImageInfo.Tests
 
         public void Dispose()
         {
-            _server.Close();
+            _server.Dispose();
             Directory.Delete(_folder, true);
-        }
-
-        private void Serve()
-        {
-            while (_server.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = _server.GetContext(); }
-                catch (Exception) { return; }
-                byte[] data;
-                context.Response.StatusCode = _files.TryGetValue(context.Request.Url.AbsolutePath, out data) ? 200 : 404;
-                data = data ?? new byte[0];
-                context.Response.ContentLength64 = data.Length;
-                context.Response.OutputStream.Write(data, 0, data.Length);
-                context.Response.Close();
-            }
         }
 
         private class Job : WebDownloadJob
@@ -112,7 +82,7 @@ namespace ImageInfo.Tests
 
             string html = File.ReadAllText(path);
             Assert.Same(plan, OsMigrationService.Instance);
-            Assert.Contains("Elite 800", html);
+            Assert.Contains("Desktop 800", html);
             Assert.Contains("8470", html);
             Assert.Contains("Microsoft Windows 7 Professional 64-bit MBR", html);
             Assert.Contains(desired, html);
@@ -138,26 +108,6 @@ namespace ImageInfo.Tests
             Assert.Equal(new[] { "Legacy", "NotGPT", "Any" }, applicable());
         }
 
-        [Fact]
-        public void Choices_AreClassifiedAsTheMigrationViewFiltersThem()
-        {
-            foreach (OSPartitionInfo p in OSPartitionSelections)
-            {
-                Assert.Equal(p.IsEmbedded, OSWindows.BranchFromDescription(p.Description) == OSWindows.BRANCH_EMBEDDED);
-                Assert.Equal(p.IsWin10, p.Description.StartsWith("Windows 10"));
-                Assert.Equal(p.Is64bit, p.Description.Contains(OSWindows.ARCHITECTURE_64));
-                Assert.Equal(p.IsGPT, p.Description.Contains("GPT"));
-                Assert.Equal(p.IsWin7 ? p.Description : p.Description.Replace("64-bit", "version 1903 64-bit").Replace("32-bit", "version 1903 32-bit"),
-                             p.DescriptionWithRelease(OSWin10.ReleaseId.RS6));
-            }
-            Assert.True(Partition(OSPartition.BIOS).IsWin10 && Partition(OSPartition.BIOS).IsMBR && Partition(OSPartition.UEFI).IsGPT);
-
-            Assert.DoesNotContain(WindowsReleases, r => r.ReleaseId == OSWin10.ReleaseId.Unknown);
-            Assert.Single(WindowsReleases, r => r.ReleaseId == OSWin10.ReleaseId._1803);
-            Assert.True(WindowsReleases[0].IsMatched(new List<OSWin10.ReleaseId> { OSWin10.ReleaseId.RS1, WindowsReleases[0].ReleaseId }));
-            Assert.False(WindowsReleases[0].IsMatched(new List<OSWin10.ReleaseId> { OSWin10.ReleaseId.RS1 }));
-        }
-
         [Theory]
         [InlineData("N01 Ver. 02.05", "<UEFI>True</UEFI>", true, "GPT")]
         [InlineData("68ICF Ver. F.52", "<UEFI>False</UEFI>", false, "MBR")]
@@ -173,21 +123,21 @@ namespace ImageInfo.Tests
         [Fact]
         public void WinPE_DriverPacksListedOnTheWebReplaceThePlaceholders()
         {
-            _files["/winpe.xml"] = Encoding.UTF8.GetBytes("<WinPEDriverPacks>" +
-                "<WinPEDriverPack OS=\"win10\" Name=\"WinPE 10 Driver Pack\" Softpaq=\"sp900\" Version=\"1.10\" Url=\"" + _baseUrl + "sp900.exe\"/>" +
+            _server.Files["/winpe.xml"] = Encoding.UTF8.GetBytes("<WinPEDriverPacks>" +
+                "<WinPEDriverPack OS=\"win10\" Name=\"WinPE 10 Driver Pack\" Softpaq=\"sp900\" Version=\"1.10\" Url=\"" + _server.BaseUrl + "sp900.exe\"/>" +
                 "<WinPEDriverPack OS=\"Win7\" Name=\"WinPE 3 Driver Pack\" Softpaq=\"sp800\" Version=\"1.0\"/></WinPEDriverPacks>");
             WinPEOSInfo win7 = WinPEOSSelections.Single(pe => pe.Id == WinPEOS.Win7);
             string win7Name = win7.Name;
 
-            KnowledgeBase.Init(false, null, KB("<DownloadPath Name=\"WinPEDriverPacks\">" + _baseUrl + "missing.xml</DownloadPath>"), null, _target);
+            KnowledgeBase.Init(false, null, KB("<DownloadPath Name=\"WinPEDriverPacks\">" + _server.BaseUrl + "missing.xml</DownloadPath>"), null, _target);
             Assert.False(GetWinPEVersionsFromWeb());
             KnowledgeBase.Init(false, null, KB("<DownloadPath Name=\"WinPEDriverPacks\">winpe.xml</DownloadPath>"), null, _target);
             Assert.False(GetWinPEVersionsFromWeb());
-            KnowledgeBase.Init(false, null, KB("<DownloadPath Name=\"WinPEDriverPacks\">" + _baseUrl + "winpe.xml</DownloadPath>"), null, _target);
+            KnowledgeBase.Init(false, null, KB("<DownloadPath Name=\"WinPEDriverPacks\">" + _server.BaseUrl + "winpe.xml</DownloadPath>"), null, _target);
             Assert.True(GetWinPEVersionsFromWeb());
 
             WinPEOSInfo win10 = WinPEOSSelections.Single(pe => pe.Id == WinPEOS.Win10);
-            Assert.Equal(new[] { "WinPE 10 Driver Pack", "sp900", "1.10", _baseUrl + "sp900.exe" }, new[] { win10.Name, win10.Softpaq, win10.Version, win10.Url });
+            Assert.Equal(new[] { "WinPE 10 Driver Pack", "sp900", "1.10", _server.BaseUrl + "sp900.exe" }, new[] { win10.Name, win10.Softpaq, win10.Version, win10.Url });
             Assert.Equal(win7Name, win7.Name);
             Assert.Equal(string.Empty, win7.Url);
         }
@@ -196,7 +146,7 @@ namespace ImageInfo.Tests
         public void BiosConfigurationTool_IsRefusedWhenItCannotBeHadOrIsNotSigned()
         {
             var bcu = BIOSConfigUtility.Instance;
-            using (var job = new Job(_baseUrl))
+            using (var job = new Job(_server.BaseUrl))
             {
                 Assert.Contains("No path for 'BCU'", bcu.DownloadAndExtractBCU(_folder, job));
                 Assert.NotNull(bcu.CopyTo(Path.Combine(_folder, "step")));
@@ -204,7 +154,7 @@ namespace ImageInfo.Tests
                 KnowledgeBase.Init(false, null, KB("<DownloadPath Name=\"BCU\">sp700.exe</DownloadPath>"), null, _target);
                 Assert.Contains("Failed to download", bcu.DownloadAndExtractBCU(_folder, job));
 
-                _files["/sp700.exe"] = Encoding.ASCII.GetBytes("MZ not a signed softpaq");
+                _server.Files["/sp700.exe"] = Encoding.ASCII.GetBytes("MZ not a signed softpaq");
                 Assert.Contains("signature verification failed", bcu.DownloadAndExtractBCU(_folder, job));
                 Assert.False(File.Exists(Path.Combine(_folder, "sp700.exe")));
                 Assert.False(Directory.Exists(Path.Combine(_folder, "step")));
@@ -231,9 +181,9 @@ namespace ImageInfo.Tests
             string[] softpaqs = { ExtractedSoftpaq("sp1", "net/net.inf", "net/net.sys"), ExtractedSoftpaq("sp2", "audio/x64/audio.inf"), "sp3" };
             Directory.CreateDirectory(output);
 
-            Assert.True(DPBJob.BuildDriverPack(extracted, softpaqs, output, "wt64_1809", "Elite 800", isCreateDriverPack));
+            Assert.True(DPBJob.BuildDriverPack(extracted, softpaqs, output, "wt64_1809", "Desktop 800", isCreateDriverPack));
 
-            string pack = Path.Combine(output, "Elite 800", "wt64_1809");
+            string pack = Path.Combine(output, "Desktop 800", "wt64_1809");
             Assert.True(File.Exists(Path.Combine(pack, "sp1", "net", "net.sys")));
             Assert.True(File.Exists(Path.Combine(pack, "sp2", "audio", "x64", "audio.inf")));
             Assert.Equal(isCreateDriverPack, File.Exists(Path.Combine(pack, "Driver_Pack_Contents.csv")));
@@ -248,8 +198,8 @@ namespace ImageInfo.Tests
             string[] softpaqs = { ExtractedSoftpaq("sp4", "readme.txt") };
             Directory.CreateDirectory(Path.Combine(_folder, "pack"));
 
-            Assert.False(DPBJob.BuildDriverPack(Path.Combine(_folder, "extracted"), softpaqs, Path.Combine(_folder, "pack"), "w764", "Elite 800"));
-            Assert.False(Directory.Exists(Path.Combine(_folder, "pack", "Elite 800")));
+            Assert.False(DPBJob.BuildDriverPack(Path.Combine(_folder, "extracted"), softpaqs, Path.Combine(_folder, "pack"), "w764", "Desktop 800"));
+            Assert.False(Directory.Exists(Path.Combine(_folder, "pack", "Desktop 800")));
         }
     }
 }

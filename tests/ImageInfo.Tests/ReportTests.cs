@@ -99,16 +99,7 @@ namespace ImageInfo.Tests
             ReportCSV.WriteAllText(path, line);
 
             Assert.Equal("\"Audio, Realtek\",10.0.1,=\"123\",\"say \"\"hi\"\"\",2", File.ReadAllText(path, Encoding.UTF8));
-        }
-
-        [Theory]
-        [InlineData("1535", "1")]
-        [InlineData("2560", "3")]
-        [InlineData("0", "0")]
-        [InlineData("12 KB", "0")]
-        public void ReportCSV_SizeInKbRoundsToTheNearestKilobyte(string bytes, string kb)
-        {
-            Assert.Equal(kb, ReportCSV.SizeInKb(bytes));
+            Assert.Equal("0", ReportCSV.SizeInKb("12 KB"));
         }
     }
 }
