@@ -35,11 +35,5 @@ namespace ImagePal
         }
 
         public SecureString SecurePassword => _passwordBox.SecurePassword;
-
-        public string Password
-        {
-            get { return _passwordBox.Password; }
-            set { _passwordBox.Password = value; }
-        }
     }
 }

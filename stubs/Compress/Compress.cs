@@ -24,11 +24,7 @@ namespace IXVEVO.Library
         Zip = zip,
         Cab = cab,
         Iso = iso,
-        Wim = wim,
-        ZIP = zip,
-        CAB = cab,
-        ISO = iso,
-        WIM = wim
+        Wim = wim
     }
 
     public delegate void CompressProgressCallback(int currentbytes, int totalbytes, string message);

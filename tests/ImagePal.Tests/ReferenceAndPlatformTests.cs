@@ -18,8 +18,8 @@ namespace ImagePal.Tests
     public class ReferenceAndPlatformTests
     {
         private const string PlatformList =
-            "<PlatformList><Platform><SystemID>8470</SystemID><SystemFamily>EliteBook</SystemFamily><Family>2</Family>" +
-            "<ProductName ID=\"123\" DPBCompliant=\"true\">EliteBook 840</ProductName>" +
+            "<PlatformList><Platform><SystemID>8470</SystemID><SystemFamily>Notebook</SystemFamily><Family>2</Family>" +
+            "<ProductName ID=\"123\" DPBCompliant=\"true\">Notebook 840</ProductName>" +
             "<OS><ID>4175</ID><OSVersion>10.0</OSVersion><OSArchitecture>64-bit</OSArchitecture><OSDescription>Microsoft Windows 10</OSDescription><OSReleaseId>22H2</OSReleaseId></OS>" +
             "</Platform></PlatformList>";
 
@@ -27,7 +27,7 @@ namespace ImagePal.Tests
         public void TheSupportedPlatformListAnswersForAPlatformAndOS()
         {
             SupportedPlatforms.Items = null;
-            var key = new TRKey("8470", "EliteBook", "10.0.19045", "64-bit", "Microsoft Windows 10", "", "21H2", "");
+            var key = new TRKey("8470", "Notebook", "10.0.19045", "64-bit", "Microsoft Windows 10", "", "21H2", "");
             Assert.True(SupportedPlatforms.IsSupported(key, WorkFlow.DriverPack, false));
 
             SupportedPlatforms.Items = new SupportedPlatforms(new StringBuilder(PlatformList)).Platforms;
@@ -39,7 +39,7 @@ namespace ImagePal.Tests
             Assert.Equal("true", platform.ProductNames[0].DPBCompliant);
             DataRow row = Assert.Single(SupportedPlatforms.CreateTable(null).Select());
             Assert.Equal(2, row[SupportedPlatforms.ColFamily]);
-            Assert.Equal("EliteBook 840", row[SupportedPlatforms.ColProductName]);
+            Assert.Equal("Notebook 840", row[SupportedPlatforms.ColProductName]);
             SupportedPlatforms.Items = null;
         }
 
@@ -47,8 +47,8 @@ namespace ImagePal.Tests
         public void ARequestMakesABareTargetAndNamesItsReferenceFiles()
         {
             var os = new OSInfo { Name = "Windows 10 22H2", SupportedOSID = "4175" };
-            var request = new ReferenceFileRequest("8470", "EliteBook", "10.0", "64-bit", "Microsoft Windows 10", "", "22H2", "", "123", "EliteBook 840", new List<OSInfo> { os });
-            request.CreateTargetXml("8470", "EliteBook 840", "EliteBook", "Microsoft Windows 10", "10.0", "", "64-bit", "", "", "22H2");
+            var request = new ReferenceFileRequest("8470", "Notebook", "10.0", "64-bit", "Microsoft Windows 10", "", "22H2", "", "123", "Notebook 840", new List<OSInfo> { os });
+            request.CreateTargetXml("8470", "Notebook 840", "Notebook", "Microsoft Windows 10", "10.0", "", "64-bit", "", "", "22H2");
 
             Assert.True(TRKey.Get(request.XmlTarget, out TRKey target, WorkFlow.DriverPack));
             Assert.Equal("8470", target.SystemID);

@@ -55,7 +55,7 @@ namespace ImagePal.Tests
 
         private static ProductInfoCollection MyProducts()
         {
-            var product = new ProductInfo { Name = "EliteBook 840", ProductID = "123", SystemFamily = "EliteBook", SystemIdList = { "8470", "8471" } };
+            var product = new ProductInfo { Name = "Notebook 840", ProductID = "123", SystemFamily = "Notebook", SystemIdList = { "8470", "8471" } };
             product.OSList.Add(new OSInfo { Name = "Windows 11 22H2", SupportedOSID = "4175", OSVersion = "10.0", ReleaseID = "22H2", IsSelected = true, ParentProduct = product });
             product.OSList.Add(new OSInfo { Name = "Windows 10 22H2", SupportedOSID = "4174", OSVersion = "10.0", ReleaseID = "22H2", ParentProduct = product });
             product.SetIsSelectedWithoutToggle(null);

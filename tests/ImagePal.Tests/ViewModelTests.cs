@@ -171,9 +171,9 @@ namespace ImagePal.Tests
 
             // Without a folder from the command line the default one is used: the user's
             // Downloads folder and the product.
-            CfgSettings.Default.CurrentProductName = "EliteBook 840";
+            CfgSettings.Default.CurrentProductName = "Notebook 840";
             dialog.Initialize(PasswordBIOSAdmin.Usage.None, "ignored");
-            Assert.Equal(Path.Combine(FileDialog.ShellDownloadFolder, "EliteBook 840"), dialog.DownloadFolder);
+            Assert.Equal(Path.Combine(FileDialog.ShellDownloadFolder, "Notebook 840"), dialog.DownloadFolder);
             Assert.False(dialog.GoDownload);
         }
 

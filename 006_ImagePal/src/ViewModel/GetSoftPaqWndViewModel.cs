@@ -437,7 +437,7 @@ namespace ImagePal.ViewModel
                 {
                     BIOSAdminPassword = new PasswordBIOSAdmin(PasswordBIOSAdmin.Usage.Change, BIOSAdminCurrentPassword, BIOSAdminNewPassword);
                 }
-                // Only Create, Clear and Reset give BIOSAdminPassword a value; any other usage
+                // Only Use, Set and Change give BIOSAdminPassword a value; any other usage
                 // other than None leaves it as it was before this call. The folder is created
                 // first so the password file has somewhere to land, and that happens before the
                 // dialog closes.

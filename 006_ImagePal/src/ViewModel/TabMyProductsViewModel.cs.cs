@@ -616,7 +616,7 @@ namespace ImagePal.ViewModel
                     foreach (OSInfo os in selectedProduct.OSList)
                     {
                         // isSupported is computed for each OS but nothing reads it afterwards.
-                        var platforms = ImageInfo.SupportedPlatforms.PlatformInfoFromId(ImageInfo.SupportedPlatforms.Items, selectedProduct.ProductID, true);
+                        var platforms = ImageInfo.SupportedPlatforms.PlatformInfoFromId(TabSupportedPlatforms.SupportedPlatforms, selectedProduct.ProductID, true);
                         bool isSupported = false;
 
                         if ((platforms != null) && (platforms.Length > 0))
