@@ -121,7 +121,7 @@ namespace SDKCore.Tests
                 Compliance = new Compliance { Measure = "Disabled" }
             };
             Dictionary<string, object> settings = new Dictionary<string, object> { { "DriverManagementJson", driverManagement }, { "UserAccount", @"DOMAIN\svc" } };
-            ImageAssistantPlugin2 plugin = new ImageAssistantPlugin2(site.Core.mikSCCM, "Image Assistant");
+            ImageAssistantPlugin2 plugin = new ImageAssistantPlugin2(site.Core.mikSCCM, "Imaging sequence");
 
             Assert.Equal(MIKResult.Success, plugin.InitializeTSSettings(settings));
             Assert.Equal(MIKResult.Success, plugin.CreateTSPackage(null));
@@ -133,12 +133,12 @@ namespace SDKCore.Tests
                 steps[1]["CommandLine"].StringValue);
 
             Dictionary<string, object> retrieved;
-            Assert.Equal(MIKResult.Success, new ImageAssistantPlugin2(site.Core.mikSCCM, "Image Assistant") { PluginID = plugin.PluginID }
-                .TSRetrieveSettings(FeatureType.SYSTEM_MANAGEMENT, "Image Assistant", out retrieved));
+            Assert.Equal(MIKResult.Success, new ImageAssistantPlugin2(site.Core.mikSCCM, "Imaging sequence") { PluginID = plugin.PluginID }
+                .TSRetrieveSettings(FeatureType.SYSTEM_MANAGEMENT, "Imaging sequence", out retrieved));
             Assert.Equal("Enabled", ((AutomatedDriverManagementSetting)retrieved["DriverManagementJson"]).Categories.BIOS);
             Assert.Equal(@"DOMAIN\svc", retrieved["UserAccount"]);
 
-            ImageAssistantPlugin2 editor = new ImageAssistantPlugin2(site.Core.mikSCCM, "Image Assistant") { PluginID = plugin.PluginID };
+            ImageAssistantPlugin2 editor = new ImageAssistantPlugin2(site.Core.mikSCCM, "Imaging sequence") { PluginID = plugin.PluginID };
             settings["UserPassword"] = "pw";
             editor.InitializeTSSettings(settings);
             Assert.Equal(MIKResult.Success, editor.ModifyTSPackage(package));
