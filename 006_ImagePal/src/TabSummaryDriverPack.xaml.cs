@@ -25,8 +25,8 @@ namespace ImagePal
             {
                 Logger.Default.WriteLine("Setting up Summary Tab information");
                 // This cast throws InvalidCastException unless the main window's current workflow
-                // is a WorkFlowCtrlCreateDriverPack.
-                WorkFlowCtrlCreateDriverPack CtrlCreateDriverPack = (WorkFlowCtrlCreateDriverPack)((MainWindow)Application.Current.MainWindow).CurrentWorkFlow;
+                // is a WorkFlowCtrlGetDrivers.
+                WorkFlowCtrlGetDrivers CtrlCreateDriverPack = (WorkFlowCtrlGetDrivers)((MainWindow)Application.Current.MainWindow).CurrentWorkFlow;
             }
         }
 
@@ -37,7 +37,7 @@ namespace ImagePal
 
             // Add Product Information:
             var viewModelLocator = new ViewModelLocator();
-            var viewModel = viewModelLocator.TabMainDriverPackViewModel;
+            var viewModel = viewModelLocator.WfGetDriversViewModel;
             // The report is begun first. The card and its table are then opened and closed in
             // nested order.
             s.StartCard(Strings.LIST_HDR_PRODUCT);

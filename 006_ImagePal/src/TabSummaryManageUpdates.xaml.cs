@@ -25,8 +25,8 @@ namespace ImagePal
             {
                 Logger.Default.WriteLine("Setting up Summary Tab information");
                 // This cast throws InvalidCastException unless the current workflow is a
-                // WorkFlowCtrlManageUpdate.
-                WorkFlowCtrlManageUpdate workFlowCtrl = (WorkFlowCtrlManageUpdate)((MainWindow)Application.Current.MainWindow).CurrentWorkFlow;
+                // WorkFlowCtrlDownloadSoftpaqs.
+                WorkFlowCtrlDownloadSoftpaqs workFlowCtrl = (WorkFlowCtrlDownloadSoftpaqs)((MainWindow)Application.Current.MainWindow).CurrentWorkFlow;
 
             }
             gridSummary.Visibility = showData ? Visibility.Visible : Visibility.Collapsed;
