@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Reflection;
 using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
@@ -38,6 +40,11 @@ namespace ImagePal
             OnChangeWorkFlow(Locator.Main);
 
             UpdateAppTitle();
+            // The language App.OnStartup has applied is the checked one.
+            foreach (System.Windows.Controls.MenuItem item in menuLanguage.Items)
+            {
+                item.IsChecked = UILanguages.IsCurrentLanguage((string)item.Header, CultureInfo.CurrentUICulture.Name);
+            }
             // An unattended run keeps the window out of the way; /Noninteractive shows its own
             // progress window instead.
             if (Settings.Default.Silent)
@@ -139,6 +146,37 @@ namespace ImagePal
         private void OnExportToCsv(object sender, RoutedEventArgs e)
         {
             Locator.Main.ExportToCsvCommand?.Execute(null);
+        }
+
+        /// <summary>
+        /// Saves the current workflow's results to an HTML file the user picks: the summary begins
+        /// the page, the recommendations add their cards.
+        /// </summary>
+        private void OnSaveResults(object sender, RoutedEventArgs e)
+        {
+            string fileName = FileDialog.GetSaveFilename("HTML files (*.html)|*.html", null, CurrentWorkFlow.DefaultReportName() + CfgSettings.REPORT_HTML_FILENAME_EXT);
+            if (string.IsNullOrEmpty(fileName))
+            {
+                return;
+            }
+            using (var html = new ResultsHTML(new FileStream(fileName, FileMode.Create)))
+            {
+                CurrentWorkFlow.SummaryViewModel.SaveResults(html, CurrentWorkFlow.WorkflowViewModel.TargetText, (CurrentWorkFlow.WorkflowViewModel as WfAnalyzeImageViewModel)?.ReferenceText);
+                CurrentWorkFlow.RecommendationsViewModel.SaveResults(html);
+                html.EndHTML();
+            }
+        }
+
+        /// <summary>
+        /// Stores the chosen language's culture in Settings.Lang, which App.OnStartup applies, and
+        /// starts the app again in it.
+        /// </summary>
+        private void OnLanguage(object sender, RoutedEventArgs e)
+        {
+            string culture = UILanguages.ToCulture((string)((System.Windows.Controls.MenuItem)sender).Header);
+            Settings.Default.Lang = culture;
+            CfgSettings.Default.Save();
+            App.Relaunch(culture);
         }
 
         private void OnExit(object sender, RoutedEventArgs e)

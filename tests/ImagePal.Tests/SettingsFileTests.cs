@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using HPIAResources;
 using ImagePal.Properties;
 using Xunit;
 
@@ -51,6 +53,25 @@ namespace ImagePal.Tests
             Assert.Equal(5u, Settings.Default.MaxDownloadNum);
             Assert.Equal("/data/softpaqs", Settings.Default.DownloadFolder);
             Assert.Equal(0u, Settings.Default.ProxyPort);
+        }
+
+        [Fact]
+        public void TheChosenLanguageIsAppliedAndCheckedAtTheNextStart()
+        {
+            string config = WriteConfig(("DownloadFolder", "/data/softpaqs"));
+            Parse("/File:" + config);
+            // The language menu's choice, as MainWindow stores it.
+            Settings.Default.Lang = UILanguages.ToCulture(Strings.LANGUAGE_CHINESE_SIMPLIFIED_MENU);
+            Assert.True(CfgSettings.Default.Save());
+
+            // The next start: the default until the configuration is read.
+            Settings.Default.Reload();
+            Assert.Equal(string.Empty, Settings.Default.Lang);
+            Parse("/File:" + config);
+            // The culture App.OnStartup makes of it, and the menu item checked in it.
+            string culture = new CultureInfo(Settings.Default.Lang).Name;
+            Assert.True(UILanguages.IsCurrentLanguage(Strings.LANGUAGE_CHINESE_SIMPLIFIED_MENU, culture));
+            Assert.False(UILanguages.IsCurrentLanguage(Strings.LANGUAGE_CHINESE_TRADITIONAL_MENU, culture));
         }
 
         private static ProductInfoCollection MyProducts()
