@@ -19,9 +19,12 @@ namespace IXVEVO.Server.MIK.UI
 
         public event Action ClosePolicy;
 
+        /// <summary>
+        /// The page's controls are copied into its dictionary first, so the wizard saves and compares on closing what the page shows.
+        /// </summary>
         public IPluginInformationManager PluginDataManager
         {
-            get { return pluginInfoManager; }
+            get { PopulatePluginDictionaryFromUI(); return pluginInfoManager; }
         }
 
         public List<FeatureType> SupportedFeatureList

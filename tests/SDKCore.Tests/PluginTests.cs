@@ -148,6 +148,27 @@ namespace SDKCore.Tests
         }
 
         [Fact]
+        public void Custom_mode_gives_each_model_with_an_ID_its_own_step_when_a_model_without_one_comes_first()
+        {
+            BaselineDriverManagementSetting custom = new BaselineDriverManagementSetting { SelectedMachines = {
+                new MachineDetails { MachineName = "No ID", SelectedSoftPaqs = { "SP1001" } },
+                new MachineDetails { MachineID = "83B2", MachineName = "Elite Desk", SelectedSoftPaqs = { "SP1002" } } } };
+            ImageAssistantPlugin2 plugin = new ImageAssistantPlugin2(site.Core.mikSCCM, "Custom sequence");
+
+            Assert.Equal(MIKResult.Success, plugin.InitializeTSSettings(new Dictionary<string, object> { { "BaselineDriverConfiguration", custom }, { "DriverManagementJson", new AutomatedDriverManagementSetting() } }));
+            Assert.Equal(MIKResult.Success, plugin.CreateTSPackage(null));
+            IResultObject package = site.Connection.GetInstance("SMS_TaskSequencePackage.PackageID='" + plugin.PluginID + "'");
+            IResultObject step = Assert.Single(package.GetSingleItem("Sequence").GetArrayItems("Steps")[1].GetArrayItems("Steps"));
+            Assert.Equal("Elite Desk Custom Configuration", step["Name"].StringValue);
+            // The model's own softpaq list, on the site server's share (under Mono a folder of that name in the working directory).
+            string share = @"\\" + site.Core.mikSCCM.GetSiteServerName() + @"\SMS_T01\IXVEVO\MIK\BaselineDriverConfiguration\";
+            Assert.Contains("/SPList:" + share + "EliteDesk.txt ", step["CommandLine"].StringValue);
+            Assert.Equal(new[] { "1002" }, File.ReadAllLines(share + "EliteDesk.txt"));
+            File.Delete(share + "EliteDesk.txt");
+            Directory.Delete(share);
+        }
+
+        [Fact]
         public void Unknown_features_missing_input_and_bad_key_files_are_rejected()
         {
             string bad = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

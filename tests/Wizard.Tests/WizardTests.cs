@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using IXVEVO.Server.MIK.SDKCore;
 using IXVEVO.Server.MIK.UI;
@@ -147,6 +148,38 @@ namespace Wizard.Tests
             Assert.False(Unchanged(lastSaved, page));
             page["_SetupPassword"] = new BCUData { propertyAccessMode = PropertyAccessMode.ReadOnly, propertyValue = "b" };
             Assert.False(Unchanged(lastSaved, page));
+        }
+
+        // A page as BiosPasswordPluginUIClass is one, with its new password box as a field: its own
+        // PopulatePluginDictionaryFromUI reads WPF controls, which Mono can't load.
+        class Page : TabbedPluginUIBase2
+        {
+            public string NewPassword = "b";
+            readonly Dictionary<string, object> pluginDictionary = PasswordChange("a", "b");
+
+            public Page()
+            {
+                pluginInfoManager = new CommonInformationManager(FeatureType.Biospassword, new Dictionary<string, object>());
+                pluginInfoManager.SetDictionary(pluginDictionary, FeatureType.Biospassword);
+            }
+
+            public override string PluginTitle { get { return "BIOS Password Manager"; } }
+            public override Image PluginImage { get { return null; } }
+            public override List<PluginSummaryData> SummaryPageData { get { return null; } }
+            public override Dictionary<string, object> SummaryDataDictionary { get { return null; } }
+            protected override void PopulatePluginDictionaryFromUI() { pluginDictionary["_SetupPassword"] = Data(NewPassword); }
+            protected override void PopulateUIFromPluginDictionary(IPluginInformationManager manager) { }
+        }
+
+        [Fact]
+        public void ClosingFindsAnEditMadeOnThePageWithoutTheSummary()
+        {
+            // The wizard's snapshot after loading, an edit on the page, then its closing check, with no Summary page between.
+            Page page = new Page();
+            IPluginWizardUI pluginUI = page;
+            Dictionary<string, object> lastSaved = new Dictionary<string, object>(pluginUI.PluginDataManager[FeatureType.Biospassword]);
+            page.NewPassword = "x";
+            Assert.False(Unchanged(lastSaved, pluginUI.PluginDataManager[FeatureType.Biospassword]));
         }
 
         [Fact]

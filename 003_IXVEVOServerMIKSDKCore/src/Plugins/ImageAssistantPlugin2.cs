@@ -531,14 +531,14 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
                     string stepName = string.Format("{0} Custom Configuration", item.MachineName);
                     string stepDescription = string.Format("This will set the standard confiuration for {0}", item.MachineName);
 
-                    // Machines with no selected softpaqs get no step.
-                    if (item.SelectedSoftPaqs.Count == 0)
+                    // Machines with no selected softpaqs get no step, nor do machines without an ID,
+                    // which have no command line.
+                    if (item.SelectedSoftPaqs.Count == 0 || String.IsNullOrEmpty(item.MachineID))
                         continue;
                     IResultObject conditionObject = generateWMIQueryCondition(item.MachineID);
-                    // Each machine's command line is looked up by that machine's position in
-                    // recommendationList. bdcCommandLineList is built, in order, from the same
-                    // SelectedMachines list.
-                    IResultObject commandLine = generateCommandLineStep(stepName, stepDescription, conditionObject, bdcCommandLineList.ElementAt(recommendationList.IndexOf(item)));
+                    // Each machine's command line is looked up by that machine's position among the
+                    // machines with an ID, from which bdcCommandLineList is built, in order.
+                    IResultObject commandLine = generateCommandLineStep(stepName, stepDescription, conditionObject, bdcCommandLineList.ElementAt(recommendationList.Where(machine => !String.IsNullOrEmpty(machine.MachineID)).ToList().IndexOf(item)));
                     sscCommandLinesList.Add(commandLine);
                 }
 
