@@ -3,17 +3,17 @@ using System.Collections.Generic;
 namespace ImageInfo
 {
     /// <summary>
-    /// Which compare results the result grids show; Generate makes the row filter over their
-    /// CompareResultType column.
+    /// Which compare results the result grids show (all of them until a flag is cleared);
+    /// Generate makes the row filter over their CompareResultType column.
     /// </summary>
     public class CompareFilter
     {
-        public bool InTarget { get; set; }
-        public bool InBase { get; set; }
-        public bool BothDiff { get; set; }
-        public bool BothSame { get; set; }
-        public bool OutOfDate { get; set; }
-        public bool YellowBang { get; set; }
+        public bool InTarget { get; set; } = true;
+        public bool InBase { get; set; } = true;
+        public bool BothDiff { get; set; } = true;
+        public bool BothSame { get; set; } = true;
+        public bool OutOfDate { get; set; } = true;
+        public bool YellowBang { get; set; } = true;
 
         public void UnselectAll()
         {

@@ -20,7 +20,6 @@ namespace ImageInfo
         /// <summary>Target and reference hold the item with different values.</summary>
         BothDiff = 2,
         BothDifferent = BothDiff,
-        Diff = BothDiff,
         Differences = BothDiff,
         NotMatching = BothDiff,
         TargetAndBaseNotComparable = BothDiff,
@@ -37,14 +36,18 @@ namespace ImageInfo
         Newer = OutOfDate,
         UpdateRecommend = OutOfDate,
         CR_SP_NEWER = OutOfDate,
+        RecommendedSoftPaqsAvailable = OutOfDate,
 
         /// <summary>A critical problem: a device without a working driver or a critical update.</summary>
         YellowBang = 5,
+        Diff = YellowBang,
         UpdateCritical = YellowBang,
         CR_SP_OLDER = YellowBang,
+        CriticalSoftPaqsAvailable = YellowBang,
 
-        /// <summary>A device of the target has no driver.</summary>
+        /// <summary>Something the target lacks: a driver, or the BIOS setup password (FromKnowledgeBase).</summary>
         Missing = 6,
+        FromKnowledgeBase = Missing,
 
         /// <summary>The item is shown but left out of the comparison.</summary>
         NotCompared = 7,
@@ -56,13 +59,7 @@ namespace ImageInfo
         NoMatchForTarget = OnlyInBase,
         NotInBaseline = OnlyInBase,
         NotAvailableSecPriority3 = OnlyInBase,
-        CR_SP_NEW = OnlyInBase,
-
-        /// <summary>The item comes from a knowledge-base rule, not from either configuration.</summary>
-        FromKnowledgeBase = 11,
-
-        RecommendedSoftPaqsAvailable = 12,
-        CriticalSoftPaqsAvailable = 13
+        CR_SP_NEW = OnlyInBase
     }
 
     public static class CompareResultTypeMethods

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Text;
 using KnowledgeBase;
 using Xunit;
@@ -29,6 +30,22 @@ namespace ImageInfo.Tests
         {
             Assert.Null(ProductCatalogUpdate.Parse(new StringBuilder("<NewDataSet><ProductCatalog>")));
             Assert.Null(ProductCatalogUpdate.Parse(new StringBuilder("<NewDataSet />")));
+        }
+
+        [Fact]
+        public void SupportedPlatforms_TheListWithEveryBoxTickedKeepsEveryFamily()
+        {
+            var xml = new StringBuilder("<PlatformList>");
+            for (int family = 1; family <= 5; family++)
+            {
+                xml.Append("<Platform><SystemID>847" + family + "</SystemID><Family>" + family + "</Family><ProductName ID=\"" + family + "\">PC " + family +
+                           "</ProductName><OS><OSVersion>10.0</OSVersion></OS></Platform>");
+            }
+            DataTable table = SupportedPlatforms.CreateTable(new SupportedPlatforms(xml.Append("</PlatformList>")).Platforms);
+            // The supported platforms view ticks its boxes on a new filter and filters the family column with it.
+            var filter = new CompareFilter { InTarget = true, InBase = true, BothDiff = true, BothSame = true };
+
+            Assert.Equal(5, table.Select(filter.Generate().Replace("CompareResultType", SupportedPlatforms.ColFamily)).Length);
         }
 
         private static KBFindReplaceItems Items(params KBFindReplace[] items)

@@ -61,7 +61,7 @@ namespace ImagePal.Tests
         [Fact]
         public void TheCompareFilterSelectsTheCheckedResults()
         {
-            var filter = new CompareFilter { InTarget = true, InBase = true };
+            var filter = new CompareFilter { BothSame = false, BothDiff = false, OutOfDate = false, YellowBang = false };
             Assert.Equal("CompareResultType IN (3,10)", filter.Generate());
             filter.UnselectAll();
             var table = new DataTable();
