@@ -1,7 +1,8 @@
 namespace ImageInfo
 {
     /// <summary>
-    /// The job the app runs; comparisons, knowledge-base rules and reports depend on it.
+    /// The job the app runs; comparisons, knowledge-base rules and reports depend on it. The
+    /// names one workflow goes by have its one value.
     /// </summary>
     public enum WorkFlow
     {
@@ -9,17 +10,20 @@ namespace ImageInfo
         None = Unknown,
         Undefined = Unknown,
         Standard,
+        /// <summary>Analyze image.</summary>
         Analysis,
-        Analyze,
-        AnalyzeImage,
+        Analyze = Analysis,
+        AnalyzeImage = Analysis,
         ReportOnly,
+        /// <summary>Get drivers.</summary>
         DriverPack,
-        DriverPackDownload,
+        GetOsCompatibleDrivers = DriverPack,
         DriverPackOffline,
         CreateDriverPack,
         CreateDriverPackAnalysis,
-        GetOsCompatibleDrivers,
+        /// <summary>Download softpaqs.</summary>
         DownloadSoftpaqs,
+        DriverPackDownload = DownloadSoftpaqs,
         Manageability,
         OSMigration,
         Remote,
