@@ -101,14 +101,14 @@ namespace ImageInfo
         }
 
         /// <summary>
-        /// Takes the advisories already attached (Solutions.AttachAdvisories) to the solution of
-        /// the same Id.
+        /// Takes the advisories about this softpaq from those read from the reference's CDS file
+        /// (Solutions.Advisories).
         /// </summary>
         public void SetAdvisories()
         {
-            var known = new[] { Solutions.Items, Solutions.ItemsSuperseded }.Where(l => l != null)
-                .SelectMany(l => l).FirstOrDefault(s => s != this && string.Equals(s.Info.Id, Info.Id, StringComparison.OrdinalIgnoreCase));
-            if (known?.Info.Advisories != null) Info.Advisories = known.Info.Advisories;
+            CDSPlusDoc[] advisories = Array.FindAll(Solutions.Advisories, doc => doc.Softpaqs.Names != null
+                && doc.Softpaqs.Names.Any(sp => string.Equals(sp, Info.Id, StringComparison.OrdinalIgnoreCase)));
+            if (advisories.Length > 0) Info.Advisories = advisories;
         }
 
         /// <summary>

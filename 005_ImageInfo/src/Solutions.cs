@@ -38,6 +38,7 @@ namespace ImageInfo
       public static List<SolutionSoftpaq> Items { get; private set; }
       public static List<SolutionSoftpaq> ItemsSuperseded { get; private set; }
       public static List<KnowledgeBase.KBSoftpaq> Dependencies { get; private set; }   // overrides for Dependencies
+      public static CDSPlusDoc[] Advisories { get; private set; } = new CDSPlusDoc[0];   // those of the reference's CDS file
 
       public static bool DriverPackExists { get; private set; }
       
@@ -329,6 +330,7 @@ namespace ImageInfo
       /// </summary>
       public static void AttachAdvisories(CDSPlusDoc[] docs)
       {
+         Advisories = docs;
          foreach (var items in new List<SolutionSoftpaq>[] { Items, ItemsSuperseded })
          {
             foreach (var sol in items)
@@ -375,6 +377,7 @@ namespace ImageInfo
          Items = new List<SolutionSoftpaq>();
          ItemsSuperseded = new List<SolutionSoftpaq>();
          Dependencies = new List<KnowledgeBase.KBSoftpaq>();
+         Advisories = new CDSPlusDoc[0];
          Downloaded = null;
       }
    }
