@@ -65,13 +65,19 @@ namespace ImageInfo
         }
 
         /// <summary>
-        /// Reads the key of a configuration. A Windows 10 configuration without a release id gets
-        /// the one its build stands for. False, with a null key, when the configuration cannot be
-        /// read or has no System section; false too when the key lacks the system id or OS version.
-        /// The key is the same whatever job (workFlow) reads it.
+        /// Reads the key of a configuration; with no configuration (null) the key is this
+        /// computer's. A Windows 10 configuration without a release id gets the one its build
+        /// stands for. False, with a null key, when the configuration cannot be read or has no
+        /// System section; false too when the key lacks the system id or OS version. The key is
+        /// the same whatever job (workFlow) reads it.
         /// </summary>
         public static bool Get(StreamReader xml, out TRKey key, WorkFlow workFlow)
         {
+            if (xml == null)
+            {
+                key = Current = ThisComputer;
+                return key.IsValid;
+            }
             key = null;
             DataSet ds;
             try

@@ -105,6 +105,18 @@ namespace ImageInfo.Tests
         }
 
         [Fact]
+        public void TRKeyGet_WithoutAConfigurationGivesThisComputersKey()
+        {
+            TRKey thisComputer = TRKey.ThisComputer;
+
+            TRKey.Get(null, out TRKey key, WorkFlow.AnalyzeImage);
+
+            Assert.Equal(new[] { thisComputer.SystemID, thisComputer.OSVersion, thisComputer.OSArchitecture, thisComputer.ReleaseId },
+                         new[] { key.SystemID, key.OSVersion, key.OSArchitecture, key.ReleaseId });
+            Assert.Same(key, TRKey.Current);
+        }
+
+        [Fact]
         public void IsValid_AcceptsOnlyConfigurationsWithASystemSection()
         {
             Assert.True(_service.IsValid(Config(SystemSection()), out _));
