@@ -8,7 +8,7 @@ namespace ImageInfo
     /// The BIOS configuration tool, which the scripts of the BIOS password, BIOS settings and TPM
     /// preparation steps run. Its softpaq (the knowledge base's "BCU" download path) is downloaded
     /// and unpacked once per download folder; CopyTo puts the tool beside a step's script. Both
-    /// return null when done, else the error.
+    /// return the empty string when done, else the error.
     /// </summary>
     public class BIOSConfigUtility
     {
@@ -32,7 +32,7 @@ namespace ImageInfo
                 string extractFolder = Path.Combine(downloadFolder, EXTRACT_SUBFOLDER);
                 if (_toolFolder != null && _toolFolder.StartsWith(extractFolder) && Directory.Exists(_toolFolder))
                 {
-                    return null;
+                    return string.Empty;
                 }
                 _toolFolder = null;
 
@@ -67,7 +67,7 @@ namespace ImageInfo
                     return Error(string.Format("Failed to extract the BIOS configuration tool from {0}", softpaqPath));
                 }
                 _toolFolder = Path.GetDirectoryName(tool);
-                return null;
+                return string.Empty;
             }
         }
 
@@ -89,7 +89,7 @@ namespace ImageInfo
                     {
                         File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
                     }
-                    return null;
+                    return string.Empty;
                 }
                 catch (Exception ex)
                 {

@@ -12,14 +12,18 @@ namespace ImageInfo
     /// </summary>
     public partial class Softpaq
     {
+        /// <summary>
+        /// The result of a signature check; its number is the paired ExitCode, which a
+        /// /VerifySoftpaq: run exits with.
+        /// </summary>
         public enum IntegrityResults
         {
-            OK,
-            NOT_SIGNED_BY_HP,
-            CORRUPTED_OR_INVALID_SIGNATURE_CHECK_FAILED,
-            INVALID_CERT_CHAIN,
-            HPIA_BAD_FILE,
-            HPIA_EXCEPTION
+            OK = ExitCode.Success,
+            NOT_SIGNED_BY_HP = ExitCode.SoftpaqVerifyNotSigned,
+            CORRUPTED_OR_INVALID_SIGNATURE_CHECK_FAILED = ExitCode.AuthenticodeCheckError,
+            INVALID_CERT_CHAIN = ExitCode.SoftpaqVerifyInvalidCertChain,
+            HPIA_BAD_FILE = ExitCode.SoftpaqVerifyBadFile,
+            HPIA_EXCEPTION = ExitCode.UnexpectedError
         }
 
         /// <summary>
