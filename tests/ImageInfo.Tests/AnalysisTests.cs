@@ -68,6 +68,7 @@ namespace ImageInfo.Tests
             _system.BIOSVersions(out string targetBios, out string referenceBios, out CompareResultType cmp);
             Assert.Equal(new[] { "02.05", "02.10" }, new[] { targetBios, referenceBios });
             Assert.Equal(CompareResultType.OutOfDate, cmp);
+            Assert.Equal(CompareResultType.RecommendedSoftPaqsAvailable, cmp);
             DataRow bios = Row(_system, TRSystemInfo.COL_PROPERTY, TRSystemInfo.PROP_NAME_BIOS_VERSION);
             Assert.Equal(expected, Recommended(bios));
             Assert.Equal("sp100", Solutions.GetSolution(bios).Info.Id);
@@ -107,12 +108,45 @@ namespace ImageInfo.Tests
             Assert.Equal("12.18.9.7 / 12.19.1.1", nic[TRDevices.COL_DRIVER_VERSION]);
             Assert.Equal("sp300", Solutions.GetSolution(nic).Info.Id);
             DataRow card = Row(_devices, TRDevices.COL_FRIENDLY_NAME, "Unknown");
-            Assert.Equal(CompareResultType.Diff, Result(card));
+            Assert.Equal(CompareResultType.YellowBang, Result(card));
             Assert.Equal(RecommendationType.AddCritical, Recommended(card));
             Assert.Equal("sp200", Solutions.GetSolution(card).Info.Id);
             Assert.Equal(CompareResultType.Remove, Result(Row(_devices, TRDevices.COL_FRIENDLY_NAME, "Audio")));
             Assert.DoesNotContain(_devices.DT.Rows.Cast<DataRow>(), r => r[TRDevices.COL_FRIENDLY_NAME].ToString() == "Bluetooth");
             Assert.Equal(CompareResultOverallType.Error, _devices.OverallResult);
+        }
+
+        [Fact]
+        public void Devices_ADeviceWithoutADriverIsAYellowBang_WhichTheListAndTheSummaryTake()
+        {
+            const string reader = @"PCI\VEN_10EC&DEV_5227&SUBSYS_8470103C&REV_01\4&1";
+            var target = Config(SystemInfo(SystemPart("PC-01", "02.10")), "<Devices>", Device(NoDriver, "Unknown", reader, "", "", ""), "</Devices>");
+            var reference = Config(SystemInfo(SystemPart("REF", "02.10")), "<Devices>", Device(NetClass, "Card reader", reader, "Realtek", "1-1-2020", "10.0"), "</Devices>");
+            Load(target, reference);
+
+            Assert.True(_devices.Compare(target, reference, out string error, out _), error);
+            _devices.GetRecommendations();
+
+            DataRow card = Row(_devices, TRDevices.COL_FRIENDLY_NAME, "Card reader");
+            Assert.Equal(CompareResultType.YellowBang, Result(card));
+            Assert.Equal(RecommendationType.AddCritical, Recommended(card));
+            Assert.Equal(1, _devices.GetStatistics(WorkFlow.AnalyzeImage).YellowBang);
+        }
+
+        [Fact]
+        public void Advisories_OfTheReferencesCDSFileReachItsSoftpaqs()
+        {
+            var cds = TestXml.Reader("<ImagePal><CDSPlusDocs><CDSPlusDoc><DocId>c01</DocId><Title>NIC advisory</Title>" +
+                                     "<Softpaqs><Softpaq>SP300</Softpaq></Softpaqs></CDSPlusDoc></CDSPlusDocs></ImagePal>");
+            var reference = Config(SystemInfo(SystemPart("REF", "02.10")), "<Devices>", Device(NetClass, "Ethernet", @"PCI\VEN_8086&DEV_15B7\1", "Intel", "6-1-2020",
+                "12.19.1.1", Solutions(UpdateInfo("sp300", "Intel NIC", "12.19.1.1"))), "</Devices>");
+            Load(reference, reference);
+
+            // The app reads the advisories before the areas that bring the softpaqs.
+            Assert.True(new TRAdvisory().Compare(reference, cds, out string error, out _), error);
+            Assert.True(_devices.Compare(reference, reference, out error, out _), error);
+
+            Assert.Equal("c01", Assert.Single(Solutions.GetSolution("sp300").Info.Advisories).DocId);
         }
 
         [Fact]
@@ -175,6 +209,7 @@ namespace ImageInfo.Tests
             DataRow password = _security.DTBIOSSecurity.Rows.Cast<DataRow>().Single();
             Assert.Equal(HPIAResources.Strings.NOT_SET, password[TRSecurityCenter.COL_STATE]);
             Assert.Equal(RecommendationType.UpdateRecommended, Recommended(password));
+            Assert.Contains(Result(password), new[] { CompareResultType.YellowBang, CompareResultType.OutOfDate, CompareResultType.Missing });
             Assert.True(_security.IsBIOSSetupPasswordAvailable);
             Assert.False(_security.IsBIOSSetupPasswordSet);
             // Enhanced authentication counts only on a provisioned platform.
@@ -210,6 +245,15 @@ namespace ImageInfo.Tests
 
             Assert.Equal(applies ? "first" : "second", KnowledgeBase.Instance.ProcessKBInfos(infos, KnowledgeBase.Action.Undefined).Comments);
             Assert.Equal(applies, KnowledgeBase.Instance.ProcessKBInfos(infos, KnowledgeBase.Action.Remove) != null);
+        }
+
+        [Fact]
+        public void KnowledgeBase_AnIgnoreRuleNamingTheAnalysisWorkflowAppliesToTheAnalysis()
+        {
+            KnowledgeBase.Init(false, null, KB("<Softpaq><Id>sp300</Id><IgnoreRecommendation><Workflow>Analyze</Workflow></IgnoreRecommendation></Softpaq>"), null, _target);
+
+            // The analysis's recommendations compare the rule's workflow with WorkFlow.AnalyzeImage.
+            Assert.Equal(WorkFlow.AnalyzeImage, KnowledgeBase.Items.Softpaqs.Single().IgnoreRecommendations.Single().Workflow);
         }
 
         [Fact]
