@@ -41,5 +41,14 @@ namespace ImagePal
                 }
             }
         }
+
+        /// <summary>
+        /// The advisories are refiltered by their own view model, with its filter, in every
+        /// workflow.
+        /// </summary>
+        private void OnFilterChanged(object sender, RoutedEventArgs e)
+        {
+            ((ViewModel.AdvisoriesViewModel)DataContext).SetDisplayData();
+        }
     }
 }

@@ -91,5 +91,13 @@ namespace ImagePal
             // Switch to this tabItem
             ((TabItem)this.Parent).IsSelected = true;
         }
+
+        /// <summary>
+        /// A filter check box has set its flag; the workflow refilters its grids with it.
+        /// </summary>
+        private void OnFilterChanged(object sender, RoutedEventArgs e)
+        {
+            Messenger.Default.Send(new NotificationMessage(this, string.Empty), TRBaseViewModel.FilterChangeNotificationToken);
+        }
     }
 }

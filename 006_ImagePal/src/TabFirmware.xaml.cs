@@ -63,6 +63,14 @@ namespace ImagePal
 
         }
 
+        /// <summary>
+        /// A filter check box has set its flag; the workflow refilters its grids with it.
+        /// </summary>
+        private void OnFilterChanged(object sender, RoutedEventArgs e)
+        {
+            Messenger.Default.Send(new NotificationMessage(this, string.Empty), TRBaseViewModel.FilterChangeNotificationToken);
+        }
+
 
     }
 }

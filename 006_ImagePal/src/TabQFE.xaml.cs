@@ -55,5 +55,13 @@ namespace ImagePal
             }
             ((TabItem)Parent).IsSelected = true;
         }
+
+        /// <summary>
+        /// A filter check box has set its flag; the workflow refilters its grids with it.
+        /// </summary>
+        private void OnFilterChanged(object sender, RoutedEventArgs e)
+        {
+            Messenger.Default.Send(new NotificationMessage(this, string.Empty), ViewModel.TRBaseViewModel.FilterChangeNotificationToken);
+        }
     }
 }

@@ -32,6 +32,7 @@ namespace ImagePal.ViewModel
         private bool _hasData;
         private bool _isSelected;
         private string _lastSearchText = string.Empty;
+        private CompareFilter _filter;
 
         /// <summary>
         /// A view model that can't export (canExport false) has no ExportToCsvCommand, so the main
@@ -74,7 +75,15 @@ namespace ImagePal.ViewModel
             set { Set(() => IsSelected, ref _isSelected, value); }
         }
 
-        public CompareFilter Filter { get; set; }
+        /// <summary>
+        /// Raised on every set, also of the same filter, so that the tab's filter check boxes
+        /// re-read flags changed in code before SetCompareFilterDataContext hands it on again.
+        /// </summary>
+        public CompareFilter Filter
+        {
+            get { return _filter; }
+            set { _filter = value; RaisePropertyChanged(() => Filter); }
+        }
 
         /// <summary>
         /// The text the grid is searched for; empty shows every row the filter lets through.
