@@ -34,6 +34,8 @@ namespace ImagePal
             _workFlows.Add(new WorkFlowCtrlGetDrivers(this));
             _workFlows.Add(new WorkFlowCtrlDownloadSoftpaqs(this));
             _workFlows.Add(new WorkFlowCtrlOSMigration(this));
+            // Each controller hands its compare filter to its result grids before any analysis.
+            _workFlows.ForEach(w => w.SetCompareFilterDataContext());
             Messenger.Default.Register<MainViewModel>(this, MainViewModel.ChangeWorkFlowToken, OnChangeWorkFlow);
             OnChangeWorkFlow(Locator.Main);
 
