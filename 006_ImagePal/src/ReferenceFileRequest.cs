@@ -39,7 +39,8 @@ namespace ImagePal
 
         /// <summary>
         /// The target: a configuration holding only the platform and OS, so that everything the
-        /// reference holds is recommended. Empty values are left out.
+        /// reference holds is recommended. Empty values (the platform ID, BIOS and bitness the
+        /// workflows send) stay as empty elements, so each compare finds its column.
         /// </summary>
         public void CreateTargetXml(string systemId, string productName, string systemFamily, string osDescription, string osVersion, string bios,
                                     string osArchitecture, string platformId, string osBitness, string releaseId)
@@ -52,10 +53,7 @@ namespace ImagePal
                                   { "OSBitness", osBitness }, { "ReleaseId", releaseId } };
             for (int i = 0; i < values.GetLength(0); i++)
             {
-                if (!string.IsNullOrEmpty(values[i, 1]))
-                {
-                    system.AppendChild(doc.CreateElement(values[i, 0])).InnerText = values[i, 1];
-                }
+                system.AppendChild(doc.CreateElement(values[i, 0])).InnerText = values[i, 1];
             }
             XmlTarget?.Dispose();
             XmlTarget = ToReader(doc.OuterXml);

@@ -59,6 +59,32 @@ namespace ImagePal.Tests
         }
 
         [Fact]
+        public void ARequestWithAnEmptyBiosIsComparedWithItsReference()
+        {
+            // As the driver and softpaq workflows make it: platform ID, BIOS and bitness empty.
+            var request = new ReferenceFileRequest("8470", "Notebook", "10.0", "64-bit", "Microsoft Windows 10", "", "22H2", "", "123", "Notebook 840", null);
+            request.CreateTargetXml("8470", "Notebook 840", "Notebook", "Microsoft Windows 10", "10.0", "", "64-bit", "", "", "22H2");
+            var reference = ReferenceFileRequest.ToReader("<ImagePal><SystemInfo><System><SystemID>8470</SystemID><ProductName>Notebook 840</ProductName>" +
+                "<BiosVersion>02.10</BiosVersion><OSVersion>10.0</OSVersion><OSArchitecture>64-bit</OSArchitecture><ReleaseId>22H2</ReleaseId></System></SystemInfo></ImagePal>");
+
+            // As WorkFlowCtrl.DoCompare joins them: the general information of both sides, then
+            // each area in its order (the advisories against the CDS file, here none).
+            Assert.True(TRService.Default.XmlGeneralInfo(true, TRConfiguration.Source.ServerDisk, request.XmlTarget, out _, out _));
+            Assert.True(TRService.Default.XmlGeneralInfo(false, TRConfiguration.Source.ImageRef, reference, out _, out _));
+            var system = new TRSystemInfo();
+            var devices = new TRDevices();
+            foreach (TRBase area in new TRBase[] { new TRAdvisory(), system, new TRSecurityCenter(), new TRSoftwareInstalled(), new TRQFEs(), new TRBIOSSettings(), devices })
+            {
+                Assert.True(area.Compare(request.XmlTarget, area is TRAdvisory ? null : reference, out string error, out _), error);
+            }
+            Assert.True(new TRFirmware().Compare(request.XmlTarget, reference, out string fwError, out _, devices), fwError);
+
+            system.BIOSVersions(out string targetBios, out string referenceBios, out _);
+            Assert.Equal("", targetBios);
+            Assert.NotEmpty(referenceBios);
+        }
+
+        [Fact]
         public void TheCompareFilterSelectsTheCheckedResults()
         {
             var filter = new CompareFilter { InTarget = true, InBase = true };
