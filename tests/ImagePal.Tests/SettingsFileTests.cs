@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -7,8 +8,8 @@ using Xunit;
 namespace ImagePal.Tests
 {
     /// <summary>
-    /// Settings kept in a /File: configuration, and the My Products list kept in a file or in the
-    /// settings.
+    /// Settings kept in a /File: configuration or in the app's own, and the My Products list kept
+    /// in a file or in the settings.
     /// </summary>
     public class SettingsFileTests : AppState
     {
@@ -51,6 +52,35 @@ namespace ImagePal.Tests
             Assert.Equal(5u, Settings.Default.MaxDownloadNum);
             Assert.Equal("/data/softpaqs", Settings.Default.DownloadFolder);
             Assert.Equal(0u, Settings.Default.ProxyPort);
+        }
+
+        [Fact]
+        public void SettingsSavedWithNoFileConfigAreReadBackAtTheNextStart()
+        {
+            // With no /File: the settings are kept in the config beside the app (ImagePal.exe.config,
+            // as the build ships it), found as the app finds it.
+            CfgSettings.Default = new CfgSettings();
+            string appConfig = CfgSettings.Default.DefaultConfigFile;
+            string shipped = File.ReadAllText(appConfig);
+            try
+            {
+                Parse("/Operation:Analyze");
+                Settings.Default.DownloadFolder = "/data/softpaqs";
+                Assert.True(CfgSettings.Default.Save(), CfgSettings.Default.LastErrorMsg);
+
+                // At the next start the framework's settings provider reads this section of the app
+                // config (under Mono it reads the test host's config, so the section is read here).
+                CfgSettings.Default = new CfgSettings();
+                Assert.True(CfgSettings.Default.LoadSettings(null), CfgSettings.Default.LastErrorMsg);
+                var section = (ClientSettingsSection)ConfigurationManager.OpenMappedExeConfiguration(
+                    new ExeConfigurationFileMap { ExeConfigFilename = appConfig }, ConfigurationUserLevel.None).GetSection("userSettings/ImagePal.Properties.Settings");
+                Assert.Equal("/data/softpaqs", section.Settings.Get("DownloadFolder").Value.ValueXml.InnerText);
+            }
+            finally
+            {
+                File.WriteAllText(appConfig, shipped);
+                CfgSettings.Default = new CfgSettings();
+            }
         }
 
         private static ProductInfoCollection MyProducts()
