@@ -115,11 +115,11 @@ namespace ImagePal
             if (sol != null)
             {
                 var valParams = sol.CVASilentInstall;
-                // An unpack folder is passed only when this run downloads. In Install mode the
-                // argument is null.
-                sol.OnInstallScriptParams(ref valParams, _jobOperation != Solutions.JobOperation.DownloadAndInstall ? CfgSettings.Default.UnpackFolder(sol, null, true, DownloadFolder) : null);
+                // An unpack folder is passed only when this run unpacks; a download-only run passes
+                // null.
+                sol.OnInstallScriptParams(ref valParams, _jobOperation != Solutions.JobOperation.DownloadOnly ? CfgSettings.Default.UnpackFolder(sol, null, true, DownloadFolder) : null);
             }
-            if (_jobOperation != Solutions.JobOperation.DownloadAndInstall || CvaHtmlOnly)
+            if (_jobOperation != Solutions.JobOperation.DownloadOnly || CvaHtmlOnly)
             {
                 //Check if a different model has common softpaq that had been downloaded
                 if (sol != null && string.IsNullOrEmpty(sol.DownloadedPath) && !string.IsNullOrEmpty(sol.Info.Id) && IsDownloaded(sol))
@@ -266,7 +266,7 @@ namespace ImagePal
             {
                 // The install sequence must be set before DoInstall, which orders items by it.
                 _recommendations.SetupInstallSequencePerKB();
-                Solutions.OnDownloaded(downloadedRecommendations.ToArray(), CfgSettings.Default.DownloadFolder(null, DownloadFolder, false), _jobOperation != Solutions.JobOperation.DownloadAndInstall);
+                Solutions.OnDownloaded(downloadedRecommendations.ToArray(), CfgSettings.Default.DownloadFolder(null, DownloadFolder, false), _jobOperation != Solutions.JobOperation.DownloadOnly);
                 if (_jobOperation == Solutions.JobOperation.DownloadAndInstall)
                     DoInstall();
             }
@@ -298,13 +298,13 @@ namespace ImagePal
                         {
                             // lastRetry is true only on the third pass (count 2), when a missing
                             // CVA or release note no longer fails the softpaq.
-                            if (GetSolution(recommendation, sol, 100, currentRetry, (currentRetry + 1 >= NUM_RETRIES), false, _jobOperation != Solutions.JobOperation.DownloadAndInstall))
+                            if (GetSolution(recommendation, sol, 100, currentRetry, (currentRetry + 1 >= NUM_RETRIES), false, _jobOperation != Solutions.JobOperation.DownloadOnly))
                             {
                                 SolutionDownloadCompleted(recommendation, downloadedRecommendations, curMsg);
                             }
                         }
                     }
-                    else if (GetSolution(recommendation, sol, 100, currentRetry, (currentRetry + 1 >= NUM_RETRIES), false, _jobOperation != Solutions.JobOperation.DownloadAndInstall))
+                    else if (GetSolution(recommendation, sol, 100, currentRetry, (currentRetry + 1 >= NUM_RETRIES), false, _jobOperation != Solutions.JobOperation.DownloadOnly))
                     {
                         SolutionDownloadCompleted(recommendation, downloadedRecommendations, curMsg);
                     }

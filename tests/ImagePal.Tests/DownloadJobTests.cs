@@ -12,7 +12,8 @@ namespace ImagePal.Tests
 {
     /// <summary>
     /// The product catalog download job: started as the main window starts it, from a server on
-    /// this machine that the HTTPURL setting points at, and run on the offline repository.
+    /// this machine that the HTTPURL setting points at, and run on the offline repository. The
+    /// steps the solution download job takes after a download of an install choice.
     /// </summary>
     public class DownloadJobTests : AppState
     {
@@ -85,6 +86,36 @@ namespace ImagePal.Tests
                 Assert.Equal(BackgroundJob.ErrorEnum.None, found.ErrorCode);
                 Assert.Empty(found.LastError);
             }
+        }
+
+        [Fact]
+        public void AnInstallRunUnpacksTheSoftpaqAndWritesTheInstallScriptThatItRuns()
+        {
+            // GetSolutionJob (its window does not load here) takes these steps for every run but a
+            // download-only one: the CVA read (GetAdditionalSoftpaqInfoFromCva), the unpack and
+            // install.cmd (SolutionDownloadCompleted); DoInstall then runs that install.cmd.
+            string exe = Path.Combine(Folder, "sp1.exe");
+            // The softpaq's self-extractor as a script: "-e -s -f <folder>" puts its files there.
+            File.WriteAllText(exe, "#!/bin/sh\nmkdir -p \"$4\" && echo driver > \"$4/driver.inf\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            string cva = Path.Combine(Folder, "sp1.cva");
+            File.WriteAllText(cva, "[Install Execution]\nSilentInstall=setup.exe /s\n");
+            var sol = new SolutionSoftpaq("sp1", "Driver", "1.0", null, null, Solution.SolutionType.Softpaq) { DownloadedPath = exe };
+            string unpack = CfgSettings.Default.UnpackFolder(sol, null, true, Folder);
+            sol.SetInfoFromCVA(cva, Path.Combine(unpack, "sp1.cva"), true);
+
+            var bin = new Softpaq(exe);
+            Assert.True(bin.Extract(sol, unpack, true, false));
+            Assert.True(File.Exists(Path.Combine(unpack, "driver.inf")));
+            Assert.True(File.Exists(Path.Combine(unpack, "sp1.cva")));
+            Assert.False(bin.InstallCmdExistsAndUnmodified(sol));
+            bin.CreateInstallCmd(sol);
+
+            // DoInstall's conditions and the script it runs.
+            Assert.True(sol.SoftpaqExtracted);
+            Assert.Equal(unpack, sol.UnpackFolderPath);
+            Assert.True(bin.InstallCmdExistsAndUnmodified(sol));
+            Assert.Contains("setup.exe /s", File.ReadAllText(Path.Combine(CfgSettings.Default.UnpackFolder(sol, null, true, Folder), "install.cmd")));
         }
     }
 }
