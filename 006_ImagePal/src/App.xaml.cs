@@ -27,6 +27,11 @@ namespace ImagePal
 
         static App()
         {
+            // MvvmLight asks for CommonServiceLocator 2.0.2; the app ships 2.0.5. CfgSettings.Save
+            // rewrites ImagePal.exe.config with the settings alone, dropping the build's binding
+            // redirect, so the shipped version answers here.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) => new AssemblyName(args.Name).Name == "CommonServiceLocator" ? typeof(CommonServiceLocator.ServiceLocator).Assembly : null;
+
             // The dispatcher helper is initialised in the static constructor so that it runs on
             // the UI thread before any view model is created.
             DispatcherHelper.Initialize();
