@@ -834,12 +834,13 @@ namespace ImagePal.ViewModel
             try
             {
                 // Columns are walked in display order, not declaration order, so the export
-                // follows how the user rearranged the grid. Hidden columns are skipped.
+                // follows how the user rearranged the grid. Hidden columns, and columns with no
+                // header (the select check box), are skipped.
                 for (int i = 0; i < dg.Columns.Count; i++)
                 {
                     DataGridColumn column = dg.ColumnFromDisplayIndex(i);
 
-                    if (column.Visibility == Visibility.Visible)
+                    if (column.Visibility == Visibility.Visible && column.Header != null)
                     {
                         // A non-empty string Tag on a header element is used as the header text.
                         // This is how the downloaded column is matched.
