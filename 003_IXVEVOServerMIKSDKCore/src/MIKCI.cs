@@ -594,6 +594,11 @@ namespace IXVEVO.Server.MIK.SDKCore
                 // Version 0 is requested here, and the stored item then replaces the properties
                 // object so later type checks see it.
                 configurationBaseline = this.GetConfigurationItem(authoringScope, logicalName, 0);
+                if (configurationBaseline == null)
+                {
+                    log.Error("Unable to retrieve the configuration baseline");
+                    return MIKResult.FAILED;
+                }
                 baselineType = configurationBaseline.GetType();
             }
 
@@ -660,6 +665,11 @@ namespace IXVEVO.Server.MIK.SDKCore
                 string authoringScope = keyproperties[0];
                 string logicalName = keyproperties[1];
                 configurationBaseline = this.GetConfigurationItem(authoringScope, logicalName, 0);
+                if (configurationBaseline == null)
+                {
+                    log.Error("Unable to retrieve the configuration baseline");
+                    return MIKResult.FAILED;
+                }
                 baselineType = configurationBaseline.GetType();
             }
 
@@ -734,6 +744,11 @@ namespace IXVEVO.Server.MIK.SDKCore
                 string authoringScope = keyproperties[0];
                 string logicalName = keyproperties[1];
                 configurationBaseline = this.GetConfigurationItem(authoringScope, logicalName, 0);
+                if (configurationBaseline == null)
+                {
+                    log.Error("Unable to retrieve the configuration baseline");
+                    return MIKResult.FAILED;
+                }
                 baselineType = configurationBaseline.GetType();
             }
 
