@@ -95,7 +95,8 @@ namespace IXVEVO.Server.MIK.SDKCore
         ~MIKCore()
         {
             // Runs on the finalizer thread. mikSCCM2 is never closed here.
-            mikSCCM.CloseConnection();
+            if (mikSCCM != null)
+                mikSCCM.CloseConnection();
         }
         public IResultObject GetAllDistributionPoints()
         {
