@@ -355,12 +355,20 @@ namespace IXVEVO.Server.MIK.SDKCore
                     String sDpQuery = "SELECT * FROM SMS_SystemResourceList WHERE RoleName='SMS Distribution Point' AND ServerName='" + EscapeWqlString(sDistributionPointName) + "'";
                     IResultObject dpRecords = connection.QueryProcessor.ExecuteQuery(sDpQuery);
 
-                    // If several rows match, the last one wins. If none match, the NAL path and
-                    // site code stay unset when Put runs.
+                    // If several rows match, the last one wins. If none match, nothing is saved
+                    // and 1 is returned.
+                    bool bDpFound = false;
                     foreach (IResultObject o in dpRecords)
                     {
                         newInstance["ServerNALPath"].StringValue = o["NALPath"].StringValue;
                         newInstance["SiteCode"].StringValue = o["SiteCode"].StringValue;
+                        bDpFound = true;
+                    }
+
+                    if (!bDpFound)
+                    {
+                        log.Error(String.Format("Unable to retrieve the distribution point \"{0}\"", sDistributionPointName));
+                        return 1;
                     }
 
                     newInstance.Put();
