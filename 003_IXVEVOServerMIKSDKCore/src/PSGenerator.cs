@@ -587,7 +587,7 @@ namespace IXVEVO.Server.MIK.SDKCore
             }
             else
             {
-                sLogFolder = m_sPluginLogFolder + "'\\" + EscapePSSingleQuoted(sConfigurationItemName) + "'";
+                sLogFolder = "'" + EscapePSSingleQuoted(m_sPluginLogFolder) + "\\" + EscapePSSingleQuoted(sConfigurationItemName) + "'";
             }
 
             return sLogFolder;
