@@ -116,7 +116,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
 
             if (policyGUID == "")
             {
-                policyGUID = Guid.NewGuid().ToString();
+                policyGUID = pluginPropertiesDictionary.ContainsKey("PolicyGUID") ? (string)pluginPropertiesDictionary["PolicyGUID"] : Guid.NewGuid().ToString();
             }
 
             // An empty version starts at "1"; any other value must parse as an integer and is
@@ -380,9 +380,12 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
 
             byte[] signDataBlob;
 
-            // The return value of SignP21Data is ignored here, so a signing failure is not turned
-            // into a non-SUCCESS result on this path.
-            p21UtilsObj.SignP21Data(P21Data.sP21CertificateKEKey, DataBlob, out signDataBlob);
+            // A signing failure is returned as a non-SUCCESS result on this path.
+            mikResult = p21UtilsObj.SignP21Data(P21Data.sP21CertificateKEKey, DataBlob, out signDataBlob);
+            if (mikResult != MIKResult.SUCCESS)
+            {
+                return mikResult;
+            }
             string b64DataBlob = Convert.ToBase64String(signDataBlob);
 
             string methodStart = "set-blackjack-initial-provision";
@@ -426,9 +429,13 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
 
             byte[] signDataBlob;
 
-            // As in the initial provision, the signing result is not checked before signDataBlob
+            // As in the initial provision, the signing result is checked before signDataBlob
             // is encoded.
-            p21UtilsObj.SignP21Data(P21Data.sP21CertificateKEKey, DataBlob, out signDataBlob);
+            mikResult = p21UtilsObj.SignP21Data(P21Data.sP21CertificateKEKey, DataBlob, out signDataBlob);
+            if (mikResult != MIKResult.SUCCESS)
+            {
+                return mikResult;
+            }
             string b64DataBlob = Convert.ToBase64String(signDataBlob);
 
             string methodStart = "set-blackjack-update-provision";
@@ -473,7 +480,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             byte[] signDataBlob;            
             try
             {
-                // Only the de-provision path checks the signing result and passes a
+                // The de-provision path checks the signing result and passes a
                 // MIKCertificateFetchException up to the caller.
                 mikResult = p21UtilsObj.SignP21Data(P21Data.sP21CertificateKEKey, DataBlob, out signDataBlob);
                 if (mikResult != MIKResult.SUCCESS)
