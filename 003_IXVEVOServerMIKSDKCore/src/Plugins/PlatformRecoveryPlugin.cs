@@ -109,7 +109,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             // existing PolicyGUID entry wins over the parameter.
             if (policyGUID == "")
             {
-                policyGUID = System.Guid.NewGuid().ToString();
+                policyGUID = pluginPropertiesDictionary.ContainsKey("PolicyGUID") ? (String)pluginPropertiesDictionary["PolicyGUID"] : System.Guid.NewGuid().ToString();
             }
 
             if (policyVersion == "")
@@ -413,8 +413,11 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             P21Utils p21Utils = new P21Utils(m_MIKSCCM);
             
             byte[] signing;
-            // The return value of SignP21Data is not checked. The signature is used as produced.
-            p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            mikResult = p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            if (mikResult != MIKResult.SUCCESS)
+            {
+                return mikResult;
+            }
             String signingString = System.Convert.ToBase64String(signing);
 
 
@@ -458,7 +461,11 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             P21Utils p21Utils = new P21Utils(m_MIKSCCM);
 
             byte[] signing;
-            p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            mikResult = p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            if (mikResult != MIKResult.SUCCESS)
+            {
+                return mikResult;
+            }
             String signingString = System.Convert.ToBase64String(signing);
 
 
@@ -499,7 +506,11 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             P21Utils p21Utils = new P21Utils(m_MIKSCCM);
 
             byte[] signing;
-            p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            mikResult = p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            if (mikResult != MIKResult.SUCCESS)
+            {
+                return mikResult;
+            }
             String signingString = System.Convert.ToBase64String(signing);
 
 
@@ -537,7 +548,11 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             P21Utils p21Utils = new P21Utils(m_MIKSCCM);
 
             byte[] signing;
-            p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            mikResult = p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            if (mikResult != MIKResult.SUCCESS)
+            {
+                return mikResult;
+            }
             String signingString = System.Convert.ToBase64String(signing);
 
             mikSiamXmlExec.CreateSiamExecXml(command);
@@ -600,7 +615,11 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             P21Utils p21Utils = new P21Utils(m_MIKSCCM);
 
             byte[] signing;
-            p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            mikResult = p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            if (mikResult != MIKResult.SUCCESS)
+            {
+                return mikResult;
+            }
             String signingString = System.Convert.ToBase64String(signing);
             
             mikSiamXmlExec.CreateSiamExecXml(command);
@@ -641,7 +660,11 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             P21Utils p21Utils = new P21Utils(m_MIKSCCM);
 
             byte[] signing;
-            p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            mikResult = p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            if (mikResult != MIKResult.SUCCESS)
+            {
+                return mikResult;
+            }
             String signingString = System.Convert.ToBase64String(signing);
 
             mikSiamXmlExec.CreateSiamExecXml(command);
@@ -681,7 +704,11 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             P21Utils p21Utils = new P21Utils(m_MIKSCCM);
 
             byte[] signing;
-            p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            mikResult = p21Utils.SignP21Data(P21Data.sP21CertificateSKKey, packetData, out signing);
+            if (mikResult != MIKResult.SUCCESS)
+            {
+                return mikResult;
+            }
             String signingString = System.Convert.ToBase64String(signing);
 
             mikSiamXmlExec.CreateSiamExecXml(command);
@@ -1058,10 +1085,9 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
                     {
                         if (pluginPropertiesDictionary["PlatformDriver"].Equals("Enable"))
                         {
-                            // This assigns instead of OR-ing, so enabling PlatformDriver leaves
-                            // INCLUDE_DRDVD as the only RE flag and ENFORCE_ROLLBACK_PREVENTION is
-                            // not set.
-                            reConfigurationFlags = PRREConfigurationFlags.INCLUDE_DRDVD;
+                            // INCLUDE_DRDVD is added to the RE flags, so
+                            // ENFORCE_ROLLBACK_PREVENTION stays set.
+                            reConfigurationFlags |= PRREConfigurationFlags.INCLUDE_DRDVD;
                         }
                     }
                 }
