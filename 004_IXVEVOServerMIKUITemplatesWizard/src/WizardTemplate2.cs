@@ -346,9 +346,11 @@ namespace IXVEVO.Server.MIK.UI.Templates.WizardTemplate
                 {
                     Dictionary<string, Object> dict = pluginInformationManager[selectedFeature];
                     Dictionary<string, Object> clonedDict = new Dictionary<string, Object>();
-                    // CopyDict enumerates dict, so a feature whose dictionary is null makes this
-                    // throw.
-                    CopyDict(dict, clonedDict);
+                    // A feature whose dictionary is null gets an empty snapshot.
+                    if (dict != null)
+                    {
+                        CopyDict(dict, clonedDict);
+                    }
                     clonedMap.Add(selectedFeature, clonedDict);
                 }
             }
@@ -591,8 +593,8 @@ namespace IXVEVO.Server.MIK.UI.Templates.WizardTemplate
             Close();
         }
         /// <summary>
-        /// This is async void because it is an event handler. Exceptions thrown after the await are
-        /// not caught here. The controls are disabled during the save so that no edits race with
+        /// This is async void because it is an event handler. Exceptions from the background save
+        /// are caught here; others thrown after the await are not. The controls are disabled during the save so that no edits race with
         /// the background call.
         /// </summary>
         private async void WizardTemplateControl_SavePolicy()
@@ -648,18 +650,29 @@ namespace IXVEVO.Server.MIK.UI.Templates.WizardTemplate
             //
             // We hook into the async/await method handler here to make the UI a little more responsive to the user.
             //
-            if (pluginUI.IsTaskSequencePolicy)
+            try
             {
-                // The save runs on a thread-pool thread so the dialog keeps repainting while it
-                // waits. The snapshot dictMap is passed in rather than read again, so the values
-                // saved are the ones captured before the controls were disabled.
-                saveResult = await Task.Run(() => SavePolicy(objMIKCore, taskSequence, dictMap, editPolicy));
+                if (pluginUI.IsTaskSequencePolicy)
+                {
+                    // The save runs on a thread-pool thread so the dialog keeps repainting while it
+                    // waits. The snapshot dictMap is passed in rather than read again, so the values
+                    // saved are the ones captured before the controls were disabled.
+                    saveResult = await Task.Run(() => SavePolicy(objMIKCore, taskSequence, dictMap, editPolicy));
+                }
+                else
+                {
+                    // This is the same background save as the task-sequence branch, except the target
+                    // is the configuration baseline rather than the task sequence string.
+                    saveResult = await Task.Run(() => SavePolicy(objMIKCore, configurationBaseline, dictMap, editPolicy));
+                }
             }
-            else
+            catch (Exception exception)
             {
-                // This is the same background save as the task-sequence branch, except the target
-                // is the configuration baseline rather than the task sequence string.
-                saveResult = await Task.Run(() => SavePolicy(objMIKCore, configurationBaseline, dictMap, editPolicy));
+                LogService.GetInstance().Error(exception.Message);
+                wizardTemplateControl.StatusPanel.Animate = false;
+                wizardTemplateControl.StatusPanel.Prompt = Resources.UnableToSavePolicy;
+                wizardTemplateControl.IsEnabled = true;
+                return;
             }
 
             //
