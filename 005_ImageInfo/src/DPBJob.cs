@@ -106,6 +106,7 @@ namespace ImageInfo
             {
                 Logger.Default.Error("Unable to Build Driver Pack");
                 Logger.Default.HandledException(e);
+                MoveSoftpaqFolders(outputPath, spFolderNames, extractedSoftpaqsPath, EXPECTED_EXTRACTED_SUBFOLDER, "bin");
                 return false;
             }
 
