@@ -26,20 +26,25 @@ namespace ImageInfo
                 switch (findReplace.FindReplaceType)
                 {
                     case FindReplaceType.RegexMatch:
-                        // A regex item returns on its own, even when the pattern does not match
-                        // the input, so nothing after it in the list is ever reached.
-                        return Regex.Replace(find, findReplace.Find, findReplace.Replace);
+                        // A regex item returns only when its pattern matches the input.
+                        if (Regex.IsMatch(find, findReplace.Find))
+                        {
+                            return Regex.Replace(find, findReplace.Find, findReplace.Replace);
+                        }
+
+                        break;
                     case FindReplaceType.PartialMatch:
                     case FindReplaceType.PartialMatchIgnoreCase:
                     {
                         var compareType = findReplace.FindReplaceType == FindReplaceType.PartialMatch
                             ? StringComparison.Ordinal
                             : StringComparison.OrdinalIgnoreCase;
-                        // The match test honours ignore case, but string.Replace is ordinal, so a
-                        // case-differing match returns the input unchanged.
+                        // The match test and the replace both honour ignore case.
                         if (find.IndexOf(findReplace.Find, compareType) >= 0)
                         {
-                            return find.Replace(findReplace.Find, findReplace.Replace);
+                            return compareType == StringComparison.Ordinal
+                                ? find.Replace(findReplace.Find, findReplace.Replace)
+                                : Regex.Replace(find, Regex.Escape(findReplace.Find), findReplace.Replace.Replace("$", "$$"), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                         }
 
                         break;
@@ -50,11 +55,10 @@ namespace ImageInfo
                         var compareType = findReplace.FindReplaceType == FindReplaceType.FullMatch
                             ? StringComparison.Ordinal
                             : StringComparison.OrdinalIgnoreCase;
-                        // A full match replaces every occurrence of Find, which for an ordinal
-                        // match yields Replace itself.
+                        // A full match yields Replace itself.
                         if (find.Equals(findReplace.Find, compareType))
                         {
-                            return find.Replace(findReplace.Find, findReplace.Replace);
+                            return findReplace.Replace;
                         }
 
                         break;

@@ -74,14 +74,21 @@ namespace ImageInfo.Tests
         }
 
         [Fact]
-        public void KBFindReplace_PartialMatchHonoursCaseAndARegexEndsTheLookup()
+        public void KBFindReplace_PartialMatchHonoursCaseAndOnlyAMatchingRegexEndsTheLookup()
         {
             Assert.Equal("realtek audio", Items(Rule(FindReplaceType.PartialMatch, "Realtek", "RTK")).FindReplace("realtek audio"));
             Assert.Equal("Driver 10", Items(Rule(FindReplaceType.RegexMatch, @"\s+v(\d+)$", " $1"),
                                             Rule(FindReplaceType.FullMatch, "Driver 10", "never")).FindReplace("Driver v10"));
-            Assert.Equal("Other", Items(Rule(FindReplaceType.RegexMatch, "^x", "y"),
+            Assert.Equal("never", Items(Rule(FindReplaceType.RegexMatch, "^x", "y"),
                                         Rule(FindReplaceType.FullMatch, "Other", "never")).FindReplace("Other"));
             Assert.Throws<ArgumentOutOfRangeException>(() => Items(Rule((FindReplaceType)99, "a", "b")).FindReplace("a"));
+        }
+
+        [Fact]
+        public void KBFindReplace_IgnoreCaseRulesReplaceTextThatDiffersInCase()
+        {
+            Assert.Equal("RTK Audio", Items(Rule(FindReplaceType.PartialMatchIgnoreCase, "realtek", "RTK")).FindReplace("REALTEK Audio"));
+            Assert.Equal("Intel LAN", Items(Rule(FindReplaceType.FullMatchIgnoreCase, "intel(r) lan", "Intel LAN")).FindReplace("Intel(R) LAN"));
         }
     }
 }
