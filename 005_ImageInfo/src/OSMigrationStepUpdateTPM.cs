@@ -121,7 +121,7 @@ namespace ImageInfo
                             &&
                             firmware.ToVersion.StartsWith(sSpecVersion)
                             &&
-                            string.Compare(firmware.ToVersion, latestFirmwareVersion) > 0 
+                            CompareFirmwareVersions(firmware.ToVersion, latestFirmwareVersion) > 0 
                         )
                     {
                         latestFirmwareVersion = firmware.ToVersion;
@@ -146,6 +146,26 @@ namespace ImageInfo
             }
 
             return latestFirmwareVersion;
+        }
+
+        internal static int CompareFirmwareVersions(string a, string b)
+        {
+            if (a == null || b == null)
+            {
+                return string.Compare(a, b);
+            }
+            string[] pa = a.Split('.', '_');
+            string[] pb = b.Split('.', '_');
+            for (int i = 0; i < Math.Min(pa.Length, pb.Length); i++)
+            {
+                long na, nb;
+                int c = (long.TryParse(pa[i], out na) && long.TryParse(pb[i], out nb)) ? na.CompareTo(nb) : string.Compare(pa[i], pb[i]);
+                if (c != 0)
+                {
+                    return c;
+                }
+            }
+            return pa.Length.CompareTo(pb.Length);
         }
 
         private void SetNotes()

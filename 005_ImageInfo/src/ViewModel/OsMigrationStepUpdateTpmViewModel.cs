@@ -107,7 +107,7 @@ namespace ImageInfo.ViewModel
                             &&
                             firmware.ToVersion.StartsWith(sSpecVersion)
                             &&
-                            string.Compare(firmware.ToVersion, latestFirmwareVersion) > 0
+                            OSMigrationStepUpdateTPM.CompareFirmwareVersions(firmware.ToVersion, latestFirmwareVersion) > 0
                         )
                     {
                         latestFirmwareVersion = firmware.ToVersion;
