@@ -218,11 +218,10 @@ namespace ImageInfo
             List<string> added = new List<string>();
             List<SolutionSoftpaq> addedSols = new List<SolutionSoftpaq>();
             int row = 0;
-            // Rows are listed from highest InstallSequence to lowest. The ordering reads
-            // TheRecommendation before the null check inside the loop, so every solution passed in
-            // needs a recommendation.
+            // Rows are listed from highest InstallSequence to lowest; solutions without a
+            // recommendation come last.
             var sortedSols = from sol in solutions
-                             orderby sol.TheRecommendation.InstallSequence descending
+                             orderby sol.TheRecommendation?.InstallSequence descending
                              select sol;
             foreach (SolutionSoftpaq sol in sortedSols)
             {
@@ -332,7 +331,7 @@ namespace ImageInfo
             List<SolutionSoftpaq> addedSols = new List<SolutionSoftpaq>();
             int row = 0;
             var sortedSols = from sol in solutions
-                             orderby sol.TheRecommendation.InstallSequence descending
+                             orderby sol.TheRecommendation?.InstallSequence descending
                              select sol;
             foreach (SolutionSoftpaq sol in sortedSols)
             {

@@ -78,7 +78,7 @@ namespace ImageInfo
             var Updates = new List<SolutionSoftpaq>();
             int row = 0; // sequentially running number to put in HTML row end attribute
 
-            foreach (var sol in solutions.OrderByDescending(i => i.TheRecommendation.InstallSequence))
+            foreach (var sol in solutions.OrderByDescending(i => i.TheRecommendation?.InstallSequence))
             {
                 if (!string.IsNullOrEmpty(sol.Info.Id))
                 {
