@@ -340,7 +340,7 @@ namespace ImageInfo
                     // The vendor is looked up through PublisherDisplayName because
                     // AddRowToTableUwp stores VendorBase that way. A raw PublisherId would not
                     // match the stored rows.
-                    filter = "NameBase = '" + TRSrv.EscSqlValue(dvReference[i][COL_NAME].ToString()) + "' AND VendorBase = '" +
+                    filter = "NameBase = '" + TRSrv.EscSqlValue(DisplayName(dvReference[i].Row)) + "' AND VendorBase = '" +
                              TRSrv.EscSqlValue(PublisherDisplayName(dvReference[i].Row)) + "' AND VersionBase = '" +
                              TRSrv.EscSqlValue(dvReference[i][COL_VERSION].ToString()) + "'";
                     DataRow[] foundRowsRef = DT.Select(filter, "VersionBase DESC");
