@@ -212,7 +212,7 @@ namespace ImageInfo
 
                     RecommendationRowMethods.RecommendationOutOfDate(rw, critical, null);
 
-                    OverallResult = critical ? CompareResultOverallType.Error : CompareResultOverallType.Warning;
+                    OverallResult = critical ? CompareOverallResultTypeMethods.Error(OverallResult) : CompareOverallResultTypeMethods.Warning(OverallResult);
                 }
 
                 if (!string.IsNullOrEmpty(kbInfo.Comments))
@@ -253,7 +253,7 @@ namespace ImageInfo
                     {
                         bool critical = kbInfo.Type == KnowledgeBase.KnowledgeType.Critical;
 
-                        OverallResult = critical ? CompareResultOverallType.Error : CompareResultOverallType.Warning;
+                        OverallResult = critical ? CompareOverallResultTypeMethods.Error(OverallResult) : CompareOverallResultTypeMethods.Warning(OverallResult);
                         if (critical)
                         {
                             RecommendationRowMethods.RecommendationCriticalUpdate(rw);
