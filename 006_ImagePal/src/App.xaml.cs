@@ -74,6 +74,7 @@ namespace ImagePal
                 }
                 ExitCode eCode = ExitCode.AuthenticodeCheckError;
                 Application.Current.Shutdown((int)eCode);
+                return;
             }
             ((App)Current).InitializeLog(HPIAResources.Strings.APP_TITLE);
             Logger.Default.WriteLine("Command-Line: {0}", Environment.CommandLine);
@@ -342,8 +343,8 @@ namespace ImagePal
             foreach (string lang  in listOfLanguageSubDirs)
             {
                 string resouceFile = Path.Combine(appFilePath, lang, "HPIAResources.resources.dll");
-                // A file that throws during the check is only logged. It is not added to the
-                // failure list, so it does not block start-up.
+                // A file that throws during the check is logged and added to the failure list, so
+                // it blocks start-up.
                 if (File.Exists(resouceFile))
                 {
                     try
@@ -356,6 +357,7 @@ namespace ImagePal
                     catch(Exception e)
                     {
                         Logger.Default.WriteLine("Exception in CheckForSignedResourceStringsAssemblies :{0}", e.Message);
+                        errorDllList.AppendLine(resouceFile);
                     }
                 }
             }
@@ -383,6 +385,7 @@ namespace ImagePal
                     catch (Exception e)
                     {
                         Logger.Default.WriteLine("Exception in CheckForSignedResourceStringsAssemblies :{0}", e.Message);
+                        errorDllList.AppendLine(manageSolutionsDLLFile);
                     }
                 }
             }
