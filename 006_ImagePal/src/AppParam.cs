@@ -116,8 +116,8 @@ namespace ImagePal
             // switches changed them.
             if (!String.IsNullOrEmpty(SPListFile))
             {
-                Properties.Settings.Default.DownloadFolder = OrigDownloadFolder;
-                Properties.Settings.Default.UnpackFolder = OrigUnpackFolder;
+                if (DownloadFolderForSPList != null) { Properties.Settings.Default.DownloadFolder = OrigDownloadFolder; }
+                if (UnpackFolderForSPList != null) { Properties.Settings.Default.UnpackFolder = OrigUnpackFolder; }
             }
 
             CfgSettings.Default.Clean();
