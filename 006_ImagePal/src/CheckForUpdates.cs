@@ -134,8 +134,8 @@ namespace ImagePal
                     // Parsing runs for both the local and the downloaded text; an empty result
                     // skips parsing and extra downloads.
                     CustomAppMsg.Parse(outText.ToString(), AppVersion);
-                    // Without HTTP download entries the URL downloads are skipped.
-                    if (CustomAppMsg.HttpUrlDownloads == null)
+                    // Without URL download entries the URL downloads are skipped.
+                    if (CustomAppMsg.UrlDownloads == null)
                         return;
                     ProcessDownloadURLs(CustomAppMsg.UrlDownloads);
                     Logger.Default.WriteLine("XML parsing and download processing completed.");
