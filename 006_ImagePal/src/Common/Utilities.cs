@@ -239,7 +239,7 @@ namespace ImagePal.Common
 
                 foreach (var IMAGEPAL_REFERENCE_PUBLISHER in IMAGEPAL_REFERENCE_PUBLISHERS)
                 {
-                    if (cert.Issuer.Contains("O=" + IMAGEPAL_REFERENCE_PUBLISHER + ","))
+                    if (cert.Subject.Contains("O=" + IMAGEPAL_REFERENCE_PUBLISHER + ","))
                     {
                         isImagePalCert = true;
                         break;
