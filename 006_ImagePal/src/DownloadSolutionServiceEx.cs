@@ -64,14 +64,8 @@ namespace ImagePal
                             ? CfgSettings.Default.DownloadFolder(sol, downloadFolder)
                             : CfgSettings.Default.UnpackFolder(sol, customUserDownloadFolder: downloadFolder));
 
+                        // Both folders already hold the softpaq's DownloadSubFolder, if it has one.
                         string downloadFolderSS = CfgSettings.Default.DownloadFolder(sol, downloadFolder);
-                        if (sol.DownloadSubFolder != null)
-                        {
-                            downloadFolderSS = Path.Combine(downloadFolderSS, sol.DownloadSubFolder);
-                            // The subfolder is prefixed to the relative path as well. For example,
-                            // "drivers" and "sp1" give "drivers\sp1".
-                            relFolderIS = Path.Combine(sol.DownloadSubFolder, relFolderIS);
-                        }
 
                         // Sync needs install.cmd in the unpack folder. Extract needs the
                         // downloaded exe, a silent install command, and CreateInstallScript.
