@@ -38,7 +38,9 @@ namespace ImagePal
         public GetSoftPaqWnd(string downloadSubFolderName, bool allowInstall, 
             ImageInfo.PasswordBIOSAdmin.Usage biosAdminPasswordUsage, EnableDisableControlsDelegate enableDisableControlsCallback, int dpbDriverCount )
         {
+            AllowInstall = allowInstall;
             this.InitializeComponent();
+            EnableDisableControlsCallback = enableDisableControlsCallback;
 
             ViewModel.ViewModelLocator vml = new ViewModel.ViewModelLocator();
             this.DataContext = vml.GetSoftPaqWndViewModel;
