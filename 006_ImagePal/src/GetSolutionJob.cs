@@ -556,6 +556,7 @@ namespace ImagePal
                                     {
                                         File.Delete(cvaFilename);
                                     }
+                                    sol.CVADownloaded = false;
                                     if(lastRetry)       //Let the download complete although cva was not there
                                     {
                                         rval = true;
@@ -575,6 +576,7 @@ namespace ImagePal
                     var htmlFilename = Path.Combine(CfgSettings.Default.DownloadFolder(sol, DownloadFolder, true), sol.Info.Id + ".html");
                     var unpackedHtmlFilename = Path.Combine(unpackFolder, sol.Info.Id + ".html");
 
+                    var cvaOk = rval;
                     sol.HTMLDownloaded = true;
                     if (forceRedownload ||
                         (!isDownloadAndExtract      && !File.Exists(htmlFilename)) ||
@@ -600,6 +602,7 @@ namespace ImagePal
                     }
                     else
                         OverallProgressSoFar += weight3;
+                    rval = rval && cvaOk;
                     #endregion
                 }
                 // This runs even when a download failed, and does nothing unless the binary exists
