@@ -117,6 +117,8 @@ namespace ImagePal
         protected override void DoWork(object sender, DoWorkEventArgs e)
         {
             WorkEventArgs = e;
+            OutXML = null;
+            OutXMLCDS = null;
 
             try
             {
