@@ -125,6 +125,14 @@ namespace ImagePal
                         Utilities.SendNoninteractiveProgressMessage(HPIAResources.Strings.TARGET_ANALYZED, NONINTERACTIVE_STEP);
                         if (strm != null)
                         {
+                            if (!WorkEventArgs.Cancel)
+                            {
+                                while ((line = strm.ReadLine()) != null)
+                                {
+                                    if (line.Length > 0)
+                                        _OutXML.AppendLine(line);
+                                }
+                            }
                             strm.Close();
                             strm.Dispose();
                             strm = null;
