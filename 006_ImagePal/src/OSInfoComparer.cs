@@ -66,20 +66,20 @@ namespace ImagePal
         {
             if (ReferenceEquals(x, y)) return true;
             if (x == null || y == null) return false;
-            // Equality uses SupportedOSID but the hash uses Name, so two OSInfo values with equal
-            // ids and different names can hash into different buckets in a HashSet or Distinct.
+            // Equality and the hash both use SupportedOSID, so OSInfo values with equal ids
+            // land in the same bucket in a HashSet or Distinct.
             return (x.SupportedOSID.Equals(y.SupportedOSID));
         }
 
         /// <summary>
-        /// Used to hash the object to determine unique objects. Uses the Name as a key
+        /// Used to hash the object to determine unique objects. Uses the SupportedOSID as a key
         /// </summary>
         /// <param name="os"></param>
         /// <returns></returns>
         public int GetHashCode(OSInfo os)
         {
             if (os == null) return 0;
-            return (os.Name == null) ? 0 : os.Name.GetHashCode();
+            return (os.SupportedOSID == null) ? 0 : os.SupportedOSID.GetHashCode();
         }
     }
 }
