@@ -421,9 +421,10 @@ namespace ImagePal
                 var item = (ListBoxItem)ListBoxRecommendation.ItemContainerGenerator.ContainerFromIndex(i);
                 if (item == null)
                     continue;
-                cb = GetControl<CheckBox>(item);
-                if (cb == null || !cb.IsEnabled)
+                var itemCb = GetControl<CheckBox>(item);
+                if (itemCb == null || !itemCb.IsEnabled)
                     continue;
+                cb = itemCb;
                 cb.IsChecked = check;
                 if (notifyCheckbox)
                     OnCheckUnCheckItem(cb, null);
