@@ -134,10 +134,13 @@ namespace ImagePal.ViewModel
         dv = Advisories.DT.DefaultView;
         dv.RowFilter = filters;
 
-        // With search text present, this replaces the type filter rather than adding to it, so a
-        // search covers every type.
+        // With search text present, the title search is added to the type filter, so a
+        // search stays within the filtered types.
         if (!string.IsNullOrEmpty(LastSearchText))
-          dv.RowFilter = string.Concat("Title like '%", TRService.Default.EscSqlLikeValue(LastSearchText), "%'");
+        {
+          string search = string.Concat("Title like '%", TRService.Default.EscSqlLikeValue(LastSearchText), "%'");
+          dv.RowFilter = string.IsNullOrWhiteSpace(filters) ? search : string.Concat("(", filters, ") AND (", search, ")");
+        }
         dv.Sort = TRAdvisory.DEFAULT_DATA_SORT;
 
         List<TRAdvisory.AdvisoryData> data = new List<TRAdvisory.AdvisoryData>();
