@@ -188,6 +188,8 @@ namespace ImagePal.ViewModel
             }
 
             _DownloadFolderAppendProductName = Properties.Settings.Default.DownloadFolderAppendProductName;
+            // The view is told of every reverted field.
+            RaisePropertyChanged(string.Empty);
         }
 
         private void OnRestoreDefaults()

@@ -165,6 +165,8 @@ namespace ImagePal.ViewModel
                 }
             }
             _ProxyDomain   = Properties.Settings.Default.ProxyDomain;
+            // The view is told of every reverted field.
+            RaisePropertyChanged(string.Empty);
         }
 
         private void OnRestoreDefaults(PasswordBox pb )

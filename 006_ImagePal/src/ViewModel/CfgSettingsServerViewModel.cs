@@ -245,6 +245,17 @@ namespace ImagePal.ViewModel
             // number stays as an undefined enum value.
             _ServerOption = (CfgSettings.ServerOption)Properties.Settings.Default.ServerOption;
             _LogonType    = (CfgSettings.LogonType)Properties.Settings.Default.LogonType;
+
+            RaisePropertyChanged(()=>DownloadURL);
+            RaisePropertyChanged(()=>DownloadUser);
+            RaisePropertyChanged(()=>DownloadPass);
+            RaisePropertyChanged(()=>ServerOptionHP);
+            RaisePropertyChanged(()=>ServerOptionCustom);
+            RaisePropertyChanged(()=>ServerOptionFileShare);
+            RaisePropertyChanged(()=>LogonType);
+            RaisePropertyChanged(()=>ShowCustomSettings);
+            RaisePropertyChanged(()=>ShowLogonType);
+            RaisePropertyChanged(()=>ShowUserCredential);
         }
 
         private void OnRestoreDefaults(PasswordBox pb)

@@ -168,6 +168,8 @@ namespace ImagePal.ViewModel
             {
                 _UnpackOption = CfgSettings.UnpackOption.Legacy;
             }
+            // The view is told of every reverted field.
+            RaisePropertyChanged(string.Empty);
         }
 
         private void OnRestoreDefaults()
