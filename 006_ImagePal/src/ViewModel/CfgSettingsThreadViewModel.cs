@@ -74,7 +74,7 @@ namespace ImagePal.ViewModel
 
         private void Revert()
         {
-            _MaxDownloadNum = Math.Max(1, Math.Min(Properties.Settings.Default.MaxDownloadNum, MAX_THREAD_COUNT) );
+            MaxDownloadNum = Math.Max(1, Math.Min(Properties.Settings.Default.MaxDownloadNum, MAX_THREAD_COUNT) );
         }
 
         private void OnRestoreDefaults()
