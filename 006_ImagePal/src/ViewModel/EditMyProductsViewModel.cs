@@ -54,6 +54,13 @@ namespace ImagePal.ViewModel
                     }
                 }
 
+                // enable cross-thread access to the assigned list; the registration must be made on
+                // the UI thread, and the list loader assigns from a background thread
+                if (value != null)
+                {
+                    Application.Current?.Dispatcher.Invoke(() => BindingOperations.EnableCollectionSynchronization(value, EditableProductListLock));
+                }
+
                 // A null or empty list counts as having no items.
                 EditableMyProductListHasItems = (editableMyProductsList == null || editableMyProductsList.Count <= 0) ? false : true;
                 RaisePropertyChanged("EditableMyProductsList");
