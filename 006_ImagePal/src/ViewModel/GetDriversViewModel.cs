@@ -725,10 +725,10 @@ namespace ImagePal.ViewModel
             {
                 if (sortColumn.SortDirection != null)
                 {
-                    // The factor is -1 when the column shows Ascending, so each comparer below
-                    // returns the negation of the natural order. Every comparer keeps this same
-                    // sign rule so that the lists stay consistent with one another.
-                    int sortFactor = (sortColumn.SortDirection == ListSortDirection.Ascending) ? -1 : 1;
+                    // The factor is 1 when the column shows Ascending, so each comparer below
+                    // returns the natural order, and its negation for Descending. Every comparer
+                    // keeps this same sign rule so that the lists stay consistent with one another.
+                    int sortFactor = (sortColumn.SortDirection == ListSortDirection.Ascending) ? 1 : -1;
                     if (sortColumn.Header.ToString() == Strings.LIST_HDR_NAME)
                     {
                         // Null names sort to one end. For example, with sortFactor 1 a null x
@@ -748,7 +748,7 @@ namespace ImagePal.ViewModel
                     {
                         tempUpdateList.Sort((x, y) =>
                         {
-                            return x.IsDownloaded.CompareTo(y.IsDownloaded) * -1 * sortFactor;
+                            return x.IsDownloaded.CompareTo(y.IsDownloaded) * sortFactor;
                         });
                     }
                     else
@@ -799,12 +799,7 @@ namespace ImagePal.ViewModel
                                     {
                                         tempUpdateList.Sort((x, y) =>
                                         {
-                                            // The null guard tests ReleaseType on x and Id on y,
-                                            // not Id on both sides. If both Ids are null but x has
-                                            // a ReleaseType, the rows still compare as equal,
-                                            // because the x.Id null branch returns the first
-                                            // result and y.Id is checked next.
-                                            return (x.ReleaseType != null || y.Id != null)
+                                            return (x.Id != null || y.Id != null)
                                             ? x.Id == null
                                                 ? -1 * sortFactor : y.Id == null
                                                 ? sortFactor
@@ -846,18 +841,14 @@ namespace ImagePal.ViewModel
                                                 {
                                                     tempUpdateList.Sort((x, y) =>
                                                     {
-                                                        // Two equal sizes return a non-zero result (1 *
-                                                        // sortFactor), so List.Sort's order for equal sizes
-                                                        // is not stable and may vary between exports.
+                                                        // Two equal sizes compare as equal.
                                                         return (x.SizeAsInt == null && y.SizeAsInt == null)
                                                         ? 0
                                                         : x.SizeAsInt == null
                                                         ? -1 * sortFactor
                                                         : y.SizeAsInt == null
                                                         ? sortFactor
-                                                        : (x.SizeAsInt > y.SizeAsInt
-                                                        ? -1
-                                                        : 1) * sortFactor;
+                                                        : x.SizeAsInt.Value.CompareTo(y.SizeAsInt.Value) * sortFactor;
                                                     });
                                                 }
                                                 else
@@ -1056,7 +1047,7 @@ namespace ImagePal.ViewModel
                                                                 if (column.Header.ToString() == Strings.SUPPORTED_PLATFORMS)
                                                                 {
                                                                     fields.Add("<td colspan=\"2\" >");
-                                                                    foreach (string str in info.SupportedProducts)
+                                                                    foreach (string str in info.SupportedProducts ?? Enumerable.Empty<string>())
                                                                     {
                                                                         fields.Add(String.Format("{0}<br/>", str));
                                                                     }
@@ -1304,9 +1295,8 @@ namespace ImagePal.ViewModel
                         else
                         {
                             Logger.Default.WriteLine("Driverpack compressor callback error moving file.  Moving {0} to {1}", driverPackInitArchive, driverPackArchive);
+                            return;
                         }
-                        // The temp folder is deleted even when the move failed, and that deletes
-                        // the unmoved archive with it.
                         if (DPBJob.TryDeleteDirectory(driverPackDir))
                         {
                             Logger.Default.WriteLine("Driverpack Compressor callback temp directory deleted {0}", driverPackDir);
@@ -1528,11 +1518,11 @@ namespace ImagePal.ViewModel
             string releventSystemID = extendedRecommendations.SystemID;
             List<ExtendedUpdateInfo> infoToRemove = new List<ExtendedUpdateInfo>();
 
-            // A null recommendation set clears the whole list, including rows for other system
-            // IDs.
+            // A null recommendation set removes the rows that support only this system ID.
             if (extendedRecommendations.Recommendations == null)
             {
-                this.UpdatesList.Clear();
+                foreach (ExtendedUpdateInfo item in this.UpdatesList.Where(u => u.SupportedSystemIds.All(s => s.Equals(releventSystemID, StringComparison.CurrentCultureIgnoreCase))).ToList())
+                    this.UpdatesList.Remove(item);
                 RaisePropertyChanged("UpdatesListCollectionView");
                 Logger.Default.WriteLine("No recommendations found for {0} {1}", extendedRecommendations.ProductName, extendedRecommendations.OSName);
                 return;
