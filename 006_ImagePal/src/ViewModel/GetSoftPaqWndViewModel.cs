@@ -34,6 +34,8 @@ namespace ImagePal.ViewModel
         private bool isBiosPasswordNeeded;
         private bool isBiosAdminCurrentPasswordNeeded;
         private bool isBiosAdminNewPasswordNeeded;
+        private string subFolderName;
+        private string downloadFolder;
 
         /// <summary>
         /// Statics are shared by every instance, so the choices persist between dialogs for the
@@ -58,7 +60,15 @@ namespace ImagePal.ViewModel
             }
         }
 
-        public String DownloadFolder { get; set; }
+        public String DownloadFolder
+        {
+            get { return downloadFolder; }
+            set
+            {
+                downloadFolder = value;
+                RaisePropertyChanged("DownloadFolder");
+            }
+        }
 
         public string DownloadAndInstallTip { get; private set; }
 
@@ -247,6 +257,7 @@ namespace ImagePal.ViewModel
                                 PasswordBIOSAdmin.Usage biosAdminPasswordUsage, int dpbDriverCount)
         {
             // Download & Install
+            subFolderName = downloadSubFolderName;
   
             if ( String.IsNullOrEmpty( _LastDownloadFolder) )
             {
@@ -327,6 +338,7 @@ namespace ImagePal.ViewModel
         public void InitializeForDriverPack( int dpbDriverCount)
         {
             // Download & Build Driver Pack
+            subFolderName = null;
   
             if ( String.IsNullOrEmpty( _LastDownloadFolder) )
             {
@@ -418,10 +430,13 @@ namespace ImagePal.ViewModel
             _LastDownloadOnly = IsDownloadOnly;
             _LastDownloadAndExtract = IsDownloadAndExtract;
 
-            // The trimmed path is stored in the static field, so the next dialog opened in this
-            // process starts from it. This call throws if DownloadFolder is null.
+            // The trimmed path, less the subfolder Initialize added, is stored in the static field,
+            // so the next dialog opened in this process starts from it. This call throws if
+            // DownloadFolder is null.
             DownloadFolder = DownloadFolder.Trim();
-            _LastDownloadFolder = DownloadFolder;
+            _LastDownloadFolder = (!String.IsNullOrEmpty(subFolderName) &&
+                                   String.Equals(Path.GetFileName(DownloadFolder), subFolderName, StringComparison.OrdinalIgnoreCase))
+                                  ? Path.GetDirectoryName(DownloadFolder) : DownloadFolder;
 
             if (BIOSAdminPasswordUsage != PasswordBIOSAdmin.Usage.None)
             {
