@@ -28,13 +28,13 @@ namespace ImagePal.ViewModel
 
             // Search words are matched case-insensitively as whole words. "elite 840" matches a
             // name only if both words appear in it, in any order. A single word equal to a system
-            // ID also matches, and system IDs are compared as stored, without lowering case.
+            // ID also matches, and system IDs are compared ignoring case.
             string[] searchWords = ProductSearchString.ToLower().Split(delimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
             string[] prodnameWords = item.Name.ToLower().Split(delimiterChars, System.StringSplitOptions.RemoveEmptyEntries);
 
             // An empty or all-space search string splits to no words, so All() is true and every
             // item matches.
-            return (searchWords.All(w => prodnameWords.Contains(w)) || searchWords.Any(w => item.SystemIdList.Contains(w)));
+            return (searchWords.All(w => prodnameWords.Contains(w)) || searchWords.Any(w => item.SystemIdList.Any(id => string.Equals(id, w, StringComparison.OrdinalIgnoreCase))));
         }
         protected bool OSListContainsSelectedOSFilter(ProductInfo item)
         {
@@ -404,6 +404,8 @@ namespace ImagePal.ViewModel
                 SupportedProductList = new ProductInfoCollection(from product in newList orderby product.Name select product, OnSupportListItemSelectedCommand, OnSearchListItemOSSelectedCommand);
                 isHandlingSupportedPlatformListReady = false;
                 isInitialized = true;
+                RaisePropertyChanged(nameof(SupportedProductList));
+                RaisePropertyChanged(nameof(SearchResultsList));
                 RaisePropertyChanged(nameof(SupportedProductListHasItems));
                 Messenger.Default.Send(new NotificationMessage("InitSupportedProductListDone"), "InitSupportedProductListDone");
             });
