@@ -481,7 +481,8 @@ namespace ImagePal
                                         }
                                         sb.Append("<br>");
                                     }
-                                    sb.Remove(sb.Length - 4, 4);
+                                    if (sb.Length >= 4)
+                                        sb.Remove(sb.Length - 4, 4);
 
                                     ProcessDownloadedSolutions(Strings.APP_TITLE, Strings.DOWNLOAD_SOFTPAQS, downloadFolder, successfullyDownloaded, failedToDownload, solDlg.JobOperation, sb.ToString());
                                 }

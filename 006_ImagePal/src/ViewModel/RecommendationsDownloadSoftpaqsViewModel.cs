@@ -278,7 +278,8 @@ namespace ImagePal.ViewModel
                                     }
 
                                     //remove last <br>
-                                    strbuilder.Remove(strbuilder.Length - 4, 4);
+                                    if (strbuilder.Length >= 4)
+                                        strbuilder.Remove(strbuilder.Length - 4, 4);
 
                                     ProcessDownloadedSolutions(APP_TITLE,
                                                                DOWNLOAD_SOFTPAQS,
