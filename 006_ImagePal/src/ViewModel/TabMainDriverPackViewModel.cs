@@ -856,9 +856,8 @@ namespace ImagePal.ViewModel
                 var direction = sortColumn.SortDirection;
                 if (direction != null)
                 {
-                    // The factor is inverted: ascending gives -1, so CompareTo is reversed. Nulls
-                    // are placed with the same inverted factor.
-                    int sortFactor = direction == ListSortDirection.Ascending ? -1 : +1;
+                    // Ascending gives +1 and descending -1. Nulls are placed with the same factor.
+                    int sortFactor = direction == ListSortDirection.Ascending ? +1 : -1;
                     // dig down and find the col that the sort is for. do an array sort on the sortedUpdatesList.
 
                     if (sortColumn.Header.ToString() == Strings.LIST_HDR_NAME)
@@ -878,7 +877,7 @@ namespace ImagePal.ViewModel
                         sortedUpdatesList.Sort(delegate(TabSoftpaqDownloadViewModel.ExtendedUpdateInfo x,
                                                         TabSoftpaqDownloadViewModel.ExtendedUpdateInfo y)
                         {
-                            return x.IsDownloaded.CompareTo(y.IsDownloaded) * -1 * sortFactor;
+                            return x.IsDownloaded.CompareTo(y.IsDownloaded) * sortFactor;
                         });
                     }
                     else if (sortColumn.Header.ToString() == Strings.CATEGORY)
@@ -952,12 +951,11 @@ namespace ImagePal.ViewModel
                         sortedUpdatesList.Sort(delegate(TabSoftpaqDownloadViewModel.ExtendedUpdateInfo x,
                                                         TabSoftpaqDownloadViewModel.ExtendedUpdateInfo y)
                         {
-                            // Equal sizes never return 0, so equal items do not compare
-                            // consistently; their relative order is unspecified.
+                            // Equal sizes return 0; their relative order is unspecified.
                             if (x.SizeAsInt == null && y.SizeAsInt == null) return 0;
                             else if (x.SizeAsInt == null) return -1 * sortFactor;
                             else if (y.SizeAsInt == null) return sortFactor;
-                            else return (x.SizeAsInt > y.SizeAsInt) ? -1 * sortFactor : sortFactor;
+                            else return x.SizeAsInt.Value.CompareTo(y.SizeAsInt.Value) * sortFactor;
                         });
                     }
                     else if (sortColumn.Header.ToString() == Strings.LIST_HDR_RELEASE_DATE)
@@ -1133,7 +1131,7 @@ namespace ImagePal.ViewModel
                 else if (item.Header.ToString() == Strings.SUPPORTED_PLATFORMS)
                 {
                     items.Add("<td colspan=\"2\" >");
-                    foreach (string item2 in info.SupportedProducts)
+                    foreach (string item2 in info.SupportedProducts ?? Enumerable.Empty<string>())
                     {
                         items.Add(string.Format("{0}<br/>", item2));
                     }
@@ -1378,8 +1376,10 @@ namespace ImagePal.ViewModel
 							Logger.Default.WriteLine("Driverpack compressor callback error moving file.  Moving {0} to {1}", driverPackInitArchive, driverPackArchive);
                         }
 
-                        // The temp folder is removed even when the move failed, so a failed move
-                        // loses the built archive.
+                        // The temp folder is removed only when the move succeeded, so a failed
+                        // move keeps the built archive.
+                        if (File.Exists(driverPackInitArchive))
+                            return;
                         if (DPBJob.TryDeleteDirectory(driverPackDir))
                         {
                             Logger.Default.WriteLine("Driverpack Compressor callback temp directory deleted {0}",
@@ -1539,11 +1539,11 @@ namespace ImagePal.ViewModel
 
             IList<TabSoftpaqDownloadViewModel.ExtendedUpdateInfo> rejectedUpdates = new List<TabSoftpaqDownloadViewModel.ExtendedUpdateInfo>();
 
-            // A null recommendation set empties the whole list, not only the rows for this system
-            // ID.
+            // A null recommendation set removes the rows that support only this system ID.
             if (extendedRecommendations.Recommendations == null)
             {
-                UpdatesList.Clear();
+                foreach (var item in UpdatesList.Where(u => u.SupportedSystemIds.All(s => s.Equals(releventSystemID, StringComparison.CurrentCultureIgnoreCase))).ToList())
+                    UpdatesList.Remove(item);
                 this.RaisePropertyChanged(() => UpdatesListCollectionView);
                 Logger.Default.WriteLine("No recommendations found for {0} {1}", extendedRecommendations.ProductName, extendedRecommendations.OSName);
                 return;
