@@ -159,9 +159,9 @@ namespace ImagePal.ViewModel
             {
                 if (isFilterApplicable)
                 {
-                    // With a filter, only the OS matching the filtered ID is selected, whatever
-                    // the product's own checkbox state was.
-                    os.IsSelected = os.SupportedOSID.Equals(SelectedOSFilter.SupportedOSID, StringComparison.CurrentCultureIgnoreCase);
+                    // With a filter, only the OS matching the filtered ID is selected, and only
+                    // when the product's own checkbox is checked.
+                    os.IsSelected = selectedProduct.IsSelected == true && os.SupportedOSID.Equals(SelectedOSFilter.SupportedOSID, StringComparison.CurrentCultureIgnoreCase);
                 }
                 else
                 {
@@ -171,7 +171,7 @@ namespace ImagePal.ViewModel
 
             // If the filter left some OSs unselected, the product becomes partially selected
             // (null) so it is still added below.
-            if (isFilterApplicable && (selectedProduct.OSList.Count > selectedProduct.SelectedOSList.Count))
+            if (isFilterApplicable && selectedProduct.IsSelected == true && (selectedProduct.OSList.Count > selectedProduct.SelectedOSList.Count))
             {
                 selectedProduct.IsSelected = null;
             }
@@ -651,10 +651,9 @@ namespace ImagePal.ViewModel
                 {
                     foreach (ProductInfo product in EditableMyProductsList)
                     {
-                        // First throws when no supported product has this ProductID, so refProduct
-                        // is never null here; the exception ends the whole sync for every
-                        // remaining product and is only logged by the catch below.
-                        var refProduct = SupportedProductList.First(pi => pi.ProductID == product.ProductID);
+                        // refProduct is null when no supported product has this ProductID; the
+                        // sync then goes on with the remaining products.
+                        var refProduct = SupportedProductList.FirstOrDefault(pi => pi.ProductID == product.ProductID);
                         
                         // If the product was found in the SupportedProductList, update it
                         if (refProduct != null)
@@ -678,10 +677,10 @@ namespace ImagePal.ViewModel
                                 os.OSBranch = foundOS.OSBranch;
                             }
 
-                            // refProduct is used without a null check, so this relies on First
-                            // having found a match; an OS whose SupportedOSID is not in the
-                            // reference product's OSList is still updated above but marks nothing.
-                            var supportedOS = refProduct.OSList.Where(oi => oi.SupportedOSID == os.SupportedOSID).FirstOrDefault();
+                            // Nothing is marked when there is no reference product; an OS whose
+                            // SupportedOSID is not in the reference product's OSList is still
+                            // updated above but marks nothing.
+                            var supportedOS = refProduct == null ? null : refProduct.OSList.Where(oi => oi.SupportedOSID == os.SupportedOSID).FirstOrDefault();
 
                             if (supportedOS != null)
                             {
@@ -692,11 +691,11 @@ namespace ImagePal.ViewModel
                         // A full OS count match marks the catalogue product fully selected; any
                         // shortfall marks it partially selected (null), even when none of its OSs
                         // matched by ID.
-                        if (refProduct.OSList.Count == product.OSList.Count)
+                        if (refProduct != null && refProduct.OSList.Count == product.OSList.Count)
                         {
                             refProduct.IsSelected = true;
                         }
-                        else
+                        else if (refProduct != null)
                         {
                             refProduct.IsSelected = null;
                         }
