@@ -926,8 +926,7 @@ namespace ImagePal.ViewModel
                 {
                     ExtendedUpdateInfoList.Sort(delegate (ExtendedUpdateInfo x, ExtendedUpdateInfo y)
                     {
-                        // The extra -1 puts downloaded items first for an ascending sort.
-                        return x.IsDownloaded.CompareTo(y.IsDownloaded) * -1 * sortFactor;
+                        return x.IsDownloaded.CompareTo(y.IsDownloaded) * sortFactor;
                     });
                 }
                 else if (sortColumn.Header.ToString() == Strings.CATEGORY)
@@ -978,9 +977,8 @@ namespace ImagePal.ViewModel
                 {
                     ExtendedUpdateInfoList.Sort(delegate (ExtendedUpdateInfo x, ExtendedUpdateInfo y)
                     {
-                        // Larger sizes come first when ascending. Equal sizes never return 0, so
-                        // their order is not stable.
-                        return (x.SizeAsInt == null && y.SizeAsInt == null) ? 0 : (x.SizeAsInt == null) ? -1 * sortFactor : (y.SizeAsInt == null) ? sortFactor : (x.SizeAsInt > y.SizeAsInt) ? -1 * sortFactor : sortFactor;
+                        // Smaller sizes come first when ascending. Equal sizes compare as equal.
+                        return (x.SizeAsInt == null && y.SizeAsInt == null) ? 0 : (x.SizeAsInt == null) ? -1 * sortFactor : (y.SizeAsInt == null) ? sortFactor : x.SizeAsInt.Value.CompareTo(y.SizeAsInt.Value) * sortFactor;
                     });
                 }
                 else if (sortColumn.Header.ToString() == Strings.LIST_HDR_RELEASE_DATE)
@@ -1161,9 +1159,8 @@ namespace ImagePal.ViewModel
                 {
                     fields.Add("<td colspan=\"2\" >");
 
-                    // This throws when SupportedProducts is null, unlike the search filter, which
-                    // checks for null.
-                    foreach (string product in info.SupportedProducts)
+                    // A null SupportedProducts list gives an empty cell, as in the search filter.
+                    foreach (string product in info.SupportedProducts ?? Enumerable.Empty<string>())
                     {
                         fields.Add(string.Format("{0}<br/>", product));
                     }
@@ -1443,6 +1440,7 @@ namespace ImagePal.ViewModel
                                     Logger.Default.WriteLine(
                                         "Driverpack compressor callback error moving file.  Moving {0} to {1}",
                                         driverPackInitArchive, driverPackArchive);
+                                    return;
                                 }
 
                                 if (DPBJob.TryDeleteDirectory(driverPackDir))
@@ -1629,10 +1627,11 @@ namespace ImagePal.ViewModel
         {
             string releventSystemID = extendedRecommendations.SystemID;
             List<ExtendedUpdateInfo> ignoreList = new List<ExtendedUpdateInfo>();
-            // When there are no recommendations at all, the whole list is cleared.
+            // When there are no recommendations at all, the rows that support only this system ID are removed.
             if (extendedRecommendations.Recommendations == null)
             {
-                UpdatesList.Clear();
+                foreach (ExtendedUpdateInfo item in UpdatesList.Where(u => u.SupportedSystemIds.All(s => s.Equals(releventSystemID, StringComparison.CurrentCultureIgnoreCase))).ToList())
+                    UpdatesList.Remove(item);
                 RaisePropertyChanged("UpdatesListCollectionView");
                 Logger.Default.WriteLine("No recommendations found for {0} {1}", extendedRecommendations.ProductName, extendedRecommendations.OSName);
                 return;
