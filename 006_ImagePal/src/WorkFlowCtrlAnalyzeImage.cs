@@ -226,7 +226,7 @@ namespace ImagePal
                 return;
             }
 
-            DoAnalysis(refSource, targetSource, targetReportConfig, refReportConfig, refCva, wfVm.ReferenceText, WorkFlow.ReportOnly);
+            DoAnalysis(refSource, targetSource, targetReportConfig, refReportConfig, refCva, wfVm.ReferenceText, WorkFlow.Analyze);
 
             SummaryViewModel.IsSelected = true;
 
