@@ -183,8 +183,9 @@ namespace ImagePal
                         locator.TabMainDriverPackViewModel.AddRecommendationsToUpdatesList(extRecommendation);
                     }
                 }
-                // This subscribes again on every Analyze call and nothing shown here unsubscribes,
-                // so repeated analyses attach the handler more than once.
+                // Any earlier subscription is removed first, so repeated analyses attach the
+                // handler only once.
+                Solutions.Downloaded -= locator.TabMainDriverPackViewModel.Solutions_Downloaded;
                 Solutions.Downloaded += locator.TabMainDriverPackViewModel.Solutions_Downloaded;
             }
 
@@ -237,9 +238,8 @@ namespace ImagePal
             }
 
             extRecommendations.TRSystemInfo = new TRSystemInfo();
-            // The null check reads TabSummaryUpdates but the copy below reads
-            // TabSummaryDriverPack.
-            if (MainWnd.TabSummaryUpdates.SystemInfo != null && MainWnd.TabSummaryDriverPack.SystemInfo.DT != null)
+            // The null check and the copy below both read TabSummaryDriverPack.
+            if (MainWnd.TabSummaryDriverPack.SystemInfo != null && MainWnd.TabSummaryDriverPack.SystemInfo.DT != null)
             {
                 extRecommendations.TRSystemInfo.DT = this.MainWnd.TabSummaryDriverPack.SystemInfo.DT.Clone();
                 foreach (DataRow row in this.MainWnd.TabSummaryDriverPack.SystemInfo.DT.Rows)
