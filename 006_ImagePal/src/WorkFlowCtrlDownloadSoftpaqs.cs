@@ -186,7 +186,8 @@ namespace ImagePal
 				}
 				((RecommendationsDownloadSoftpaqsViewModel)RecommendationsViewModel).SetDisplayDataOnSelectedOrReset();
 				AdvisoriesViewModel.SetDisplayData();
-				// Subscribed once per completed batch, so every batch adds another handler.
+				// Any earlier subscription is removed first, so the handler is attached only once.
+				Solutions.Downloaded -= wf.Solutions_Downloaded;
 				Solutions.Downloaded += wf.Solutions_Downloaded;
 
 				SetTabsVisibility(Visibility.Collapsed, SummaryViewModel);

@@ -178,7 +178,8 @@ namespace ImagePal
 						wf.AddRecommendationsToUpdatesList(eRecommend);
 					}
 				}
-				// Subscribed once per Analyze call, so repeated runs add the handler again.
+				// Any earlier subscription is removed first, so the handler is attached only once.
+				Solutions.Downloaded -= wf.Solutions_Downloaded;
 				Solutions.Downloaded += wf.Solutions_Downloaded;
 			}
 			this.RecommendationsViewModel.IsSelected = true;

@@ -218,8 +218,9 @@ namespace ImagePal
                 // in other steps do not keep appending advisory rows to the previous table.
                 this.TabAdvisory.Advisories.MergeDT = b;
                 this.TabAdvisory.SetDisplayData();
-                // Subscribes on every analysis run. Repeated runs attach the handler again, so it
-                // fires once per completed analysis.
+                // Subscribes on every analysis run. Any earlier subscription is removed first, so
+                // the handler fires once per completed download.
+                Solutions.Downloaded -= vml.TabSoftPaqDownloadViewModel.Solutions_Downloaded;
                 Solutions.Downloaded += vml.TabSoftPaqDownloadViewModel.Solutions_Downloaded;
             }
             // After analysis the summary tab is hidden and deselected, and the recommendations tab
