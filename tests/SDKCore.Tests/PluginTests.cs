@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
@@ -49,6 +50,20 @@ namespace SDKCore.Tests
             Assert.Contains("policy guid-1 version 2, time frequency mandatory False: checking PlatformRecovery", script);
             Assert.Contains("\nDisable\n'@", script.Replace("\r", ""));
             Assert.Contains("try {\n", script.Replace("\r", ""));
+        }
+
+        [Fact]
+        public void PSGenerator_quotes_a_log_folder_given_as_a_plain_path()
+        {
+            PSGenerator generator = new PSGenerator(site.Core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY, "Office"));
+            generator.InitializePSGenerator();
+            // The folder as the ClientPluginLogPath registry value gives it.
+            typeof(PSGenerator).GetField("m_sPluginLogFolder", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(generator, @"D:\MIK Logs");
+
+            string script = generator.GeneratePSDiscoveryContent(FeatureType.PLATFORM_RECOVERY_POLICY, "Office: Recovery", new ProviderInfo(@"root\HP\InstrumentedServices\v1", "SW_HPHEPCPR", "exec"),
+                "PlatformRecovery", "Disable", "<si:siam xmlns:si=\"urn:ixvevo:mik:siam\" />", "False", "guid-1", "2");
+
+            Assert.Contains(@"$logFolder = 'D:\MIK Logs\Office- Recovery'", script);
         }
 
         [Theory]
@@ -108,6 +123,51 @@ namespace SDKCore.Tests
             Assert.All(commands, c => Assert.True(Signed(c)));
             Assert.Contains("command counter 3,", script);
             Assert.Contains("-DaysOfWeek @(\"Monday\",\"Friday\") -At '23:00'", Script(plugin, "ScheduleImageDownload"));
+        }
+
+        [Fact]
+        public void Platform_driver_keeps_rollback_prevention_in_the_configuration_packet()
+        {
+            site.StoreP21Certificates();
+            MIKPlugin plugin = site.Core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY, "Office");
+
+            Assert.Equal(ReturnType.SUCCESS, plugin.InitializeCISettingsDictionary(new Dictionary<string, object> { { "withPasswordPlainText", "" }, { "PlatformRecovery", "Enable" }, { "PlatformDriver", "Enable" } }));
+
+            byte[] configuration = Commands(Script(plugin, "PlatformRecoveryMethodInvoker")).Single(c => c.Item1 == "set-cpr-configuration").Item2;
+            Assert.Equal(BitConverter.GetBytes(3u), configuration.Skip(8));
+        }
+
+        [Fact]
+        public void A_policy_GUID_already_in_the_dictionary_is_the_one_the_scripts_get()
+        {
+            site.StoreP21Certificates();
+            MIKPlugin recovery = site.Core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY, "Office");
+            MIKPlugin p21 = site.Core.CreatePlugin(FeatureType.P21_PROVISION_POLICY, "Office");
+
+            Assert.Equal(ReturnType.SUCCESS, recovery.InitializeCISettingsDictionary(new Dictionary<string, object> { { "withPasswordPlainText", "" }, { "PlatformRecovery", "Disable" }, { "PolicyGUID", "guid-1" } }));
+            Assert.Equal(ReturnType.SUCCESS, p21.InitializeCISettingsDictionary(new Dictionary<string, object> { { "withPasswordPlainText", "pw" }, { "P21CommandType", P21Commands.INITIAL_PROVISION }, { "PolicyGUID", "guid-2" } }));
+
+            Assert.Contains("-Name PolicyGUID -Value 'guid-1'", Script(recovery, "PlatformRecoveryMethodInvoker"));
+            Assert.Contains("-Name PolicyGUID -Value 'guid-2'", Script(p21, "P21MethodInvoker"));
+        }
+
+        [Fact]
+        public void A_signing_certificate_stored_without_its_private_key_fails_the_settings_build()
+        {
+            string certificateOnly = Convert.ToBase64String(Certificate.Export(X509ContentType.Cert));
+            site.StoreP21Certificates();
+            site.Core.mikSCCM.StorePropertyInSiteControlFile(P21Data.sP21CertificateKEKey, certificateOnly);
+
+            foreach (P21Commands command in new[] { P21Commands.INITIAL_PROVISION, P21Commands.UPDATE_PROVISION })
+            {
+                Assert.Equal(ReturnType.FAILURE, site.Core.CreatePlugin(FeatureType.P21_PROVISION_POLICY, "Office").InitializeCISettingsDictionary(
+                    new Dictionary<string, object> { { "withPasswordPlainText", "pw" }, { "P21CommandType", command } }));
+            }
+
+            site.StoreP21Certificates();
+            site.Core.mikSCCM.StorePropertyInSiteControlFile(P21Data.sP21CertificateSKKey, certificateOnly);
+            Assert.Equal(ReturnType.INVALID_ARGUMENT, site.Core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY, "Office").InitializeCISettingsDictionary(
+                new Dictionary<string, object> { { "withPasswordPlainText", "" }, { "PlatformRecovery", "Enable" } }));
         }
 
         [Fact]

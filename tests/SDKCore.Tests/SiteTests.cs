@@ -119,6 +119,17 @@ namespace SDKCore.Tests
         }
 
         [Fact]
+        public void An_application_is_not_distributed_to_an_unknown_distribution_point()
+        {
+            ConnectionManagerBase connection = site.Connection;
+            TestSite.Add(connection, "SMS_Application", "LocalizedDisplayName", "MIK Agent", "IsLatest", "1", "CI_ID", "42", "CI_UniqueID", "ScopeId_1/Application_1/1", "ModelName", "ScopeId_1/Application_1");
+            TestSite.Add(connection, "SMS_ObjectContentInfo", "ObjectID", "ScopeId_1/Application_1", "PackageID", "T0100042");
+
+            Assert.Equal(1, site.Core.DistributeApplication("MIK Agent", "dp2"));
+            Assert.Empty(connection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_DistributionPoint").Cast<IResultObject>());
+        }
+
+        [Fact]
         public void Creates_checks_and_deploys_client_settings()
         {
             MIKClientSettings settings = new MIKClientSettings(site.Core.mikSCCM);
@@ -144,6 +155,23 @@ namespace SDKCore.Tests
 
             Assert.Equal("c2VjcmV0", secret);
             Assert.Equal("7", property);
+        }
+
+        /// <summary>A baseline as the console lists it: its scope and logical name, not the stored item.</summary>
+        public class ConfigurationBaselineProperties
+        {
+            public string UniqueID { get; set; }
+        }
+
+        [Fact]
+        public void A_listed_baseline_that_is_no_longer_stored_gives_an_error_result()
+        {
+            ConfigurationBaselineProperties gone = new ConfigurationBaselineProperties { UniqueID = "ScopeId_1/Baseline_Gone" };
+            MIKPlugin plugin = site.Core.CreatePlugin(FeatureType.PLATFORM_RECOVERY_POLICY, "Gone");
+
+            Assert.Equal(MIKResult.FAILED, CI.CreatePolicy(gone, plugin.sPluginName, plugin));
+            Assert.Equal(MIKResult.FAILED, CI.ModifyPolicy(gone, null, null, plugin));
+            Assert.Equal(MIKResult.FAILED, CI.DeployPolicy(gone, site.CollectionID));
         }
 
         [Fact]
