@@ -78,6 +78,37 @@ namespace ImageInfo.Tests
             Assert.Equal("8470", _target.SystemID);
         }
 
+        [Theory]
+        [InlineData("Update", "02.10")]
+        [InlineData("Remove", "02.05")]
+        public void SystemInfo_ARecommendedBiosRuleAfterACriticalOneKeepsTheErrorResult(string action, string ruleVersion)
+        {
+            var target = Config(SystemInfo(SystemPart("PC-01", "02.05")));
+            var reference = Config(SystemInfo(SystemPart("REF", "02.10", Solutions(UpdateInfo("sp100", "System BIOS", "02.10")))));
+            Load(target, reference);
+
+            Assert.True(_system.Compare(target, reference, out string error, out _), error);
+            KnowledgeBase.Init(false, null, KB("<BIOS><Version>02.10</Version>" + Info("Update", "Critical") + "</BIOS>" +
+                                               "<BIOS><Version>" + ruleVersion + "</Version>" + Info(action, "Recommended") + "</BIOS>"), null, _target);
+            _system.GetRecommendations();
+
+            Assert.Equal(CompareResultOverallType.Error, _system.OverallResult);
+        }
+
+        [Fact]
+        public void Software_AStoreAppMatchedByItsDisplayNameIsNotListedAgainAsOnlyInTheReference()
+        {
+            const string app = "<UWPApps><UWPApp><Name>Microsoft.Photos</Name><Version>1.0</Version><PublisherId>8wekyb</PublisherId>" +
+                               "<DisplayName>Photos</DisplayName><PublisherDisplayName>Microsoft</PublisherDisplayName><FullName>Photos_1.0</FullName></UWPApp></UWPApps>";
+            var target = Config(SystemInfo(SystemPart("PC-01", "02.10"), app));
+            var reference = Config(SystemInfo(SystemPart("REF", "02.10"), app));
+            Load(target, reference);
+
+            Assert.True(_software.Compare(target, reference, out string error, out _), error);
+
+            Assert.Equal(CompareResultType.InTargetAndInReference, Result(Row(_software, TRSoftwareInstalled.COL_NAME, "Photos")));
+        }
+
         [Fact]
         public void Devices_ArePairedWithTheReference_AndTheKnowledgeBaseAddsAndIgnoresDrivers()
         {

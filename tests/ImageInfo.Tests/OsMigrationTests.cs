@@ -201,5 +201,16 @@ namespace ImageInfo.Tests
             Assert.False(DPBJob.BuildDriverPack(Path.Combine(_folder, "extracted"), softpaqs, Path.Combine(_folder, "pack"), "w764", "Desktop 800"));
             Assert.False(Directory.Exists(Path.Combine(_folder, "pack", "Desktop 800")));
         }
+
+        [Fact]
+        public void DriverPack_WhenTheBuildFailsTheSourceIsRestored()
+        {
+            string[] softpaqs = { ExtractedSoftpaq("sp4", "readme.txt") };
+            Directory.CreateDirectory(Path.Combine(_folder, "pack"));
+
+            Assert.False(DPBJob.BuildDriverPack(Path.Combine(_folder, "extracted"), softpaqs, Path.Combine(_folder, "pack"), "w764", "Desktop 800"));
+            Assert.True(File.Exists(Path.Combine(_folder, "extracted", "sp4", "bin", "readme.txt")));
+            Assert.False(Directory.Exists(Path.Combine(_folder, "pack", "sp4")));
+        }
     }
 }
