@@ -117,5 +117,20 @@ namespace ImagePal.Tests
             Assert.True(bin.InstallCmdExistsAndUnmodified(sol));
             Assert.Contains("setup.exe /s", File.ReadAllText(Path.Combine(CfgSettings.Default.UnpackFolder(sol, null, true, Folder), "install.cmd")));
         }
+
+        [Fact]
+        public void TheInstallAllScriptUnpacksASoftpaqOfASubfolderWhereItWasDownloaded()
+        {
+            // As an OS migration step puts a softpaq in a folder of its own.
+            var sol = new SolutionSoftpaq("sp1", "Driver", "1.0", null, null, Solution.SolutionType.Softpaq) { DownloadSubFolder = "03_Drivers", CVASilentInstall = "setup.exe /s" };
+            sol.Info.SSMCompliant = "true";
+            File.WriteAllText(Path.Combine(CfgSettings.Default.DownloadFolder(sol, Folder), "sp1.exe"), string.Empty);
+
+            new DownloadSolutionServiceEx().DoCreateInstallAllScript(new[] { sol }, Solutions.JobOperation.DownloadAndExtract, Folder);
+
+            string script = File.ReadAllText(CfgSettings.Default.InstallAllFilePath(Folder, out _));
+            Assert.Contains("sp1.exe -s -e -f \"03_Drivers\"", script);
+            Assert.Contains("pushd \"03_Drivers\"", script);
+        }
     }
 }
