@@ -78,6 +78,20 @@ namespace ImagePal.Tests
         }
 
         [Fact]
+        public void AnSPListRunKeepsTheConfiguredFolders()
+        {
+            string spList = Path.Combine(Folder, "splist.txt");
+            File.WriteAllText(spList, "sp1");
+            AppParam.DownloadFolderForSPList = AppParam.UnpackFolderForSPList = null;
+            Settings.Default.DownloadFolder = "/data/softpaqs";
+            Settings.Default.UnpackFolder = "/data/unpacked";
+
+            Assert.True(Parse("/SPList:" + spList).VerifyParameters());
+            Assert.Equal("/data/softpaqs", Settings.Default.DownloadFolder);
+            Assert.Equal("/data/unpacked", Settings.Default.UnpackFolder);
+        }
+
+        [Fact]
         public void AllSelectsEveryRealValueAndMinusAllClears()
         {
             Parse("/Selection:all", "/InstallType:all", "/Category:-all");
