@@ -59,6 +59,14 @@ namespace ImagePal.Tests
         }
 
         [Fact]
+        public void OSEntriesWithOneIdAreOneOS()
+        {
+            // The name shown differs with the language the entry was made in.
+            var oses = new[] { new OSInfo { Name = "Windows 10 22H2", SupportedOSID = "4175" }, new OSInfo { Name = "Windows 10, 22H2", SupportedOSID = "4175" } };
+            Assert.Single(oses.Distinct(new OSInfoComparer()));
+        }
+
+        [Fact]
         public void ARequestWithAnEmptyBiosIsComparedWithItsReference()
         {
             // As the driver and softpaq workflows make it: platform ID, BIOS and bitness empty.
