@@ -143,6 +143,19 @@ namespace ImagePal.Tests
         }
 
         [Fact]
+        public void ThreadPageShowsTheSavedCountAgainAfterRevert()
+        {
+            Settings.Default.MaxDownloadNum = 2;
+            var threads = new CfgSettingsThreadViewModel();
+            threads.MaxDownloadNum = 4;
+            bool raised = false;
+            threads.PropertyChanged += (s, e) => raised |= e.PropertyName == nameof(threads.MaxDownloadNum);
+            Messenger.Default.Send(NotifyAction.Revert);
+            Assert.Equal(2u, threads.MaxDownloadNum);
+            Assert.True(raised);
+        }
+
+        [Fact]
         public void MigrationDialogDownloadsAndExtractsToTheGivenFolder()
         {
             GetSolutionMigrateOsViewModel dialog = _locator.GetSolutionMigrateOs;
