@@ -28,15 +28,15 @@ namespace ImagePal
         
         // The items that appear in the select-components multi-select control.
         private static ComboBoxMultiSelectControl.Item[] SelectComponentItems = new ComboBoxMultiSelectControl.Item[] {
-            new ComboBoxMultiSelectControl.Item() {Text = GALRIREXResources.Strings.SELECT_COMPONENTS_ALL, Image = "Assets\\Recommend.png", IsExclusive = true},
-            new ComboBoxMultiSelectControl.Item() {Text = GALRIREXResources.Strings.SELECT_COMPONENTS_NONE, Image = "Assets\\NoneMedium.png", IsExclusive = true},
+            new ComboBoxMultiSelectControl.Item() {Text = HPIAResources.Strings.SELECT_COMPONENTS_ALL, Image = "Assets\\Recommend.png", IsExclusive = true},
+            new ComboBoxMultiSelectControl.Item() {Text = HPIAResources.Strings.SELECT_COMPONENTS_NONE, Image = "Assets\\NoneMedium.png", IsExclusive = true},
             ComboBoxMultiSelectControl.Separator,
-            new ComboBoxMultiSelectControl.Item() {Text = GALRIREXResources.Strings.CRITICAL, Image = "Assets\\YellowBangMedium.png" },
-            new ComboBoxMultiSelectControl.Item() {Text = GALRIREXResources.Strings.RECOMMENDED, Image = "Assets\\OldMedium.png" },
-            new ComboBoxMultiSelectControl.Item() {Text = GALRIREXResources.Strings.RELEASE_TYPE_ROUTINE, Image = "Assets\\InfoMedium.png" },
+            new ComboBoxMultiSelectControl.Item() {Text = HPIAResources.Strings.CRITICAL, Image = "Assets\\YellowBangMedium.png" },
+            new ComboBoxMultiSelectControl.Item() {Text = HPIAResources.Strings.RECOMMENDED, Image = "Assets\\OldMedium.png" },
+            new ComboBoxMultiSelectControl.Item() {Text = HPIAResources.Strings.RELEASE_TYPE_ROUTINE, Image = "Assets\\InfoMedium.png" },
             ComboBoxMultiSelectControl.Separator,
-            new ComboBoxMultiSelectControl.Item() {Text = GALRIREXResources.Strings.LIST_HDR_DPB_COMPLIANT, Image = "Assets\\DPBCompliant.png" },
-            new ComboBoxMultiSelectControl.Item() {Text = GALRIREXResources.Strings.SELECT_COMPONENTS_AUTO_INSTALLABLE, Image = "Assets\\SpSSM.png"},
+            new ComboBoxMultiSelectControl.Item() {Text = HPIAResources.Strings.LIST_HDR_DPB_COMPLIANT, Image = "Assets\\DPBCompliant.png" },
+            new ComboBoxMultiSelectControl.Item() {Text = HPIAResources.Strings.SELECT_COMPONENTS_AUTO_INSTALLABLE, Image = "Assets\\SpSSM.png"},
         };
 
         public TabRecommendationDriverPack()
@@ -51,7 +51,7 @@ namespace ImagePal
             Messenger.Default.Register<NotificationMessage>(this, "GetDriverClearSelectComponentMultiSelect", OnClearSelectComponentsMultiSelect);
 
             // Setup multi-select control.
-            cbSelectComponents.Prompt = GALRIREXResources.Strings.SELECT_COMPONENTS_TO_DOWNLOAD_APPLY;
+            cbSelectComponents.Prompt = HPIAResources.Strings.SELECT_COMPONENTS_TO_DOWNLOAD_APPLY;
             cbSelectComponents.ItemsSource = SelectComponentItems;
             cbSelectComponents.Reset();
 
@@ -202,7 +202,7 @@ namespace ImagePal
             TabMainDriverPackViewModel driverPackVm = locator.TabMainDriverPackViewModel;
             MainWindow mainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
             
-            s.StartCard(GALRIREXResources.Strings.TAB_SOFTPAQS, "", true, true);
+            s.StartCard(HPIAResources.Strings.TAB_SOFTPAQS, "", true, true);
 
             List<DataGridColumn> sortedCols;
             DataGridColumn frozenCol;
@@ -211,8 +211,8 @@ namespace ImagePal
             s.EndTable();
             s.EndCard();
 
-            s.StartCard(GALRIREXResources.Strings.ADVISORIES, "", true, false);
-            s.StartTable(new string[] { GALRIREXResources.Strings.LIST_HDR_TYPE, GALRIREXResources.Strings.LAST_UPDATED, GALRIREXResources.Strings.LIST_HDR_TITLE }, false);
+            s.StartCard(HPIAResources.Strings.ADVISORIES, "", true, false);
+            s.StartTable(new string[] { HPIAResources.Strings.LIST_HDR_TYPE, HPIAResources.Strings.LAST_UPDATED, HPIAResources.Strings.LIST_HDR_TITLE }, false);
             if (null != mainWindow.TabAdvisoryCreateDriverPack)
             {
                 TRAdvisory advisories = mainWindow.TabAdvisoryCreateDriverPack.Advisories;
@@ -352,7 +352,7 @@ namespace ImagePal
                                     sb.AppendFormat("<br>&nbsp;&nbsp;&nbsp;{0}", vm.SelectedOS.Name);
 
                                     TextInfo myTI = Thread.CurrentThread.CurrentCulture.TextInfo;
-                                    ProcessDownloadedSolutions(GALRIREXResources.Strings.APP_TITLE, myTI.ToTitleCase(GALRIREXResources.Strings.GET_DRIVERS), downloadFolder,
+                                    ProcessDownloadedSolutions(HPIAResources.Strings.APP_TITLE, myTI.ToTitleCase(HPIAResources.Strings.GET_DRIVERS), downloadFolder,
                                         successfullyDownloaded, failedToDownload, getSoftPaqWnd.JobOperation, sb.ToString());
                                 }
 
@@ -480,7 +480,7 @@ namespace ImagePal
                         // This component is checked.
                         curItemCount++;
 
-                        if (itm.Text == GALRIREXResources.Strings.SELECT_COMPONENTS_ALL)
+                        if (itm.Text == HPIAResources.Strings.SELECT_COMPONENTS_ALL)
                         {
                             upd.IsSelected = true;
                             /// NOTE: ALL and NONE are both exclusive options
@@ -488,14 +488,14 @@ namespace ImagePal
                             break;
                         }
 
-                        if (itm.Text == GALRIREXResources.Strings.SELECT_COMPONENTS_NONE)
+                        if (itm.Text == HPIAResources.Strings.SELECT_COMPONENTS_NONE)
                         {
                             /// NOTE: ALL and NONE are both exclusive options
                             curItemCount = 0; // invalidates selection 
                             break;
                         }
 
-                        if (itm.Text == GALRIREXResources.Strings.CRITICAL)
+                        if (itm.Text == HPIAResources.Strings.CRITICAL)
                         {
                             // Matching is a case-insensitive substring test on ReleaseType, so any
                             // text containing the word counts, not only an exact value. A null
@@ -503,22 +503,22 @@ namespace ImagePal
                             if (upd.ReleaseType.ToLower().Contains("critical"))
                                 l_Selected = true;
                         }
-                        else if (itm.Text == GALRIREXResources.Strings.RECOMMENDED)
+                        else if (itm.Text == HPIAResources.Strings.RECOMMENDED)
                         {
                             if (upd.ReleaseType.ToLower().Contains("recommend"))
                                 l_Selected = true;
                         }
-                        else if (itm.Text == GALRIREXResources.Strings.RELEASE_TYPE_ROUTINE)
+                        else if (itm.Text == HPIAResources.Strings.RELEASE_TYPE_ROUTINE)
                         {
                             if (upd.ReleaseType.ToLower().Contains("routine"))
                                 l_Selected = true;
                         }
-                        else if (itm.Text == GALRIREXResources.Strings.LIST_HDR_DPB_COMPLIANT)
+                        else if (itm.Text == HPIAResources.Strings.LIST_HDR_DPB_COMPLIANT)
                         {
                             if (upd.DPBCompliant.ToLower().Contains("true"))
                                 l_Selected = true;
                         }
-                        else if (itm.Text == GALRIREXResources.Strings.SELECT_COMPONENTS_AUTO_INSTALLABLE)
+                        else if (itm.Text == HPIAResources.Strings.SELECT_COMPONENTS_AUTO_INSTALLABLE)
                         {
                             if (upd.SSMCompliant.ToLower().Contains("true"))
                                 l_Selected = true;
@@ -566,8 +566,8 @@ namespace ImagePal
 
                 if (!string.IsNullOrEmpty(systemInfoSummaryHtml))
                 {
-                    html.StartCard(GALRIREXResources.Strings.LIST_HDR_PRODUCT, "", false);
-                    html.StartTable(new string[] { GALRIREXResources.Strings.HP_PRODUCT_NAME_LABEL, GALRIREXResources.Strings.OS_VERSION });
+                    html.StartCard(HPIAResources.Strings.LIST_HDR_PRODUCT, "", false);
+                    html.StartTable(new string[] { HPIAResources.Strings.HP_PRODUCT_NAME_LABEL, HPIAResources.Strings.OS_VERSION });
                     html.WriteLine(vm.GetSelectedProductInfoHTML());
                     html.EndTable();
                     html.EndCard();
@@ -595,7 +595,7 @@ namespace ImagePal
                 }
                 catch {};
 
-                html.StartCard(GALRIREXResources.Strings.DOWNLOADED_SOFTPAQS, "", true);
+                html.StartCard(HPIAResources.Strings.DOWNLOADED_SOFTPAQS, "", true);
 
                 html.DownloadedCustomSolutions(successfullyDownloaded);
                 fullPathSoftpaqs = html.SuccessfullyDownloadedSolutions(successfullyDownloaded, jobOperation);
@@ -608,8 +608,8 @@ namespace ImagePal
                     html.DownloadedSolutionsReturnCodes(successfullyDownloaded);
                 }
 
-                html.StartCard(GALRIREXResources.Strings.ADVISORIES, "", true, false);
-                html.StartTable(new string[] { GALRIREXResources.Strings.LIST_HDR_TYPE, GALRIREXResources.Strings.LAST_UPDATED, GALRIREXResources.Strings.LIST_HDR_TITLE });
+                html.StartCard(HPIAResources.Strings.ADVISORIES, "", true, false);
+                html.StartTable(new string[] { HPIAResources.Strings.LIST_HDR_TYPE, HPIAResources.Strings.LAST_UPDATED, HPIAResources.Strings.LIST_HDR_TITLE });
                 MainWindow mainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
                 if (null != mainWindow.TabAdvisoryCreateDriverPack)
                 {
@@ -667,22 +667,22 @@ namespace ImagePal
 
         private void CreateDriverPackReport(SolutionsHTMLReport rpt, List<SolutionSoftpaq> customDPDriverSols, string downloadFolder, string productName)
         {
-            rpt.StartCard(GALRIREXResources.Strings.CATEGORY_DPBDRIVERS, "", true);
+            rpt.StartCard(HPIAResources.Strings.CATEGORY_DPBDRIVERS, "", true);
 
             if (customDPDriverSols.Count > 0)
             {
-                rpt.WriteParagraph(GALRIREXResources.Strings.STEP_DRIVERPACK_REPORT_NOTES_P1);
-                rpt.WriteParagraph(GALRIREXResources.Strings.STEP_DRIVERPACK_REPORT_NOTES_P3);
+                rpt.WriteParagraph(HPIAResources.Strings.STEP_DRIVERPACK_REPORT_NOTES_P1);
+                rpt.WriteParagraph(HPIAResources.Strings.STEP_DRIVERPACK_REPORT_NOTES_P3);
 
-                rpt.StartTable(new string[] { GALRIREXResources.Strings.SOLUTION, GALRIREXResources.Strings.LIST_HDR_VERSION, GALRIREXResources.Strings.SUPPORTED_PLATFORMS, GALRIREXResources.Strings.LIST_HDR_COMMENTS });
+                rpt.StartTable(new string[] { HPIAResources.Strings.SOLUTION, HPIAResources.Strings.LIST_HDR_VERSION, HPIAResources.Strings.SUPPORTED_PLATFORMS, HPIAResources.Strings.LIST_HDR_COMMENTS });
                 rpt.TableRowStart();
-                rpt.TableCellLink(GALRIREXResources.Strings.CATEGORY_DPBDRIVERS, downloadFolder);
+                rpt.TableCellLink(HPIAResources.Strings.CATEGORY_DPBDRIVERS, downloadFolder);
                 rpt.TableCell(string.Empty);
                 rpt.TableCell(productName);
                 rpt.TableCell(string.Empty);
                 rpt.TableRowEnd();
 
-                rpt.TableRowSeparator(GALRIREXResources.Strings.CONTENTS);
+                rpt.TableRowSeparator(HPIAResources.Strings.CONTENTS);
 
                 HashSet<string> idsDownloaded = new HashSet<string>();
                 // A solution id can appear more than once in the list, so only its first entry
@@ -721,22 +721,22 @@ namespace ImagePal
                 rpt.EndTable();
             }
 
-            rpt.WriteParagraph(GALRIREXResources.Strings.STEP_DRIVERPACK_END_REPORT_NOTES);
+            rpt.WriteParagraph(HPIAResources.Strings.STEP_DRIVERPACK_END_REPORT_NOTES);
 
             rpt.EndCard();
         }
 
         private void CreateNonDriverPackReport(SolutionsHTMLReport rpt, List<SolutionSoftpaq> nonDPBDriverSols)
         {
-            rpt.StartCard(GALRIREXResources.Strings.CATEGORY_NONDPBDRIVERS, "", true);
+            rpt.StartCard(HPIAResources.Strings.CATEGORY_NONDPBDRIVERS, "", true);
 
             if (nonDPBDriverSols.Count != 0)
             {
-                rpt.WriteParagraph(GALRIREXResources.Strings.STEP_DRIVERPACK_NONDPBDRIVERS_REPORT_NOTES);
+                rpt.WriteParagraph(HPIAResources.Strings.STEP_DRIVERPACK_NONDPBDRIVERS_REPORT_NOTES);
 
                 rpt.SuccessfullyDownloadedSolutions(nonDPBDriverSols, Solutions.JobOperation.Extract);
             }
-            rpt.WriteParagraph(GALRIREXResources.Strings.STEP_DRIVERPACK_END_REPORT_NOTES);
+            rpt.WriteParagraph(HPIAResources.Strings.STEP_DRIVERPACK_END_REPORT_NOTES);
             rpt.EndCard();
         }
 
