@@ -194,13 +194,13 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
                 var data = polObj["ISVString"].StringValue;
 
                 // ISVString holds the JSON written by CreateTSPackage or ModifyTSPackage.
-                ImageAssistantSettings asd = JsonConvert.DeserializeObject<ImageAssistantSettings>(data);
+                ImageAssistantSettings imageAssistantSettings = JsonConvert.DeserializeObject<ImageAssistantSettings>(data);
 
-                pluginDictionary["DriverManagementJson"] = asd.AutomatedDriverManagement;
-                pluginDictionary["BaselineDriverConfiguration"] = asd.BaselineDriverManagement;
+                pluginDictionary["DriverManagementJson"] = imageAssistantSettings.AutomatedDriverManagement;
+                pluginDictionary["BaselineDriverConfiguration"] = imageAssistantSettings.BaselineDriverManagement;
                 // The password is never returned; callers always get an empty string.
                 pluginDictionary["UserPassword"] = string.Empty;
-                pluginDictionary["UserAccount"] = asd.UserAccount.UserName;
+                pluginDictionary["UserAccount"] = imageAssistantSettings.UserAccount.UserName;
 
                 log.Info("Successfully retrieved the data of {0}", pluginName);
                 polObj.Dispose();
@@ -785,12 +785,12 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             RunCommandLineAction complianceReportFileCopyStep = new RunCommandLineAction(connection, complianceSaveStepString, complianceSaveStepDescription, complianceReportFileCopyCommandLine);
             complianceReportFileCopyStep.Conditions = conditionObject;
             complianceReportFileCopyStep.GetCommandLineStep();
-            IResultObject qwe = complianceReportFileCopyStep.SetCommandLineStep();
+            IResultObject complianceReportFileCopyStepObject = complianceReportFileCopyStep.SetCommandLineStep();
             if (!string.IsNullOrEmpty(USERACCOUNT) && !string.IsNullOrEmpty(USERPWD))
             {
-                qwe["RunAsUser"].BooleanValue = true;
-                qwe["UserName"].StringValue = USERACCOUNT;
-                qwe["UserPassword"].StringValue = USERPWD;
+                complianceReportFileCopyStepObject["RunAsUser"].BooleanValue = true;
+                complianceReportFileCopyStepObject["UserName"].StringValue = USERACCOUNT;
+                complianceReportFileCopyStepObject["UserPassword"].StringValue = USERPWD;
             }
 
             /// Clean the default compliance report folder
@@ -803,20 +803,20 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             // a fresh report exists.
             complianceReportCleanUpSetp.Conditions = conditionObject;
             complianceReportCleanUpSetp.GetCommandLineStep();
-            IResultObject qwef = complianceReportCleanUpSetp.SetCommandLineStep();
+            IResultObject complianceReportCleanUpStepObject = complianceReportCleanUpSetp.SetCommandLineStep();
             if (!string.IsNullOrEmpty(USERACCOUNT) && !string.IsNullOrEmpty(USERPWD))
             {
-                qwef["RunAsUser"].BooleanValue = true;
-                qwef["UserName"].StringValue = USERACCOUNT;
-                qwef["UserPassword"].StringValue = USERPWD; 
+                complianceReportCleanUpStepObject["RunAsUser"].BooleanValue = true;
+                complianceReportCleanUpStepObject["UserName"].StringValue = USERACCOUNT;
+                complianceReportCleanUpStepObject["UserPassword"].StringValue = USERPWD; 
             }
 
-            List<IResultObject> gop = new List<IResultObject>();
-            gop.Add(commandLine);
-            gop.Add(qwe);
-            gop.Add(qwef);
-            TaskSequenceGroup tsgop = new TaskSequenceGroup(connection, "Compliance Measure Step", "Provides a detailed report on the status of softpaqs.", gop);
-            complianceStepObj = tsgop.CreateGroupStep();
+            List<IResultObject> complianceGroupSteps = new List<IResultObject>();
+            complianceGroupSteps.Add(commandLine);
+            complianceGroupSteps.Add(complianceReportFileCopyStepObject);
+            complianceGroupSteps.Add(complianceReportCleanUpStepObject);
+            TaskSequenceGroup complianceGroup = new TaskSequenceGroup(connection, "Compliance Measure Step", "Provides a detailed report on the status of softpaqs.", complianceGroupSteps);
+            complianceStepObj = complianceGroup.CreateGroupStep();
             #endregion
         }
         #region Format softpaq names, soo that they don't have "SP" in front of them
