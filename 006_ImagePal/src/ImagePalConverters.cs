@@ -434,17 +434,17 @@ namespace ImagePal
         }
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            Parameters noally = Parameters.Normal;
+            Parameters direction = Parameters.Normal;
             if (parameter != null)
             {
-                noally = (Parameters)Enum.Parse(typeof(Parameters), (string)parameter);
+                direction = (Parameters)Enum.Parse(typeof(Parameters), (string)parameter);
             }
-            Visibility returnVisibility = noally == Parameters.Normal ? Visibility.Collapsed : Visibility.Visible; 
+            Visibility returnVisibility = direction == Parameters.Normal ? Visibility.Collapsed : Visibility.Visible; 
             // The count must be a string. A boxed integer 0 fails the "as string" test and is
             // treated as non-zero.
             if (value == null || value as string == "0")
             {
-                returnVisibility = noally == Parameters.Normal ? Visibility.Visible : Visibility.Collapsed;
+                returnVisibility = direction == Parameters.Normal ? Visibility.Visible : Visibility.Collapsed;
             }
             return returnVisibility;
         }
