@@ -305,15 +305,15 @@ namespace IXVEVO.Server.MIK.SDKCore
             baselineConfigurationItem = null;
             try
             {
-                MIKCI cici = new MIKCI(mikSCCM);
+                MIKCI mikCI = new MIKCI(mikSCCM);
                 // A constructor call never yields null, so this check is never true.
-                if (cici == null)
+                if (mikCI == null)
                 {
                     log.Error("Unable to create MIKCI Object");
                     return MIKResult.FAILED;
                 }
 
-                IResultObject ciItem = cici.GetConfigurationItemByName(configurationBaselineName, true);
+                IResultObject ciItem = mikCI.GetConfigurationItemByName(configurationBaselineName, true);
 
                 //Reporting back to the UI that configuration item with the given name already exists.
                 if (ciItem != null)
@@ -322,7 +322,7 @@ namespace IXVEVO.Server.MIK.SDKCore
                     return MIKResult.SAME_BASELINE_ALREADY_EXISTS;
                 }
 
-                MIKResult result = cici.CreateConfigurationBaseline(configurationBaselineName, ref baselineConfigurationItem);
+                MIKResult result = mikCI.CreateConfigurationBaseline(configurationBaselineName, ref baselineConfigurationItem);
                 if (result != MIKResult.SUCCESS)
                 {
                     log.Error("Failed to create baseline");
