@@ -8,7 +8,7 @@ using IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin;
 using System.Drawing;
 using IXVEVO.Server.MIK.UI.Templates.Interfaces;
 using IXVEVO.Server.MIK.UI;
-using V = IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin;
+using BiosPasswordPluginNamespace = IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin;
 using System.Windows.Controls;
 
 namespace IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin
@@ -358,7 +358,7 @@ namespace IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin
         {
             get
             {
-                return V.Properties.Resources.bios_pwd_manager;
+                return BiosPasswordPluginNamespace.Properties.Resources.bios_pwd_manager;
             }
         }
 
