@@ -134,14 +134,14 @@ namespace IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin
             if (pluginDict.ContainsKey("IsSetPassword"))
             {
                 var IsSetPassword = (BCUData)pluginDict["IsSetPassword"];
-                string SetRemPasswordButton = (string)IsSetPassword.propertyValue;
+                string SetRemPasswordButton = IsSetPassword.propertyValue;
                 summaryPageDataDictionary[propertyDisplayNames["IsSetPassword"]] = SetRemPasswordButton;
                 // The flag is stored as a string, so "True" is matched by text. When a new
                 // password is applied but the box is empty, the row shows a removal.
                 if (SetRemPasswordButton.Contains("True"))
                 {
                     var _SetupPassword = (BCUData)pluginDict["_SetupPassword"];
-                    string NewPasswordBox = (string)_SetupPassword.propertyValue;
+                    string NewPasswordBox = _SetupPassword.propertyValue;
                     if (_SetupPassword != null && NewPasswordBox != null && NewPasswordBox.Length > 0)
                         summaryPageDataDictionary[propertyDisplayNames["_SetupPassword"]] = "Set";
                     else
@@ -246,10 +246,10 @@ namespace IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin
                     currentManager.CurrentPassword = (BCUData)pluginDictionary["CurrentPassword"];
                    
                     BCUData BCUTemp = (BCUData)pluginDictionary["_SetupPasswordPlainText"];
-                    currentManager.NewPasswordText = (string)BCUTemp.propertyValue;
+                    currentManager.NewPasswordText = BCUTemp.propertyValue;
 
                     BCUTemp = (BCUData)(pluginDictionary["CurrentPasswordPlainText"]);
-                    currentManager.CurrentPasswordText = (string)BCUTemp.propertyValue;
+                    currentManager.CurrentPasswordText = BCUTemp.propertyValue;
                     
                 }
                 else
