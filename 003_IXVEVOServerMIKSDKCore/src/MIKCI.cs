@@ -182,8 +182,8 @@ namespace IXVEVO.Server.MIK.SDKCore
                 if (pairType.Name.Equals("WQLCISetting"))
                 {
                     CIProperty<WQLCISetting> exec = ((dynamic)settingPair).Value;
-                    WQLCISetting ciWQLSetting = (WQLCISetting)exec.ciSetting;
-                    CIComplianceRule ciComplianceRule = (CIComplianceRule)exec.ciComplianceRule;
+                    WQLCISetting ciWQLSetting = exec.ciSetting;
+                    CIComplianceRule ciComplianceRule = exec.ciComplianceRule;
                     
                     WqlQuerySetting wqlQuerySetting = new WqlQuerySetting(configurationItem);
                     wqlQuerySetting.SettingDataType = ciWQLSetting.dataType;
@@ -212,8 +212,8 @@ namespace IXVEVO.Server.MIK.SDKCore
                 else if (pairType.Name.Equals("ScriptCISetting"))
                 {
                     CIProperty<ScriptCISetting> exec = ((dynamic)settingPair).Value;
-                    ScriptCISetting ciScriptSetting = (ScriptCISetting)exec.ciSetting;
-                    CIComplianceRule ciComplianceRule = (CIComplianceRule)exec.ciComplianceRule;
+                    ScriptCISetting ciScriptSetting = exec.ciSetting;
+                    CIComplianceRule ciComplianceRule = exec.ciComplianceRule;
 
                     ScriptSetting scriptSetting = new ScriptSetting(configurationItem);                    
                     scriptSetting.SettingDataType = ciScriptSetting.dataType;
@@ -273,13 +273,13 @@ namespace IXVEVO.Server.MIK.SDKCore
             if (providertype.Name.Equals("WQLCISetting"))
             {
                 CIProperty<WQLCISetting> exec = (CIProperty<WQLCISetting>)ciProperty;
-                WQLCISetting ciWQLSetting = (WQLCISetting)exec.ciSetting;
+                WQLCISetting ciWQLSetting = exec.ciSetting;
 
                 // The annotation ID also takes a new GUID, so two rules never share one even when
                 // their setting names match.
                 annotation = new Annotation(ciWQLSetting.settingName, string.Format("ID-{0}", Guid.NewGuid().ToString()), null, null);
                 
-                ciComplianceRule = (CIComplianceRule)exec.ciComplianceRule;
+                ciComplianceRule = exec.ciComplianceRule;
                 // The reference binds the rule to this item's scope, logical name and version, so
                 // it must be built after the item has its identity.
                 firstOperand = new SettingReference
@@ -296,11 +296,11 @@ namespace IXVEVO.Server.MIK.SDKCore
             else if (providertype.Name.Equals("ScriptCISetting"))
             {
                 CIProperty<ScriptCISetting> exec = (CIProperty<ScriptCISetting>)ciProperty;
-                ScriptCISetting ciScriptSetting = (ScriptCISetting)exec.ciSetting;
+                ScriptCISetting ciScriptSetting = exec.ciSetting;
 
                 annotation = new Annotation(ciScriptSetting.settingName, string.Format("ID-{0}", Guid.NewGuid().ToString()), null, null);
 
-                ciComplianceRule = (CIComplianceRule)exec.ciComplianceRule;
+                ciComplianceRule = exec.ciComplianceRule;
                 firstOperand = new SettingReference
                                             (
                                                 configurationItem.AuthoringScopeId,
