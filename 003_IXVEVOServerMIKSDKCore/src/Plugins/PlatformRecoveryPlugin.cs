@@ -844,7 +844,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
                 }
                 else
                 {
-                    commandType20h.userNameSize = (byte)0;
+                    commandType20h.userNameSize = 0;
                 }
                 if (passwordBytes != null)
                 {
@@ -852,7 +852,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
                 }
                 else
                 {
-                    commandType20h.passwordSize = (byte)0;
+                    commandType20h.passwordSize = 0;
                 }
                 if (customRecoveryEnvironmentLocationBytes != null)
                 {
@@ -987,7 +987,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
                 }
                 else
                 {
-                    commandType21h.userNameSize = (byte)0;
+                    commandType21h.userNameSize = 0;
                 }
                 if (passwordBytes != null)
                 {
@@ -996,7 +996,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
                 }
                 else
                 {
-                    commandType21h.passwordSize = (byte)0;
+                    commandType21h.passwordSize = 0;
                 }
 
                 if (customRecoveryLocationBytes != null)
@@ -1099,7 +1099,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
 
                 // The field layout is set by the struct definition used in StructureToByteArray,
                 // not by the order of assignments here.
-                dataBlob = P21Data.StructureToByteArray((object)commandType24h);
+                dataBlob = P21Data.StructureToByteArray(commandType24h);
 
 
 
@@ -1165,7 +1165,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
                 commandType26h.windowsSize = 60; // Windows size to be fixed to 60.
 
 
-                dataBlob = P21Data.StructureToByteArray((object)commandType26h);
+                dataBlob = P21Data.StructureToByteArray(commandType26h);
 
                 return MIKResult.SUCCESS;
             }
@@ -1201,7 +1201,7 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
                 commandType23h.osRecoveryCounter = OSRecoveryCounterBytes;
                 commandType23h.provisionType = Convert.ToByte(prProvisionType);
 
-                dataBlob = P21Data.StructureToByteArray((object)commandType23h);
+                dataBlob = P21Data.StructureToByteArray(commandType23h);
 
                 return MIKResult.SUCCESS;
             }
