@@ -40,7 +40,7 @@ namespace IXVEVO.Server.MIK.SDKCore
         {
             // The logger is static and reassigned by every constructor call, so all instances
             // share whichever logger was fetched last.
-            log = LogService.GetInstance() as ILogger;
+            log = LogService.GetInstance();
 
             m_ConnectionManager = connectionManager;
         }
