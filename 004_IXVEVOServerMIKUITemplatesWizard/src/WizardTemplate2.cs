@@ -490,7 +490,7 @@ namespace IXVEVO.Server.MIK.UI.Templates.WizardTemplate
                 startNode = navController.Nodes[0];
                 // A default start page is only created when the plugin gave start page info but
                 // supplied no control for the first page.
-                if (pluginUI.StartPageInfo != null && (object)navController.PageControls[0] == null)
+                if (pluginUI.StartPageInfo != null && navController.PageControls[0] == null)
                 {
                     StartPage2 startPage = new StartPage2();
                     WPFUserControls.Helper.PageHeaderInfo pageHeaderInfo = new WPFUserControls.Helper.PageHeaderInfo(null, "", "");
