@@ -143,7 +143,7 @@ namespace ImageInfo
 
                 SolutionCustom solution = new SolutionCustom(Strings.BCU_SCRIPT, fullItemName, value, DownloadBIOSSettings, CreateReportBIOSSettings);
                 solution.BIOSAdminPasswordRequired = true;
-                Recommendation recommendation = OSMigrationRecommendations.Add((SolutionSoftpaq)solution, RecommendationCategory.BIOSSettings, CompareResultType.OnlyInBase);
+                Recommendation recommendation = OSMigrationRecommendations.Add(solution, RecommendationCategory.BIOSSettings, CompareResultType.OnlyInBase);
                 recommendation.ImageId = CompareResultType.OnlyInBase;
                 recommendation.TargetVersion = targetValue;
                 recommendation.Comments = (matches ? Strings.BIOS_SETTING_MATCHES : Strings.MANDATORY_UPDATE_COMMENTS);                
