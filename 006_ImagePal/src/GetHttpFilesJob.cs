@@ -148,12 +148,12 @@ namespace ImagePal
 
                         // The divisor spreads the remaining progress range (100 minus the current
                         // value) across the files. Example: ContentLength 900000, remainingItems
-                        // 3, maxProgress 10 gives 900000 * 3 / 90 = 30000. The cast to long keeps
+                        // 3, maxProgress 10 gives 900000 * 3 / 90 = 30000. The long length keeps
                         // the product from overflowing int before the division.
                         using (Stream stream = base.Job.GetResponseStream())
                             base.DownloadBin(stream,
                                              info.Content,
-                                             (int)((long)base.Job.ContentLength() * remainingItems-- / (100 - maxProgress)),
+                                             (int)(base.Job.ContentLength() * remainingItems-- / (100 - maxProgress)),
                                              ref maxProgress, false);
 
                         if (base.CancellationPending)
