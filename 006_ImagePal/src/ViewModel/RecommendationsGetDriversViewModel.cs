@@ -84,7 +84,7 @@ namespace ImagePal.ViewModel
                     //Erase existing content
                     fs.SetLength(0);
 
-                    using (SolutionsHTMLReport report = HtmlReportWriter(fs) as SolutionsHTMLReport)
+                    using (SolutionsHTMLReport report = HtmlReportWriter(fs))
                     {
                         report.BeginHTML(reportTitle, true, downloadFolder);
 
