@@ -546,7 +546,7 @@ namespace ImagePal.ViewModel
         private void InitializeContextualOSList()
         {
             // The sort is descending by SupportedOSID, so higher IDs come first in the OS list.
-            ContextualOSList = new ListCollectionView((System.Collections.IList)SupportedOSList);
+            ContextualOSList = new ListCollectionView(SupportedOSList);
             ContextualOSList.SortDescriptions.Add(new SortDescription("SupportedOSID", ListSortDirection.Descending));
             ChangeContextualFilter();
         }
@@ -1614,7 +1614,7 @@ namespace ImagePal.ViewModel
         private void ResetTabsSetDisplayData()
         {
             Locator.SummaryGetDrivers.SetDisplayData(true);
-            ((RecommendationsBaseViewModel)Locator.RecommendationsGetDrivers).SetDisplayData(false);
+            Locator.RecommendationsGetDrivers.SetDisplayData(false);
             Locator.GetDriversAdvisories.SetDisplayData();
             LastSelectedTabIndex = 0;
             Locator.SummaryGetDrivers.IsSelected = true;
@@ -1649,7 +1649,7 @@ namespace ImagePal.ViewModel
                             // its solution says so.
                             info.IsDriver = false;
 
-                            SolutionSoftpaq sol = Solutions.GetSolution(recommendation) as SolutionSoftpaq;
+                            SolutionSoftpaq sol = Solutions.GetSolution(recommendation);
 
                             if (sol != null)
                             {
