@@ -106,7 +106,7 @@ namespace ImagePal
                 }
                 catch (Exception ex)
                 {
-                    ((TextWriter)Logger.Default).WriteLine("Exception trying to save settings {0}", ex.Message);
+                    Logger.Default.WriteLine("Exception trying to save settings {0}", ex.Message);
                 }
             }
         }
@@ -499,7 +499,7 @@ namespace ImagePal
         // Methods to capture the 'This Computers' BIOS and driver information
         public override StreamReader GetThisComputerConfig()
         {
-            ((TextWriter)Logger.Default).WriteLine("Capturing of 'This Computer' configuration started");
+            Logger.Default.WriteLine("Capturing of 'This Computer' configuration started");
 
             // We need GUI progress indicator for this, since it takes a long time
             String caption = Strings.CAPTURING_IMAGE_CONFIG;
@@ -521,7 +521,7 @@ namespace ImagePal
                         }
                         else
                         {
-                            ((TextWriter)Logger.Default).WriteLine("Capturing of 'This Computer' configuration cancelled");
+                            Logger.Default.WriteLine("Capturing of 'This Computer' configuration cancelled");
                         }
                         // LastError takes precedence even after a cancel or a finished capture. It
                         // is thrown into the catch below, which shows a popup and returns null.
@@ -535,7 +535,7 @@ namespace ImagePal
                             // Encoding.GetBytes writes no byte order mark, so the reader's
                             // explicit Unicode encoding is what decodes the stream.
                             byte[] byteArray = Encoding.Unicode.GetBytes(s);
-                            ((TextWriter)Logger.Default).WriteLine("Capturing of 'This Computer' configuration completed");
+                            Logger.Default.WriteLine("Capturing of 'This Computer' configuration completed");
                             return new StreamReader(new MemoryStream(byteArray), Encoding.Unicode, true);
                         }
                     }
