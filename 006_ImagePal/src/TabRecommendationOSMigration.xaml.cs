@@ -58,7 +58,7 @@ namespace ImagePal
             // so it is never remembered as the chosen option.
             if (ComboBoxSelectComponents.SelectedIndex == 3)
             {
-                ComboBoxSelectComponents.SelectedItem = (object)null;
+                ComboBoxSelectComponents.SelectedItem = null;
                 result = -1;
             }
             return result;
@@ -194,7 +194,7 @@ namespace ImagePal
             // A manual item check no longer matches any preset, so the combo selection is cleared.
             if (ComboBoxSelectComponents != null)
             {
-                ComboBoxSelectComponents.SelectedItem = (object)null;
+                ComboBoxSelectComponents.SelectedItem = null;
             }
         }
     }
