@@ -947,9 +947,7 @@ namespace IXVEVO.Server.MIK.SDKCore
             operand.Add(ruleExpression);
             DesiredConfigurationManagement.Expressions.OperatingSystemExpression operatingSystemExpression = new DesiredConfigurationManagement.Expressions.OperatingSystemExpression(expressionOperator, operand);
 
-            DesiredConfigurationManagement.Rules.PlatformApplicabilityConditionRule platformApplicabilityConditionRule = new DesiredConfigurationManagement.Rules.PlatformApplicabilityConditionRule(operatingSystemExpression);
-
-            return platformApplicabilityConditionRule;
+            return new DesiredConfigurationManagement.Rules.PlatformApplicabilityConditionRule(operatingSystemExpression);
         }
 
 
@@ -969,9 +967,8 @@ namespace IXVEVO.Server.MIK.SDKCore
 
             try
             {
-                string query = String.Format("select * from SMS_ConfigurationItem");
-                IResultObject query_ci = m_MIKSCCM.RunQuery(query);
-                return query_ci;
+                string query = "select * from SMS_ConfigurationItem";
+                return m_MIKSCCM.RunQuery(query);
             }
             catch (Exception ex)
             {
