@@ -40,8 +40,7 @@ namespace IXVEVO.Server.MIK.SDKCore
 
                 AppManWrapper appWrapper = AppManWrapper.WrapExisting(wroApplication, appFactory) as AppManWrapper;
 
-                Application application = appWrapper.InnerAppManObject as Application;
-                return application;
+                return appWrapper.InnerAppManObject as Application;
             }
             return null;
         }
