@@ -61,9 +61,7 @@ namespace IXVEVO.Server.MIK.SDKCore
                         RSAParameters dotNetParam = rsa.ExportParameters(false);
 
                         // extract modulus
-                        byte[] modulus = dotNetParam.Modulus;
-
-                        return modulus;
+                        return dotNetParam.Modulus;
                     }
                 }
                 catch (Exception ex)
