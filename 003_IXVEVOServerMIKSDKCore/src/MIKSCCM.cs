@@ -200,10 +200,9 @@ namespace IXVEVO.Server.MIK.SDKCore
         {
             // siteserver name is available under the registry key HKCU\Software\Microsoft\ConfigMgr10\AdminUI\MRU\1 with
             // named value "ServerName and "SiteCode"
-            object objRetValue = WinRegistry.Read(RegistryHive.CurrentUser,
+            return WinRegistry.Read(RegistryHive.CurrentUser,
                                                       "Software\\Microsoft\\ConfigMgr10\\AdminUI\\MRU\\1",
                                                       sValueName);
-            return objRetValue;
         }
 
         /// <summary>
