@@ -31,9 +31,7 @@ namespace ImagePal
             if (Object.ReferenceEquals(info, null)) return 0;
 
             //Get hash code for the Id field if it is not null.
-            int expandedInfoId = info.Id == null ? 0 : info.Id.GetHashCode();
-
-            return expandedInfoId;
+            return info.Id == null ? 0 : info.Id.GetHashCode();
         }
     }
 }
