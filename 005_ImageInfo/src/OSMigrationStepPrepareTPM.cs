@@ -269,8 +269,7 @@ namespace ImageInfo
             selectFirstItemInCategory = true;
             if (SolutionToBCUScript != null && SolutionToBCUScript.Count > 0)
             {
-                var firstRecommendation = ((SolutionCustom)SolutionToBCUScript.Cast<DictionaryEntry>().ElementAt(0).Key).TheRecommendation;
-                return firstRecommendation;
+                return ((SolutionCustom)SolutionToBCUScript.Cast<DictionaryEntry>().ElementAt(0).Key).TheRecommendation;
             }
             return null;
         }
