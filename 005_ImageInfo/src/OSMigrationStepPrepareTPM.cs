@@ -119,9 +119,8 @@ namespace ImageInfo
             {
                 var softpaqVersion = rowInSATrain["ValueTarget"].ToString();
                 var isCurrent = softpaqVersion == value;
-                // Marks the row as handled; the number is written as is and its meaning lies
-                // outside this class.
-                rowInSATrain["CompareResultType"] = 10;
+                // Marks the row as handled.
+                rowInSATrain["CompareResultType"] = (int)CompareResultType.NotInBaseline;
 
                 // Filter text is path and name joined by a single backslash, e.g. "Security" and
                 // "TPM State" give "Security\TPM State"; with no path it is just the name.

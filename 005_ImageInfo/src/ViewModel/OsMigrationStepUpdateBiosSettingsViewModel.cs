@@ -97,7 +97,7 @@ namespace ImageInfo.ViewModel
                 string valueInOS = settingInOS["ValueTarget"].ToString();
                 bool valueMatches = valueInOS == value;
                 // Marks the OS row as matched by this step.
-                settingInOS["CompareResultType"] = 10;
+                settingInOS["CompareResultType"] = (int)CompareResultType.NotInBaseline;
                 string fullPath = path;
                 if (string.IsNullOrEmpty(fullPath))
                 {
