@@ -426,8 +426,8 @@ namespace ImageInfo
 				this.IsIgnoreFromKB = true;
 				// Marking ignored also zeroes the compare result and recommendation in the backing
 				// row, so row-based consumers see nothing to do.
-				this.DataContext["CompareResultType"] = 0;
-				this.DataContext[Recommendation.COL_RECOMMENDATION] = 0;
+				this.DataContext["CompareResultType"] = (int)CompareResultType.Unknown;
+				this.DataContext[Recommendation.COL_RECOMMENDATION] = (int)RecommendationType.None;
 			}
     }
 

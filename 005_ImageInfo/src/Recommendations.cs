@@ -525,7 +525,7 @@ namespace ImageInfo
 					// instances that Distinct kept count as kept.
 					if (!distinctRecommendations.Contains(r))
 					{
-						r.DataContext["CompareResultType"] = 0;
+						r.DataContext["CompareResultType"] = (int)CompareResultType.Unknown;
 					}
 				}
 
