@@ -549,7 +549,7 @@ namespace ImagePal
                                     if (!getFile.Download(spInfo.sURL, sw, 100, null))
                                     {
                                         Logger.Default.Error(string.Format("Failed to download softpaq file '{0}'.", spInfo.sShortName), false);
-                                        Environment.ExitCode = 8199;
+                                        Environment.ExitCode = (int)ExitCode.SaveHtmlError;
                                     }
                                     else
                                     {
@@ -560,7 +560,7 @@ namespace ImagePal
                             catch (Exception e)
                             {
                                 Logger.Default.Error(string.Format("Exception downloading softpaq file '{0}' - {1}.", spInfo.sShortName, e.Message), false);
-                                Environment.ExitCode = 8199;
+                                Environment.ExitCode = (int)ExitCode.SaveHtmlError;
                             }
                         }
 
@@ -573,7 +573,7 @@ namespace ImagePal
                                 if (!new Softpaq(spInfoArray[0].sDownloadPath).Extract(sSpFilePath))
                                 {
                                     Logger.Default.Error(String.Format("Failed to extract softpaq '{0}' to '{1}'", sFolderName, sSpFilePath), false);
-                                    Environment.ExitCode = 8200;
+                                    Environment.ExitCode = (int)ExitCode.ExtractError;
                                 }
                             }
                         }
@@ -581,7 +581,7 @@ namespace ImagePal
                     else
                     {
                         Logger.Default.Error(string.Format("Invalid softpaq number in SPList file: '{0}'.", strLine), false);
-                        Environment.ExitCode = 4099;
+                        Environment.ExitCode = (int)ExitCode.InvalidSoftPaqNumber;
                     }
                 }
             }
