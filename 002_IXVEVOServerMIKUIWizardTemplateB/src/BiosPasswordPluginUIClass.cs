@@ -8,7 +8,7 @@ using IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin;
 using System.Drawing;
 using IXVEVO.Server.MIK.UI.Templates.Interfaces;
 using IXVEVO.Server.MIK.UI;
-using V = IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin;
+using BiosPasswordPluginNamespace = IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin;
 using System.Windows.Controls;
 
 namespace IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin
@@ -134,14 +134,14 @@ namespace IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin
             if (pluginDict.ContainsKey("IsSetPassword"))
             {
                 var IsSetPassword = (BCUData)pluginDict["IsSetPassword"];
-                string SetRemPasswordButton = (string)IsSetPassword.propertyValue;
+                string SetRemPasswordButton = IsSetPassword.propertyValue;
                 summaryPageDataDictionary[propertyDisplayNames["IsSetPassword"]] = SetRemPasswordButton;
                 // The flag is stored as a string, so "True" is matched by text. When a new
                 // password is applied but the box is empty, the row shows a removal.
                 if (SetRemPasswordButton.Contains("True"))
                 {
                     var _SetupPassword = (BCUData)pluginDict["_SetupPassword"];
-                    string NewPasswordBox = (string)_SetupPassword.propertyValue;
+                    string NewPasswordBox = _SetupPassword.propertyValue;
                     if (_SetupPassword != null && NewPasswordBox != null && NewPasswordBox.Length > 0)
                         summaryPageDataDictionary[propertyDisplayNames["_SetupPassword"]] = "Set";
                     else
@@ -246,10 +246,10 @@ namespace IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin
                     currentManager.CurrentPassword = (BCUData)pluginDictionary["CurrentPassword"];
                    
                     BCUData BCUTemp = (BCUData)pluginDictionary["_SetupPasswordPlainText"];
-                    currentManager.NewPasswordText = (string)BCUTemp.propertyValue;
+                    currentManager.NewPasswordText = BCUTemp.propertyValue;
 
                     BCUTemp = (BCUData)(pluginDictionary["CurrentPasswordPlainText"]);
-                    currentManager.CurrentPasswordText = (string)BCUTemp.propertyValue;
+                    currentManager.CurrentPasswordText = BCUTemp.propertyValue;
                     
                 }
                 else
@@ -358,7 +358,7 @@ namespace IXVEVO.Server.MIK.UIWizardTemplate.BiosPasswordPlugin
         {
             get
             {
-                return V.Properties.Resources.bios_pwd_manager;
+                return BiosPasswordPluginNamespace.Properties.Resources.bios_pwd_manager;
             }
         }
 

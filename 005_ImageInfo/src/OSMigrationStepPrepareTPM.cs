@@ -119,9 +119,8 @@ namespace ImageInfo
             {
                 var softpaqVersion = rowInSATrain["ValueTarget"].ToString();
                 var isCurrent = softpaqVersion == value;
-                // Marks the row as handled; the number is written as is and its meaning lies
-                // outside this class.
-                rowInSATrain["CompareResultType"] = 10;
+                // Marks the row as handled.
+                rowInSATrain["CompareResultType"] = (int)CompareResultType.NotInBaseline;
 
                 // Filter text is path and name joined by a single backslash, e.g. "Security" and
                 // "TPM State" give "Security\TPM State"; with no path it is just the name.
@@ -269,8 +268,7 @@ namespace ImageInfo
             selectFirstItemInCategory = true;
             if (SolutionToBCUScript != null && SolutionToBCUScript.Count > 0)
             {
-                var firstRecommendation = ((SolutionCustom)SolutionToBCUScript.Cast<DictionaryEntry>().ElementAt(0).Key).TheRecommendation;
-                return firstRecommendation;
+                return ((SolutionCustom)SolutionToBCUScript.Cast<DictionaryEntry>().ElementAt(0).Key).TheRecommendation;
             }
             return null;
         }
