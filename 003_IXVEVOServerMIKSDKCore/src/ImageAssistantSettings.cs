@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace IXVEVO.Server.MIK.SDKCore
 {
@@ -27,6 +28,8 @@ namespace IXVEVO.Server.MIK.SDKCore
     public class UserAccountSettings
     {
         public string UserName { get; set; }
+        // Kept out of the stored JSON: only the task sequence steps carry the password.
+        [JsonIgnore]
         public string UserPassword { get; set; }
     }
 }

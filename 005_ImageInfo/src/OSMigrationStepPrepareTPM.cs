@@ -517,9 +517,9 @@ namespace ImageInfo
                 // null if no download ran, which makes Path.Combine throw.
                 string BCUScriptPath = Path.Combine(Path.Combine(DownloadFolder, DownloadFolderFormat(DOWNLOAD_SUBFOLDER)), BCU_SCRIPT_FILE_UNHIDE);
                 string BCURepsetPath = Path.Combine(Path.Combine(DownloadFolder, DownloadFolderFormat(DOWNLOAD_SUBFOLDER)), BCU_REPSET_FILE_UNHIDE);
-                // A row is shown only when the recommendation is checked and both its files exist
-                // on disk; UnhideTPMRecommendation must be non-null here.
-                if (UnhideTPMRecommendation.IsSelected && File.Exists(BCUScriptPath) && File.Exists(BCURepsetPath))
+                // A row is shown only when the recommendation exists, is checked and both its files
+                // exist on disk.
+                if (UnhideTPMRecommendation != null && UnhideTPMRecommendation.IsSelected && File.Exists(BCUScriptPath) && File.Exists(BCURepsetPath))
                 {
                     rpt.TableRowStart(ref row);
                     rpt.TableCell(HPIAResources.Strings.UNHIDE_TPM, makeBold: true);
@@ -534,7 +534,7 @@ namespace ImageInfo
                 }
                 BCUScriptPath = Path.Combine(Path.Combine(DownloadFolder, DownloadFolderFormat(DOWNLOAD_SUBFOLDER)), BCU_SCRIPT_FILE_ENABLE);
                 BCURepsetPath = Path.Combine(Path.Combine(DownloadFolder, DownloadFolderFormat(DOWNLOAD_SUBFOLDER)), BCU_REPSET_FILE_ENABLE);
-                if (EnableTPMRecommendation.IsSelected && File.Exists(BCUScriptPath) && File.Exists(BCURepsetPath))
+                if (EnableTPMRecommendation != null && EnableTPMRecommendation.IsSelected && File.Exists(BCUScriptPath) && File.Exists(BCURepsetPath))
                 {
                     rpt.TableRowStart(ref row);
                     rpt.TableCell(HPIAResources.Strings.ENABLE_TPM, makeBold: true);

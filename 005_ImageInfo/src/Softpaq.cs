@@ -194,7 +194,7 @@ namespace ImageInfo
         /// <summary>
         /// Authenticode verification of a file (the signature's hash against the file) by Windows.
         /// </summary>
-        private static class WinTrust
+        public static class WinTrust
         {
             private static readonly Guid GenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
 

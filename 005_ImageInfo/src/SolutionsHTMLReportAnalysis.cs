@@ -88,8 +88,8 @@ namespace ImageInfo
         }
 
         /// <summary>
-        /// Writes the comments cell before the status cell, which is the reverse of the header
-        /// order. The out flags come from the exit code checked against the CVA return codes.
+        /// Writes the status cell before the comments cell, in the header order. The out flags come
+        /// from the exit code checked against the CVA return codes.
         /// </summary>
         protected override void DownloadedAndInstalledSolutionsTableRowEntry(int row, SolutionSoftpaq sol, string compsHtml, out bool successful, out bool rebootRequired)
         {
@@ -119,8 +119,8 @@ namespace ImageInfo
             // Called first, because the comments and status cells depend on successful and
             // rebootRequired.
             string errors = Softpaq.InstallReturnCodeString(sol.InstallExitCode, sol.CVAReturnCodes, out successful, out rebootRequired);
-            TableCell(Comments(sol, successful, rebootRequired), true, false);
             TableCell(InstallationStatus(sol, errors, successful, rebootRequired));
+            TableCell(Comments(sol, successful, rebootRequired), true, false);
             if (sol.Info.ContentTypes.HasFlag(Solution.ContentType.Uwp))
             {
                 TableCellLink(HPIAResources.Strings.INSTALL_NOTES_UWP, Solution.UpdateInfo.UwpUrl);

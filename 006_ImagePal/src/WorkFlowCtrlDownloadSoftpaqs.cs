@@ -4,6 +4,7 @@ namespace ImagePal
 	using System.Collections.Generic;
 	using System.Data;
 	using System.IO;
+	using System.Linq;
 	using System.Text;
 	using System.Windows;
 
@@ -113,9 +114,11 @@ namespace ImagePal
 		/// </summary>
 		private void OnDoAnalysis(WfDownloadSoftpaqsViewModel.DownloadCompletedMsg dlMsg)
 		{
-			// A message without both XML documents ends processing for that request; the
-			// connection popup is shown at most once, on the first message.
-			if ((dlMsg.Request.XmlReference == null) || (dlMsg.Request.XmlTarget == null))
+			// A request without both XML documents is not analyzed; the connection popup is shown
+			// at most once, on the first message. The first and last messages still begin and end
+			// the analysis.
+			bool hasDocuments = (dlMsg.Request.XmlReference != null) && (dlMsg.Request.XmlTarget != null);
+			if (!hasDocuments)
 			{
 				if (!WebDownloadJob.HasInternetConnection(
 					Settings.Default.ProxyURL, Settings.Default.ProxyPort, Settings.Default.ProxyUser, Settings.Default.ProxyPassword, Settings.Default.ProxyDomain))
@@ -135,7 +138,10 @@ namespace ImagePal
 						}
 					}
 				}
-				return;
+				if (!dlMsg.IsFirst && !dlMsg.IsLast)
+				{
+					return;
+				}
 			}
 
 			// The source name and AnalysisBegin are set only on the first message; later messages
@@ -156,27 +162,29 @@ namespace ImagePal
 
 			base.Analyze();
 
-			// Later messages merge advisories into the existing table; the first one starts it
-			// afresh.
-			AdvisoriesViewModel.Advisories.MergeDT = true;
 			WfDownloadSoftpaqsViewModel wf = (WfDownloadSoftpaqsViewModel)this.WorkflowViewModel;
 			if (dlMsg.IsFirst)
 			{
 				wf.RecommendationsList = new List<ExtendedRecommendations>();
-				AdvisoriesViewModel.Advisories.MergeDT = false;
 			}
+			// Advisories merge into the existing table once an earlier request of this batch has
+			// been analyzed; the first analyzed one starts it afresh.
+			AdvisoriesViewModel.Advisories.MergeDT = wf.RecommendationsList.Count > 0;
 
 			SetTabsVisibility(Visibility.Collapsed, SummaryViewModel);
 			SummaryViewModel.IsSelected = false;
 
-			DoAnalysis(TRConfiguration.Source.ServerDisk, TRConfiguration.Source.ImageRef, dlMsg.Request.XmlTarget, dlMsg.Request.XmlReference, dlMsg.Request.XmlReferenceCDS, _baseSourceText, WorkFlow.DriverPackDownload);
+			if (hasDocuments)
+			{
+				DoAnalysis(TRConfiguration.Source.ServerDisk, TRConfiguration.Source.ImageRef, dlMsg.Request.XmlTarget, dlMsg.Request.XmlReference, dlMsg.Request.XmlReferenceCDS, _baseSourceText, WorkFlow.DriverPackDownload);
 
-			// Peek inside RecommendationsViewModel, since analysis will not have run if user has not
-			// selected anything in the product list
-			ExtendedRecommendations eRecommend = GetExtendedRecommendationsFromExistingTabs(dlMsg.Request);
-			// Results from every message accumulate here, and the updates list is filled only
-			// once, at IsLast.
-			wf.RecommendationsList.Add(eRecommend);
+				// Peek inside RecommendationsViewModel, since analysis will not have run if user has not
+				// selected anything in the product list
+				ExtendedRecommendations eRecommend = GetExtendedRecommendationsFromExistingTabs(dlMsg.Request);
+				// Results from every message accumulate here, and the updates list is filled only
+				// once, at IsLast.
+				wf.RecommendationsList.Add(eRecommend);
+			}
 
 			if (dlMsg.IsLast)
 			{
@@ -225,8 +233,11 @@ namespace ImagePal
 			TRAdvisory tradvisories = Locator.DownloadSoftPaqsAdvisories.Advisories;
 			if (tradvisories?.DT != null)
 			{
+				// After the first message the table is merged, so the earlier requests' rows come
+				// first and are skipped.
+				int earlierRequestsRows = ((WfDownloadSoftpaqsViewModel)this.WorkflowViewModel).RecommendationsList.Sum(r => r.TRAdvisory.DT?.Rows.Count ?? 0);
 				eRecommend.TRAdvisory.DT = tradvisories.DT.Clone();
-				foreach (DataRow row in tradvisories.DT.Rows)
+				foreach (DataRow row in tradvisories.DT.Rows.Cast<DataRow>().Skip(earlierRequestsRows))
 				{
 					eRecommend.TRAdvisory.DT.ImportRow(row);
 				}

@@ -272,9 +272,11 @@ namespace ImagePal
             if (MainWnd.TabAdvisoryUpdates.Advisories != null && MainWnd.TabAdvisoryUpdates.Advisories.DT != null)
             {
                 // Clone copies only the schema. ImportRow then copies each row, keeping row state,
-                // so the snapshot is independent of the tab table.
+                // so the snapshot is independent of the tab table. From the second product on the
+                // tab's table is merged, so the earlier products' rows come first and are skipped.
+                int earlierProductsRows = new ViewModelLocator().TabSoftPaqDownloadViewModel.RecommendationsList.Sum(r => r.TRAdvisory.DT?.Rows.Count ?? 0);
                 er.TRAdvisory.DT = MainWnd.TabAdvisoryUpdates.Advisories.DT.Clone();
-                foreach (DataRow row in MainWnd.TabAdvisoryUpdates.Advisories.DT.Rows)
+                foreach (DataRow row in MainWnd.TabAdvisoryUpdates.Advisories.DT.Rows.Cast<DataRow>().Skip(earlierProductsRows))
                 {
                     er.TRAdvisory.DT.ImportRow(row);
                 }

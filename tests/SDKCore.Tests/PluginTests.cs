@@ -203,12 +203,13 @@ namespace SDKCore.Tests
             editor.InitializeTSSettings(settings);
             Assert.Equal(MIKResult.Success, editor.ModifyTSPackage(package));
             package.Get();
-            Assert.Contains("\"UserPassword\":\"pw\"", package["ISVString"].StringValue);
+            Assert.DoesNotContain("pw", package["ISVString"].StringValue);
+            Assert.Equal("pw", package.GetSingleItem("Sequence").GetArrayItems("Steps")[0]["UserPassword"].StringValue);
             Assert.True(package.GetSingleItem("Sequence").GetArrayItems("Steps")[0]["RunAsUser"].BooleanValue);
         }
 
         [Fact]
-        public void Custom_mode_gives_each_model_with_an_ID_its_own_step_when_a_model_without_one_comes_first()
+        public void Custom_mode_gives_each_model_with_an_ID_its_own_step_when_a_model_without_one_comes_first_and_each_policy_its_own_list_file()
         {
             BaselineDriverManagementSetting custom = new BaselineDriverManagementSetting { SelectedMachines = {
                 new MachineDetails { MachineName = "No ID", SelectedSoftPaqs = { "SP1001" } },
@@ -224,7 +225,21 @@ namespace SDKCore.Tests
             string share = @"\\" + site.Core.mikSCCM.GetSiteServerName() + @"\SMS_T01\IXVEVO\MIK\BaselineDriverConfiguration\";
             Assert.Contains("/SPList:" + share + "EliteDesk.txt ", step["CommandLine"].StringValue);
             Assert.Equal(new[] { "1002" }, File.ReadAllLines(share + "EliteDesk.txt"));
-            File.Delete(share + "EliteDesk.txt");
+
+            // Later policies for the same model each write a new list file.
+            foreach (string listFile in new[] { "EliteDesk(2).txt", "EliteDesk(3).txt" })
+            {
+                plugin = new ImageAssistantPlugin2(site.Core.mikSCCM, "Custom sequence " + listFile);
+                plugin.InitializeTSSettings(new Dictionary<string, object> { { "BaselineDriverConfiguration", custom }, { "DriverManagementJson", new AutomatedDriverManagementSetting() } });
+                Assert.Equal(MIKResult.Success, plugin.CreateTSPackage(null));
+                step = site.Connection.GetInstance("SMS_TaskSequencePackage.PackageID='" + plugin.PluginID + "'").GetSingleItem("Sequence").GetArrayItems("Steps")[1].GetArrayItems("Steps")[0];
+                Assert.Contains("/SPList:" + share + listFile + " ", step["CommandLine"].StringValue);
+                Assert.Equal(new[] { "1002" }, File.ReadAllLines(share + listFile));
+            }
+            foreach (string listFile in new[] { "EliteDesk.txt", "EliteDesk(2).txt", "EliteDesk(3).txt" })
+            {
+                File.Delete(share + listFile);
+            }
             Directory.Delete(share);
         }
 

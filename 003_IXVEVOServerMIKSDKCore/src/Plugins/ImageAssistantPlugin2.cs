@@ -259,7 +259,8 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
             UserAccountSettings userAccount = new UserAccountSettings();
             if (sPluginPropertiesDictionary.ContainsKey("UserAccount"))
                 userAccount.UserName = sPluginPropertiesDictionary["UserAccount"];
-            // Unlike CreateTSPackage, this path also stores the password when one is given.
+            // The password is taken when one is given, but like on creation it is not written to
+            // ISVString (UserPassword is not serialized).
             if (sPluginPropertiesDictionary.ContainsKey("UserPassword"))
                 userAccount.UserPassword = sPluginPropertiesDictionary["UserPassword"];
 
@@ -636,12 +637,15 @@ namespace IXVEVO.Server.MIK.SDKCore.Plugins
                 }
                 else
                 {
-                    // For an existing "Model.txt", the exact-name match count is 1, so the new
-                    // file is named "Model(2).txt".
-                    int fileCount = Directory.GetFiles(softpaqListFilePath, tempSPListFileName).Count();
-                    string fileName = Path.GetFileNameWithoutExtension(spListFilePath_Local);
-                    tempSPListFileName = string.Format("{0}({1}).txt", fileName, ++fileCount);
-                    spListFilePath_Local = softpaqListFilePath + tempSPListFileName;
+                    // For an existing "Model.txt", the new file takes the first free name of
+                    // "Model(2).txt", "Model(3).txt", ...
+                    int fileCount = 1;
+                    string fileName = Path.GetFileNameWithoutExtension(tempSPListFileName);
+                    while (File.Exists(spListFilePath_Local))
+                    {
+                        tempSPListFileName = string.Format("{0}({1}).txt", fileName, ++fileCount);
+                        spListFilePath_Local = softpaqListFilePath + tempSPListFileName;
+                    }
                     File.WriteAllLines(spListFilePath_Local, softpaqList.ToArray());
                 }
             }

@@ -246,7 +246,8 @@ namespace ImagePal.Common
                     }
                 }
 
-                if (isImagePalCert)
+                // The signature must also verify over the file's contents, not only its certificate.
+                if (isImagePalCert && Softpaq.WinTrust.Verify(filename))
                 {
                     var chain = new X509Chain();
 
